@@ -1,0 +1,14 @@
+using ElmeRo.Desktop.ViewModels;
+using System.Windows;
+using System.Windows.Controls;
+using Wpf.Ui.Controls;
+
+namespace ElmeRo.Desktop.Views.Content;
+
+public partial class NameLibraryView : UserControl
+{
+    /// <summary>
+    /// Builds the visual tree from the matching XAML.
+    /// </summary>
+    public NameLibraryView() => InitializeComponent();
+}
