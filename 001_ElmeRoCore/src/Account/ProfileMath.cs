@@ -74,7 +74,6 @@ public static partial class ProfileMath
         return new ProfileUpdate(
             Name: trimmedName != (user?.Name ?? "") ? trimmedName : null,
             Phone: normalizedPhone != (user?.Phone ?? "") ? normalizedPhone : null,
-            FcmToken: null,
             Image: image);
     }
 

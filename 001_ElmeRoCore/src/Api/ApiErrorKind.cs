@@ -17,6 +17,8 @@ public enum ApiErrorKind
     Validation,
     /// <summary>That record does not exist.</summary>
     NotFound,
+    /// <summary>The change clashes with the record's current state.</summary>
+    Conflict,
     /// <summary>Too many requests in a short time.</summary>
     TooManyRequests,
     /// <summary>The server failed on its side.</summary>

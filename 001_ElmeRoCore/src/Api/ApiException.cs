@@ -5,6 +5,16 @@ public sealed class ApiException : Exception
 {
     public ApiErrorKind Kind { get; }
 
+    public ApiException(ApiErrorKind kind, int? status = null, string? serverMessage = null,
+        IReadOnlyDictionary<string, string[]>? fieldErrors = null, Exception? inner = null)
+        : base(serverMessage ?? kind.ToString(), inner)
+    {
+        Kind = kind;
+        Status = status;
+        ServerMessage = serverMessage;
+        FieldErrors = fieldErrors ?? new Dictionary<string, string[]>();
+    }
+
     /// <summary>HTTP status when a response arrived at all.</summary>
     public int? Status { get; }
 

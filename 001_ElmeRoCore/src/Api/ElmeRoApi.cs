@@ -457,7 +457,7 @@ public sealed class ElmeRoApi : IBillingApi, IElmeRoApi, IApiTransport, IApiBina
         {
             // The connectivity check splits failures: with a network present the server is
             // unreachable, without one there is no connection.
-            var kind = _network.IsAvailable ? ApiErrorKind.ServerUnreachable : ApiErrorKind.NoConnection;
+            var kind = _network.IsAvailable ? ApiErrorKind.Unreachable : ApiErrorKind.Offline;
             _log.LogWarning(ex, "{Method} {Path} failed: {Kind}", method, path, kind);
             throw new ApiException(kind, inner: ex);
         }
@@ -739,7 +739,7 @@ public sealed class ElmeRoApi : IBillingApi, IElmeRoApi, IApiTransport, IApiBina
         HttpResponseMessage response;
         try { response = await _http.SendAsync(request, ct).ConfigureAwait(false); }
         catch (TaskCanceledException ex) when (!ct.IsCancellationRequested) { throw new ApiException(ApiErrorKind.Timeout, inner: ex); }
-        catch (HttpRequestException ex) { throw new ApiException(_network.IsAvailable ? ApiErrorKind.ServerUnreachable : ApiErrorKind.NoConnection, inner: ex); }
+        catch (HttpRequestException ex) { throw new ApiException(_network.IsAvailable ? ApiErrorKind.Unreachable : ApiErrorKind.Offline, inner: ex); }
 
         using (response)
         {

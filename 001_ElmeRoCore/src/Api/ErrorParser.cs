@@ -96,6 +96,7 @@ public static class ErrorParser
             402 => ApiErrorKind.Unknown,
             403 => ApiErrorKind.Forbidden,
             404 => ApiErrorKind.NotFound,
+            409 => ApiErrorKind.Conflict,
             429 => ApiErrorKind.TooManyRequests,
             >= 500 => ApiErrorKind.Server,
             _ => ApiErrorKind.Unknown,

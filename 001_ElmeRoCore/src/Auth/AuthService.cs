@@ -106,7 +106,7 @@ public sealed class AuthService : IAuthService
         var role = RoleResolver.Resolve(auth);
         // A refused account never gets a session: nothing is set or saved before this check.
         if (!GymAccess.CanUse(role, auth, _isV2))
-            return GymAccess.IsPlatformAccount(role) ? LoginOutcome.PlatformOnV1 : LoginOutcome.NotGymStaff;
+            return GymAccess.IsPlatformAccount(role) ? LoginOutcome.PlatformAccount : LoginOutcome.NotAllowed;
 
         // The session is set before GetMeAsync so that call goes out with the new token.
         var session = new Session(response.Token!, auth, null);
@@ -166,7 +166,7 @@ public sealed class AuthService : IAuthService
             Forget();
             return RestoreOutcome.Expired;
         }
-        catch (ApiException e) when (e.Kind is ApiErrorKind.Network or ApiErrorKind.Timeout or ApiErrorKind.Server)
+        catch (ApiException e) when (e.Kind is ApiErrorKind.Offline or ApiErrorKind.Unreachable or ApiErrorKind.Timeout or ApiErrorKind.Server)
         {
             // A transient failure must not log anyone out — they may be mid-shift with no signal.
             _log.LogWarning(e, "Could not refresh the saved session; continuing offline");

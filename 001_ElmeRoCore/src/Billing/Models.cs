@@ -1,5 +1,4 @@
 using System.Text.Json;
-using ElmeRo.Core.Http;
 using ElmeRo.Core.Models;
 
 namespace ElmeRo.Core.Billing;

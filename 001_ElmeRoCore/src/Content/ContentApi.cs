@@ -355,7 +355,7 @@ public sealed partial class ContentApi : IContentApi, ILibraryApi
                 // A transport failure is told apart by the device's connectivity: online means the
                 // server is unreachable, offline means no connection.
                 throw new ApiException(
-                    _network.IsAvailable ? ApiErrorKind.ServerUnavailable : ApiErrorKind.NoConnection,
+                    _network.IsAvailable ? ApiErrorKind.Unreachable : ApiErrorKind.Offline,
                     null,
                     inner: ex);
             }

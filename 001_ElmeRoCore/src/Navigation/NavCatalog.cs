@@ -64,7 +64,7 @@ public static class NavCatalog
         }),
         new NavSection("content", new[]
         {
-            new NavItem("advertisements", "Megaphone24", "/advertisements", Staff, RequiresV2: false, RolesWhenV2: GymAdmin),
+            new NavItem("advertisements", "Megaphone24", "/advertisements", Staff, RequiresV2: false, V2Roles: GymAdmin),
             new NavItem("music", "MusicNote224", "/music", GymAdmin, RequiresV2: true),
             new NavItem("notifications", "Alert24", "/notifications", Staff, RequiresV2: false),
         }),
@@ -93,7 +93,7 @@ public static class NavCatalog
         // With no signed-in role nothing is allowed, including entries open to all staff.
         if (role is null) return false;
         var roles = item.Roles;
-        // This checks item.Roles only and ignores RolesWhenV2, so on v2 an advertisements entry
+        // This checks item.Roles only and ignores V2Roles, so on v2 an advertisements entry
         // passes here for a Captain while For drops it from the rail.
         return roles.Contains(role.Value) && (isV2 || !item.RequiresV2);
     }

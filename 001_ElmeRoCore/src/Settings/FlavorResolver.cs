@@ -113,8 +113,8 @@ public static class FlavorResolver
     // Most to least deliberate; Default is reached only with nothing recorded,
     // and only v1 is trusted there.
     public static ResolvedFlavor Resolve(
-        string? environmentValue, ApiFlavor? manualOverride,
-        ApiFlavor? published, ApiFlavor? lastPublished) =>
+        string? environmentValue, ApiFlavor? manualOverride = null,
+        ApiFlavor? published = null, ApiFlavor? lastPublished = null) =>
         Parse(environmentValue) is { } env ? new(env, FlavorSource.Environment)
         : manualOverride is { } over ? new(over, FlavorSource.ManualOverride)
         : published is { } pub ? new(pub, FlavorSource.Published)

@@ -46,7 +46,7 @@ public static class ApiErrors
     /// <summary>What a mutation that failed should tell the user: the server's own sentence when it
     /// gave one, otherwise the generic wording — never a stray exception message.</summary>
     public static string Message(Exception ex, ILocalizer loc) => ex is ApiException api
-        && api.Kind is ApiErrorKind.Validation or ApiErrorKind.Conflict or ApiErrorKind.BadRequest or ApiErrorKind.Unknown
+        && api.Kind is ApiErrorKind.Validation or ApiErrorKind.Conflict or ApiErrorKind.Unknown
         && !string.IsNullOrWhiteSpace(api.FirstMessage)
             ? api.FirstMessage!
             : Describe(ex, loc);

@@ -13,7 +13,7 @@ public static class ContentErrors
         {
             // The 'or' patterns bind tighter than &&, so the blank check applies to every listed
             // kind, not only Unknown.
-            if (a.Kind is ApiErrorKind.Validation or ApiErrorKind.PartnerOrPageNotFound or ApiErrorKind.Conflict or ApiErrorKind.Unknown &&
+            if (a.Kind is ApiErrorKind.Validation or ApiErrorKind.NotFound or ApiErrorKind.Conflict or ApiErrorKind.Unknown &&
                 !string.IsNullOrWhiteSpace(a.FirstMessage))
                 return a.FirstMessage!;
         }

@@ -27,7 +27,7 @@ public static class FinanceErrors
     /// next to the form; anything else gets the generic description.
     /// </summary>
     public static string ForWrite(Exception ex, ILocalizer loc) =>
-        ex is ApiException { Kind: ApiErrorKind.BadRequest or ApiErrorKind.Conflict } api
+        ex is ApiException { Kind: ApiErrorKind.Validation or ApiErrorKind.Conflict } api
             && !string.IsNullOrEmpty(api.FirstMessage)
             ? api.FirstMessage!
             : ApiErrors.Describe(ex, loc);
