@@ -545,7 +545,7 @@ public sealed class ElmeRoApi : IBillingApi, IElmeRoApi, IApiTransport, IApiBina
             ["include"] = "player,captain",
         };
         if (!string.IsNullOrWhiteSpace(title)) query["filter[title]"] = title.Trim();
-        var result = await SendAsync<LegacyPage<Course>>(HttpMethod.Get, "my/gym/course", query, null, ct).ConfigureAwait(false);
+        var result = await SendAsync<Paginated<Course>>(HttpMethod.Get, "my/gym/course", query, null, ct).ConfigureAwait(false);
         return result.ToPage();
     }
 
@@ -558,7 +558,7 @@ public sealed class ElmeRoApi : IBillingApi, IElmeRoApi, IApiTransport, IApiBina
     public async Task UpdateCourseAsync(int id, LegacyCourseBody body, CancellationToken ct = default)
         => await SendRawAsync(HttpMethod.Put, "course/" + I(id), null, body, ct).ConfigureAwait(false);
 
-    public async Task<FullCourse?> GetFullCourseAsync(int id, CancellationToken ct = default)
+    public async Task<FullCourse> GetFullCourseAsync(int id, CancellationToken ct = default)
     {
         var text = await SendRawAsync(HttpMethod.Get, "full/course/" + I(id), null, null, ct).ConfigureAwait(false);
         try
@@ -589,7 +589,7 @@ public sealed class ElmeRoApi : IBillingApi, IElmeRoApi, IApiTransport, IApiBina
             ["filter[course_day_id]"] = I(courseDayId),
             ["include"] = "muscle,day,trainings",
         };
-        var result = await SendAsync<LegacyPage<DayMuscleLink>>(HttpMethod.Get, "my/day/muscles", query, null, ct).ConfigureAwait(false);
+        var result = await SendAsync<Paginated<DayMuscleLink>>(HttpMethod.Get, "my/day/muscles", query, null, ct).ConfigureAwait(false);
         return result.ToPage();
     }
 
@@ -635,7 +635,7 @@ public sealed class ElmeRoApi : IBillingApi, IElmeRoApi, IApiTransport, IApiBina
         var query = new Dictionary<string, string> { ["take"] = I(200), ["sort"] = "-id" };
         if (!string.IsNullOrWhiteSpace(search))
             query[kind == LibraryKind.Pushes ? "filter[numbers]" : "filter[name]"] = search.Trim();
-        var page = await SendAsync<LegacyPage<LibraryItem>>(HttpMethod.Get, endpoint, query, null, ct).ConfigureAwait(false);
+        var page = await SendAsync<Paginated<LibraryItem>>(HttpMethod.Get, endpoint, query, null, ct).ConfigureAwait(false);
         return page.Data;
     }
 
@@ -643,7 +643,7 @@ public sealed class ElmeRoApi : IBillingApi, IElmeRoApi, IApiTransport, IApiBina
     {
         var query = new Dictionary<string, string> { ["take"] = "20", ["sort"] = "name" };
         if (!string.IsNullOrWhiteSpace(search)) query["filter[name]"] = search.Trim();
-        var page = await SendAsync<LegacyPage<MiniUser>>(HttpMethod.Get, "player/info", query, null, ct).ConfigureAwait(false);
+        var page = await SendAsync<Paginated<MiniUser>>(HttpMethod.Get, "player/info", query, null, ct).ConfigureAwait(false);
         return page.Data;
     }
 
