@@ -415,9 +415,9 @@ public sealed partial class ContentApi : IContentApi, ILibraryApi
 // Cards, the muscles/days libraries and training exercises.
 public sealed partial class ContentApi
 {
-    private static string Resource(NameLibrary kind) => kind == NameLibrary.Day ? "day" : "muscle";
+    private static string Resource(NameLibrary kind) => kind == NameLibrary.Days ? "day" : "muscle";
 
-    private static string V2Names(NameLibrary kind) => Library + (kind == NameLibrary.Day ? "days" : "muscles");
+    private static string V2Names(NameLibrary kind) => Library + (kind == NameLibrary.Days ? "days" : "muscles");
 
     /// <summary>
     /// Null rather than an empty map, so no query string is added when force is off.

@@ -109,6 +109,12 @@ public sealed class FormBody
 /// <summary>Thrown by delete on used entities — the server's "in use" answer (with an optional count).</summary>
 public sealed class InUseException : Exception
 {
+    public InUseException(string? message, int? count) : base(message)
+    {
+        ServerMessage = message ?? "";
+        Count = count;
+    }
+
     public string ServerMessage { get; }
     public int? Count { get; }
 }
@@ -118,9 +124,9 @@ public sealed class InUseException : Exception
 /// </summary>
 public static class ContentAccess
 {
-    public static bool IsGymAdmin(Role? role) => role is Role.ApexAdmin or Role.Admin;
+    public static bool IsGymAdmin(Role? role) => role is Role.Dev or Role.Admin;
 
-    public static bool IsStaff(Role? role) => role is Role.ApexAdmin or Role.Admin or Role.GymTrainer;
+    public static bool IsStaff(Role? role) => role is Role.Dev or Role.Admin or Role.Captain;
 
     /// <summary>
     /// Before v2 every staff role may view ads; on v2 only the admin roles can. Managing ads or

@@ -7,7 +7,7 @@ namespace ElmeRo.Core.Content;
 public interface IContentPrompts
 {
     /// <summary>Ask for confirmation; resolves to true on the confirming button.</summary>
-    Task<bool> ConfirmAsync(string title, string message, string confirmText, string cancelText, bool danger);
+    Task<bool> ConfirmAsync(string title, string message, string confirmText, string cancelText, bool danger = false);
 
     /// <summary>
     /// Pick an image or promo-music file, or <c>null</c> when the operator cancels.

@@ -140,7 +140,7 @@ public sealed partial class MusicViewModel : ContentListViewModel<MusicTrack, Mu
     {
         if (row is null || !row.CanManage) return;
         if (!await _svc.Prompts.ConfirmAsync(Loc["Content_ConfirmDeleteTitle"], Loc.Format("Content_ConfirmDelete", row.Name),
-                Loc["Content_Delete"], Loc["Content_Cancel"], destructive: true)) return;
+                Loc["Content_Delete"], Loc["Content_Cancel"], danger: true)) return;
         try
         {
             // Stops playback before deleting so the removed track does not keep playing with no

@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ElmeRo.Core.Auth;
 using ElmeRo.Core.Content;
-using ElmeRo.Core.Exceptions;
 using ElmeRo.Core.Localization;
 using ElmeRo.Core.Platform;
 
