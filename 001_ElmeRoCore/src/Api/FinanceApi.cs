@@ -278,7 +278,7 @@ public sealed class FinanceApi : IFinanceApi
             // The debt's details come from the embedded debt, so they are null when the server
             // leaves it out.
             var page = FromV2(v2, p => new HandPayRow(PayFromV2(p), p.Player, p.DebtId, p.Debt?.Details));
-            return new HandPaysPage(page, WasCapped: false);
+            return new HandPaysPage(page, Truncated: false);
         }
 
         // Legacy: slice the capped snapshot locally.
@@ -288,7 +288,7 @@ public sealed class FinanceApi : IFinanceApi
         var paged = DebtMath.Paginate(sorted, query.Page, query.Take);
         // More debts than the cap means the local list is missing older debts, since the snapshot
         // is taken newest id first; callers get this flag to say the list may be incomplete.
-        return new HandPaysPage(paged, WasCapped: src.Total > SourceTake);
+        return new HandPaysPage(paged, Truncated: src.Total > SourceTake);
     }
 
     public async Task CreateHandPayAsync(
@@ -409,7 +409,7 @@ public sealed class FinanceApi : IFinanceApi
             var one = await GetAsync<V2Item<V2FinanceSummary>>(V2("finance/summary"), vq, ct).ConfigureAwait(false);
             return new CashSummaryLoad(
                 CashSummaryMath.FromV2(one.Data, range),
-                CappedOutstanding: false, DebtsError: null);
+                Truncated: false, DebtsError: null);
         }
 
         var q = range.FinanceQuery();
@@ -438,7 +438,7 @@ public sealed class FinanceApi : IFinanceApi
 
         return new CashSummaryLoad(
             CashSummaryMath.FromLegacy(totals, debts?.Data, range),
-            CappedOutstanding: (debts?.Total ?? 0) > SourceTake,
+            Truncated: (debts?.Total ?? 0) > SourceTake,
             DebtsError: debtsError);
     }
 }

@@ -240,7 +240,7 @@ public sealed class DemoFinanceApi : IFinanceApi
     // ------------------------------------------------------------------
 
     private List<LedgerEntry> Book(LedgerKind kind) =>
-        kind == LedgerKind.Sale ? _sales : _purchases;
+        kind == LedgerKind.Sales ? _sales : _purchases;
 
     public Task<Paginated<LedgerEntry>> GetLedgerAsync(LedgerKind kind, LedgerQuery query,
         CancellationToken ct = default)

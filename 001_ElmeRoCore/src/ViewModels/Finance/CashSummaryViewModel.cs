@@ -193,7 +193,7 @@ public sealed partial class CashSummaryViewModel : FinancePageViewModel
 
         try
         {
-            var load = await _api.GetCashSummaryAsync(Range, includeDebts: true, ct);
+            var load = await _api.GetCashSummaryAsync(Range, withDebts: true, ct);
             // A superseded load returns without touching state, so a slower earlier response never
             // overwrites the newer range's figures.
             if (ct.IsCancellationRequested)

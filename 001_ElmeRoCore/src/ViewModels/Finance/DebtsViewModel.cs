@@ -51,6 +51,10 @@ public sealed partial class DebtsViewModel : FinancePageViewModel
     // ─── Debts-only filter panel ──────────────────────────────────────
     [ObservableProperty] private bool _isFilterOpen;
 
+    /// <summary>How many of the drawer's filters (details, player, only open) are set.</summary>
+    public int ActiveFilterCount =>
+        (string.IsNullOrWhiteSpace(DetailsFilter) ? 0 : 1) + (FilterPlayer.SelectedId is null ? 0 : 1) + (OnlyOpen ? 1 : 0);
+
     public bool HasActiveFilters => ActiveFilterCount > 0;
 
     [RelayCommand]
@@ -107,7 +111,7 @@ public sealed partial class DebtsViewModel : FinancePageViewModel
         Editor = f;
         // Only a new debt starts with a forced player search so the picker has choices before any
         // typing.
-        f.Player.SearchAsync(force: true);
+        f.Player.SearchAsync(immediate: true);
     }
 
     [RelayCommand]

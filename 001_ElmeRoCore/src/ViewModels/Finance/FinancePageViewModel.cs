@@ -91,6 +91,7 @@ public abstract partial class FinancePageViewModel : ViewModelBase, INavigationS
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(PageText))]
     [NotifyCanExecuteChangedFor(nameof(PreviousPageCommand))]
+    [NotifyCanExecuteChangedFor(nameof(NextPageCommand))]
     private int _page = 1;
 
     /// <summary>

@@ -64,6 +64,9 @@ public sealed partial class HandPayFormViewModel : FinanceFormViewModel
 
     public string RemainingText => Remaining is { } r ? Overview.Formatters.Money(r, Loc) : "";
 
+    /// <summary>Whether there is a remaining amount to show.</summary>
+    public bool HasRemaining => Remaining is not null;
+
     /// <summary>
     /// A fixed debt may carry only the nested player, so its id is taken from there when PlayerId
     /// is null.

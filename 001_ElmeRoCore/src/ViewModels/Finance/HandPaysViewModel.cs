@@ -56,6 +56,9 @@ public sealed partial class HandPaysViewModel : FinancePageViewModel
     public bool ShowActions => Can(FinanceAction.HandPaysDelete);
     public PlayerPickerViewModel FilterPlayer { get; }
 
+    /// <summary>The player is the only filter here.</summary>
+    public bool HasActiveFilters => FilterPlayer.SelectedId is not null;
+
     // ─── Pay-only filter panel ────────────────────────────────────────
     [ObservableProperty] private bool _isFilterOpen;
     /// <summary>
@@ -99,7 +102,7 @@ public sealed partial class HandPaysViewModel : FinancePageViewModel
             AfterWriteAsync,
             () => Editor = null, _debounce);
         Editor = f;
-        f.Player.SearchAsync(force: true);
+        f.Player.SearchAsync(immediate: true);
     }
 
     [RelayCommand]

@@ -117,7 +117,7 @@ public sealed partial class LedgerViewModel : FinancePageViewModel
         // only after the totals are settled.
         var listTask = _api.GetLedgerAsync(Kind,
             new LedgerQuery(range, Page, Take, Sort, DetailsFilter), ct);
-        var summaryTask = _api.GetCashSummaryAsync(range, auto: false, ct);
+        var summaryTask = _api.GetCashSummaryAsync(range, withDebts: false, ct);
         try
         {
             var totals = LedgerTotals.From((await summaryTask).Summary, Kind);
