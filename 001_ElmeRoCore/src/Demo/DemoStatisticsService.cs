@@ -126,7 +126,7 @@ public sealed class DemoStatisticsService : IStatisticsService
         var all = names.Select((n, i) => new ExpiringRow
         {
             Player = new() { Id = 100 + i, Name = n, Phone = $"0770{1000000 + i * 7919}" },
-            Card = new ExpiringCard { Id = 1 + i % 3, Name = i % 3 switch { 0 => "شهري", 1 => "3 أشهر", _ => "سنوي" } },
+            Card = new ExpiringCard { Id = 1 + i % 3, Name = (i % 3) switch { 0 => "شهري", 1 => "3 أشهر", _ => "سنوي" } },
             ExpiresAt = StatsDates.Text(today.AddDays(System.Math.Min(days, i * days / names.Length))),
             DaysLeft = System.Math.Min(days, i * days / names.Length),
             SubscriptionId = 500 + i,

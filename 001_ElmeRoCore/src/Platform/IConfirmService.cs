@@ -9,8 +9,8 @@ using System.Threading.Tasks;
 public interface IConfirmService
 {
     /// <summary>
-    /// Shows a dialog and resolves to the user's answer. <paramref name="danger"/> renders the
+    /// Shows a dialog and resolves to the user's answer. <paramref name="destructive"/> renders the
     /// confirm control as destructive.
     /// </summary>
-    Task<bool> ConfirmAsync(string title, string message, string confirmText, bool danger = true);
+    Task<bool> ConfirmAsync(string title, string message, string confirmText, bool destructive = true);
 }

@@ -79,8 +79,8 @@ public sealed class StatisticsService : IStatisticsService
         var debts = await debtsTask.ConfigureAwait(false);
         var today = Today;
         return LegacyStats.Overview(ds,
-            expiringSoon: LegacyStats.Expiring(running, today, 7).Count,
-            outstanding: money ? LegacyStats.DebtStats(debts).Outstanding : 0m);
+            expiring7: LegacyStats.Expiring(running, today, 7).Count,
+            debtsOutstanding: money ? LegacyStats.DebtStats(debts).Outstanding : 0m);
     }
 
     public async Task<IReadOnlyList<PlayersPoint>> GetPlayersSeriesAsync(StatsParams p, CancellationToken ct = default) =>
@@ -456,9 +456,10 @@ public sealed class StatisticsService : IStatisticsService
     private static string I(int n) => n.ToString(CultureInfo.InvariantCulture);
 }
 
-/// <summary>What a view shows while the new API is missing.</summary>
+/// <summary>Stands in where no transport was given: nothing is sent, so every request fails as
+/// unreachable, with no status and no server message.</summary>
 public sealed class UnavailableTransport : IApiTransport
 {
     public Task<string> SendAsync(HttpMethod method, string path, IReadOnlyDictionary<string, string>? query = null, object? body = null, CancellationToken ct = default) =>
-        throw new ApiException(ApiErrorKind.NotFound, 404, "Not available");
+        Task.FromException<string>(new ApiException(ApiErrorKind.Unreachable));
 }

@@ -8,31 +8,6 @@ using ElmeRo.Core.Overview;
 
 namespace ElmeRo.Core.Statistics;
 
-public enum PresetKey
-{
-    Today,
-    Last7Days,
-    Last30Days,
-    ThisMonth,
-    LastMonth,
-    Year,
-}
-
-public enum GroupBy
-{
-    Auto,
-    Day,
-    Week,
-    Month,
-}
-
-public enum Granularity
-{
-    Day,
-    Week,
-    Month,
-}
-
 /// <summary>Local-calendar date helpers for the statistics filters.</summary>
 public static class StatsDates
 {

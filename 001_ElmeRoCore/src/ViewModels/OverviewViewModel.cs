@@ -15,7 +15,7 @@ namespace ElmeRo.Core.ViewModels;
 /// The shell's default page: a month KPI grid, quick actions, and the month charts, all from
 /// the statistics endpoint.
 /// </summary>
-public sealed class OverviewViewModel : ViewModelBase, IOpensPages
+public sealed partial class OverviewViewModel : ViewModelBase, IOpensPages
 {
     private readonly IStatisticsService _stats;
     private readonly ISessionContext _session;

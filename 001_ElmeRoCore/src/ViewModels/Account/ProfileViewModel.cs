@@ -539,7 +539,7 @@ namespace ElmeRo.Core.ViewModels.Account
                     SessionMath.DeviceSummary(s),
                     AuditLabels.Of(Loc, "SessionStatus", s.Status),
                     SessionMath.StatusAccent(s.Status),
-                    BaghdadTime.DateTimeText(s.LoginAt, includeSeconds: false),
+                    BaghdadTime.DateTimeText(s.LoginAt, withSeconds: false),
                     BaghdadTime.Relative(s.LastActiveAt, Loc, now),
                     s.Ip ?? Loc["Dash"],
                     AuditLabels.Surface(s.Surface, Loc),

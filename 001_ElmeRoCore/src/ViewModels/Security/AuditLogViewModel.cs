@@ -296,7 +296,7 @@ public sealed partial class AuditLogViewModel : PageViewModelBase, IAcceptsArgum
         IsLoading = true;
         try
         {
-            var page = await _api.ListAuditEntriesAsync(filters, sort, Pager.Page, PageSize, cts.Token);
+            var page = await _api.GetAuditLogAsync(new V2Query(Pager.Page, PageSize, sort, filters), cts.Token);
             var facets = await _api.GetAuditFacetsAsync(filters, CancellationToken.None);
             // The facets call is not given the token, so a superseded load still finishes it; this
             // check then drops both results so a slower, older request never overwrites the rows
@@ -304,7 +304,7 @@ public sealed partial class AuditLogViewModel : PageViewModelBase, IAcceptsArgum
             if (cts.IsCancellationRequested || version != _loadVersion) return;
             _entries = page.Data;
             _facets = facets;
-            Pager.SetTotal(page.Meta.Total, page.Meta.LastPage, page.Meta.Page);
+            Pager.Apply(page.Meta);
             BuildRows();
             BuildFacets();
             OnPropertyChanged(nameof(IsEmpty));

@@ -41,11 +41,11 @@ public sealed class AuditDetailViewModel : ObservableObject
         Summary = new[]
         {
             new InfoRow(loc["Audit_ColTime"],
-                BaghdadTime.DateTimeText(entry.CreatedAt), Ltr: true),
+                BaghdadTime.DateTimeText(entry.CreatedAt), IsLtr: true),
             new InfoRow(loc["Audit_ColActor"], AuditLabels.Actor(entry.Causer, loc)),
             new InfoRow(loc["Audit_ColSubject"], AuditLabels.Subject(entry.Subject, loc)),
             new InfoRow(loc["Audit_ColSurface"], AuditLabels.Surface(entry.Surface, loc)),
-            new InfoRow(loc["Audit_ColIp"], entry.IpAddress ?? loc["Dash"], Ltr: true),
+            new InfoRow(loc["Audit_ColIp"], entry.IpAddress ?? loc["Dash"], IsLtr: true),
         };
 
         Changes = AuditMath.DiffOf(entry)

@@ -72,13 +72,13 @@ public sealed class SessionDetailViewModel
         // removing the row.
         IpHistory = (s.IpAddresses ?? [])
             .Where(i => !string.IsNullOrEmpty(i.Ip))
-            .Select(i => new InfoRow(i.Ip, i.At is null ? "" : BaghdadTime.DateTimeText(i.At), ltr: true))
+            .Select(i => new InfoRow(i.Ip, i.At is null ? "" : BaghdadTime.DateTimeText(i.At), IsLtr: true))
             .ToList();
 
         Activity = (s.Activity ?? [])
             .Select((AuditEntry e) => new InfoRow(
                 $"{AuditLabels.Event(e.Event, loc)} · {AuditLabels.Subject(e.Subject, loc)}",
-                BaghdadTime.DateTimeText(e.CreatedAt), ltr: false))
+                BaghdadTime.DateTimeText(e.CreatedAt), IsLtr: false))
             .ToList();
     }
 

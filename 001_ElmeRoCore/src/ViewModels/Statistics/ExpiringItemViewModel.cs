@@ -46,11 +46,11 @@ public sealed partial class ExpiringItemViewModel : ObservableObject
                 ? loc["Stats_EndsToday"]
                 : loc.Format("Stats_DaysLeft", Formatters.Number(row.DaysLeft));
 
-        // DaysLeft of 1 or less, including zero and negative values, is red; 2 or 3 is amber; 4 or
-        // more gets no tone.
+        // DaysLeft of 1 or less, including zero and negative values, is red; 2 or 3 is orange; 4 or
+        // more is yellow.
         this.Tone = row.DaysLeft <= 1
                 ? DaysLeftTone.Red
-                : row.DaysLeft <= 3 ? DaysLeftTone.Amber : DaysLeftTone.None;
+                : row.DaysLeft <= 3 ? DaysLeftTone.Orange : DaysLeftTone.Yellow;
     }
 
     /// <summary>
