@@ -9,19 +9,19 @@ public static class BillingAccess
     /// <summary>
     /// Null, meaning no role, fails every check in this class.
     /// </summary>
-    private static bool IsAdmin(Role? r) => r is Role.SuperAdmin or Role.Admin;
+    private static bool IsAdmin(Role? r) => r is Role.Dev or Role.Admin;
 
     /// <summary>
     /// Identical to CanIssueInvoices today; both allow manager as well as the admins.
     /// </summary>
-    public static bool CanManageSubscriptions(Role? r) => r is Role.Admin or Role.Manager or Role.SuperAdmin;
+    public static bool CanManageSubscriptions(Role? r) => r is Role.Admin or Role.Captain or Role.Dev;
 
     /// <summary>Used to gate the buttons: adding needs an admin, while every
     /// other change also allows a manager.</summary>
     public static bool CanModifySubscriptions(Role? r, bool adding)
         => adding ? IsAdmin(r) : CanManageSubscriptions(r);
 
-    public static bool CanIssueInvoices(Role? r) => r is Role.Admin or Role.Manager or Role.SuperAdmin;
+    public static bool CanIssueInvoices(Role? r) => r is Role.Admin or Role.Captain or Role.Dev;
 
     /// <summary>
     /// Taking payments follows the invoice-issuing roles, so changing one changes both.

@@ -11,7 +11,7 @@ public sealed record PrintRows(IReadOnlyList<PrintRow> Rows) : PrintBlock;
 /// </summary>
 public sealed record PrintRow(string Label, string Value, bool LeftToRight = false, bool Strong = false);
 public sealed record PrintTable(IReadOnlyList<string> Headers, IReadOnlyList<IReadOnlyList<string>> Rows) : PrintBlock;
-public sealed record PrintParagraph(string Text, bool Centered = true) : PrintBlock;
+public sealed record PrintParagraph(string Text, bool Centered = true, bool Bold = false) : PrintBlock;
 
 /// <summary>
 /// Price and Discount are kept as the raw entered strings, not numbers; FromDate and the player and

@@ -107,8 +107,8 @@ public static class SubscriptionRules
         if (BillingMath.ParseAmount(v.Discount) is { } disc && disc > 0)
             body["discount"] = disc;
 
-        // With nullWhenPaidUp, a payment that covers the whole total may go out as null.
-        body["payment"]      = BillingMath.PaymentPart(v.PayNow, total, nullWhenPaidUp: true);
+        // With explicitPart, a zero payment still goes out as an explicit part.
+        body["payment"]      = BillingMath.PaymentPart(v.PayNow, total, explicitPart: true);
         // v2 takes JSON booleans here; the 1 / 0 form from Flag is for the legacy API only.
         body["is_sms"]       = v.IsSms;
         body["is_whatsapp"]  = v.IsWhatsapp;

@@ -141,18 +141,18 @@ public sealed partial class InvoiceDetailViewModel : DialogPageViewModel
         BilledTo.Add(new InfoRow(Loc["Billing_Field_Player"], inv.Player?.Name ?? "—"));
         // Phone numbers are forced left to right so digits keep their order in right-to-left
         // layouts.
-        BilledTo.Add(new InfoRow(Loc["Billing_Field_Phone"], inv.Player?.Phone ?? "—", leftToRight: true));
+        BilledTo.Add(new InfoRow(Loc["Billing_Field_Phone"], inv.Player?.Phone ?? "—", LeftToRight: true));
         BilledTo.Add(new InfoRow(Loc["Billing_Field_Gym"], inv.Gym?.Name ?? "—"));
 
         Details.Clear();
-        Details.Add(new InfoRow(Loc["Billing_Field_IssuedAt"], BillingMath.FormatDateTime(inv.IssuedAt), leftToRight: true));
-        Details.Add(new InfoRow(Loc["Billing_Field_DueAt"], BillingMath.FormatDay(inv.DueAt), leftToRight: true));
+        Details.Add(new InfoRow(Loc["Billing_Field_IssuedAt"], BillingMath.FormatDateTime(inv.IssuedAt), LeftToRight: true));
+        Details.Add(new InfoRow(Loc["Billing_Field_DueAt"], BillingMath.FormatDay(inv.DueAt), LeftToRight: true));
         // The period row is added when either end is set; a missing end still prints through
         // FormatDay beside the other.
         if (inv.PeriodStart is not null || inv.PeriodEnd is not null)
             Details.Add(new InfoRow(Loc["Billing_Field_Period"],
                 $"{BillingMath.FormatDay(inv.PeriodStart)} → {BillingMath.FormatDay(inv.PeriodEnd)}",
-                leftToRight: true));
+                LeftToRight: true));
 
         Details.Add(new InfoRow(Loc["Billing_Field_CreatedBy"], inv.CreatedBy?.Name ?? "—"));
 
@@ -170,7 +170,7 @@ public sealed partial class InvoiceDetailViewModel : DialogPageViewModel
         // subtotal, total, paid and balance always show.
         if ((inv.Discount ?? 0) > 0)
             Totals.Add(new InfoRow(Loc["Billing_Field_Discount"], "− " + BillingMath.Money(inv.Discount, Loc)));
-        Totals.Add(new InfoRow(Loc["Billing_Field_Total"], BillingMath.Money(inv.Total, Loc), strong: true));
+        Totals.Add(new InfoRow(Loc["Billing_Field_Total"], BillingMath.Money(inv.Total, Loc), Strong: true));
         Totals.Add(new InfoRow(Loc["Billing_Field_Paid"], BillingMath.Money(inv.PaidAmount, Loc)));
         // The balance turns red only when money is still owed on a live invoice; a voided invoice
         // with a leftover balance shows it in the normal tone.
@@ -257,7 +257,7 @@ public sealed partial class InvoiceDetailViewModel : DialogPageViewModel
                 Updated(inv, Loc["Billing_Invoice_Voided"]);
             },
             CloseDialog,
-            cancelLabel: Invoice!.SubscriptionId is not null ? Loc["Billing_Invoice_CancelSubscription"] : null));
+            checkboxText: Invoice!.SubscriptionId is not null ? Loc["Billing_Invoice_CancelSubscription"] : null));
     }
 
     [RelayCommand]
@@ -310,7 +310,7 @@ public sealed partial class InvoiceDetailViewModel : DialogPageViewModel
             new PrintHeading($"{KindLabel} {Number} · {Status?.Text}", 14),
         };
         if (VoidBanner is { } banner)
-            blocks.Add(new PrintParagraph(banner, bold: true));
+            blocks.Add(new PrintParagraph(banner, Bold: true));
 
         // Billed-to and detail rows print as one block, in screen order.
         blocks.Add(new PrintRows(BilledTo.Concat(Details).Select(ToPrint).ToList()));

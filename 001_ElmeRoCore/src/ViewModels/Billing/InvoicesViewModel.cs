@@ -108,6 +108,10 @@ public sealed partial class InvoicesViewModel : DialogPageViewModel
 
     public bool IsEmpty => !IsLoading && RowCount == 0;
 
+    /// <summary>How many of the panel's filters (kind, dates, overdue) are set; drives the badge.</summary>
+    public int ActiveFilterCount =>
+        (Kind.Name is not null ? 1 : 0) + (FromDate is not null ? 1 : 0) + (ToDate is not null ? 1 : 0) + (OverdueOnly ? 1 : 0);
+
     public bool HasActiveFilters => ActiveFilterCount > 0;
 
     private string ChipLabel(string s) => s == "all" ? Loc["Billing_All"] : BillingMath.StatusLabel(s, Loc);

@@ -45,7 +45,7 @@ public sealed partial class SubscriptionsViewModel : DialogPageViewModel
         CanModify = BillingAccess.CanModifySubscriptions(session.Current?.Role, IsV2);
 
         Pager = new PagerViewModel(loc, LoadAsync, 25);
-        FilterPlayer = new PlayerPickerViewModel(api, isV2: IsV2, searchDelay: searchDelay);
+        FilterPlayer = new PlayerPickerViewModel(api, IsV2, searchDelay);
         FilterPlayer.SelectionChanged += (_, _) => FiltersChanged();
 
         Tabs =
@@ -145,6 +145,11 @@ public sealed partial class SubscriptionsViewModel : DialogPageViewModel
     public string EndFilterLabel => Loc[IsV2 ? "Subs_Field_StartsTo" : "Subs_Field_ExpireDate"];
 
     public string StatusFilterLabel => Loc[IsV2 ? "Subs_Field_Status" : "Subs_ActiveOnly"];
+
+    /// <summary>How many of the panel's filters (player, status, dates) are set; drives the badge.</summary>
+    public int ActiveFilterCount =>
+        (FilterPlayer.Selected is not null ? 1 : 0) + (StatusFilter.Name is not null ? 1 : 0)
+        + (StartFilter is not null ? 1 : 0) + (EndFilter is not null ? 1 : 0);
 
     public bool HasActiveFilters => ActiveFilterCount > 0;
 
@@ -263,7 +268,7 @@ public sealed partial class SubscriptionsViewModel : DialogPageViewModel
                 // justify failing the queue, which has no dependence on it.
                 if (_cards.Count == 0)
                 {
-                    try { _cards = (await _api.GetCardOptionsAsync(cancellationToken: token)).Select(c => PickerOption.Card(c, Loc)).ToList(); }
+                    try { _cards = (await _api.GetCardOptionsAsync(IsV2, token)).Select(c => PickerOption.Card(c, Loc)).ToList(); }
                     catch (Exception e) when (e is not OperationCanceledException) { /* renewal still works; it shows no card name */ }
                 }
                 var page = await _api.GetExpiredPlayersAsync(Pager.Page, Pager.PerPage, token);
@@ -346,7 +351,7 @@ public sealed partial class SubscriptionsViewModel : DialogPageViewModel
         var form = new SubscriptionFormViewModel(
             _api, Loc, IsV2, Today, mode, target,
             onSaved: notice => { Notice = notice; _ = LoadAsync(); },
-            onClose: CloseDialog,
+            close: CloseDialog,
             searchDelay: _searchDelay);
         ShowDialog(form);
         _ = form.LoadAsync();
@@ -374,7 +379,7 @@ public sealed partial class SubscriptionsViewModel : DialogPageViewModel
         if (!CanManage || row?.Last is not { } last) return;
         Form(SubscriptionFormMode.Renew,
             new SubscriptionTarget(last.Id, last.PlayerId ?? 0, row.PlayerName,
-                last.CardId, Expired: true, last.IsSms, last.IsWhatsapp, last, last.ExpairDate));
+                last.CardId, IsActive: false, last.IsSms, last.IsWhatsapp, last, last.ExpairDate));
     }
 
     [RelayCommand]
@@ -398,15 +403,15 @@ public sealed partial class SubscriptionsViewModel : DialogPageViewModel
             async () =>
             {
                 // The delete runs inside the confirm dialog's action; a failure there is formatted
-                // by errorFormatter, so Notice and the reload happen only on success.
+                // by describe, so Notice and the reload happen only on success.
                 if (IsV2) await _api.DeleteSubscriptionV2Async(row.Id);
                 else await _api.DeleteSubscriptionLegacyAsync(row.Id);
                 Notice = Loc["Common_Done_Delete"];
                 _ = LoadAsync();
             },
-            onCancel: CloseDialog,
-            errorFormatter: ex => BillingMath.ErrorMessage(ex, Loc),
-            note: IsV2 ? Loc["Subs_DeleteInvoiceHint"] : null));
+            close: CloseDialog,
+            describe: ex => BillingMath.ErrorMessage(ex, Loc),
+            hint: IsV2 ? Loc["Subs_DeleteInvoiceHint"] : null));
     }
 
     [RelayCommand]
@@ -420,7 +425,7 @@ public sealed partial class SubscriptionsViewModel : DialogPageViewModel
             // including v2 rows without an invoice, fall back to the locally built receipt.
             if (IsV2 && row.InvoiceId is { } invoiceId)
             {
-                var bytes = await _api.GetInvoicePdfAsync(invoiceId, Loc.Language, fresh: true);
+                var bytes = await _api.GetInvoicePdfAsync(invoiceId, Loc.Language, receipt: true);
                 // When the invoice has no number, its id names the file instead, e.g.
                 // "1234-receipt-en.pdf".
                 await _docs.OpenPdfAsync(bytes, (row.InvoiceNumber ?? invoiceId.ToString(CultureInfo.InvariantCulture)) + "-receipt-" + Loc.Language + ".pdf");
