@@ -73,7 +73,7 @@ public sealed class MembersApi : IMembersApi
         // Only the expired-view-on-v1 case then has its filters and sort cleared.
         var q = query.WithParams(ViewParams(view, Flavor));
         if (!ViewSupportsQuery(view, Flavor))
-            q = q with { Filters = [], Sort = null }; // expired-filter request shape, no listing query
+            q = q with { Filters = new Dictionary<string, string>(), Sort = null }; // expired-filter request shape, no listing query
         return ListAsync<Member>(V2 ? V2Path("players") : "player/info", q, ct);
     }
 

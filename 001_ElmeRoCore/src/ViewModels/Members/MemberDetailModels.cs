@@ -2,10 +2,7 @@ using System.Net.Http;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
-using ElmeRo.Core.Messages;
 using ElmeRo.Core.Models;
-using ElmeRo.Core.Services;
-using ElmeRo.Core.ViewModels.Inventory;
 
 namespace ElmeRo.Core.ViewModels.Members;
 

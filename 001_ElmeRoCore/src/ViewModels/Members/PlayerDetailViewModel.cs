@@ -287,17 +287,17 @@ public sealed partial class PlayerDetailViewModel : ViewModelBase
 
         Info =
         [
-            new InfoLine(Loc["Players_F_phone"], Phone, Copyable: true),
-            new InfoLine(Loc["Players_F_cardNumber"], MemberText.OrDash(member.CardNumber, Loc), Copyable: true),
-            new InfoLine(Loc["Players_F_gender"], MemberText.Gender(member.Gender, Loc), Copyable: false),
-            new InfoLine(Loc["Players_F_city"], MemberText.OrDash(member.City?.Name, Loc), Copyable: false),
-            new InfoLine(Loc["Players_F_birthday"], MemberText.Day(member.Birthday, Loc), Copyable: false),
-            new InfoLine(Loc["Players_C_createdAt"], MemberText.Day(member.CreatedAt, Loc), Copyable: false),
+            new InfoLine(Loc["Players_F_phone"], Phone, Ltr: true),
+            new InfoLine(Loc["Players_F_cardNumber"], MemberText.OrDash(member.CardNumber, Loc), Ltr: true),
+            new InfoLine(Loc["Players_F_gender"], MemberText.Gender(member.Gender, Loc), Ltr: false),
+            new InfoLine(Loc["Players_F_city"], MemberText.OrDash(member.City?.Name, Loc), Ltr: false),
+            new InfoLine(Loc["Players_F_birthday"], MemberText.Day(member.Birthday, Loc), Ltr: false),
+            new InfoLine(Loc["Players_C_createdAt"], MemberText.Day(member.CreatedAt, Loc), Ltr: false),
             new InfoLine(Loc["Players_C_subscription"],
-                DaysLeft is null ? Status.Text : $"{Status.Text} · {DaysLeft}", Copyable: false),
+                DaysLeft is null ? Status.Text : $"{Status.Text} · {DaysLeft}", Ltr: false),
             new InfoLine(Loc[balanceLabel],
-                debt > 0 ? Formatters.Money(debt, Loc) : Loc["Dash"], Copyable: false),
-            new InfoLine(Loc["Players_F_notes"], MemberText.OrDash(member.Notes, Loc), Copyable: false),
+                debt > 0 ? Formatters.Money(debt, Loc) : Loc["Dash"], Ltr: false),
+            new InfoLine(Loc["Players_F_notes"], MemberText.OrDash(member.Notes, Loc), Ltr: false),
         ];
 
         Subscriptions = _subs

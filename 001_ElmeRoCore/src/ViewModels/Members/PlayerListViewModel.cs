@@ -22,7 +22,7 @@ public sealed class PlayerListViewModel : PagedListViewModel<PlayerRowViewModel>
     private PlayerView _view;
 
     public PlayerListViewModel(IMembersApi api, ILocalizer loc, System.TimeProvider clock)
-        : base(loc, defaultSortField: "-created_at")
+        : base(loc, defaultSort: "-created_at")
     {
         _api = api;
         _clock = clock;
@@ -87,6 +87,14 @@ public sealed class PlayerListViewModel : PagedListViewModel<PlayerRowViewModel>
 public sealed class DeletedPlayersViewModel : PagedListViewModel<DeletedRowViewModel>
 {
     private IMembersApi _api;
+
+    /// <summary>
+    /// No sort of its own: the trash endpoints already hand rows back newest id first.
+    /// </summary>
+    public DeletedPlayersViewModel(IMembersApi api, ILocalizer loc) : base(loc, "")
+    {
+        _api = api;
+    }
 
     protected override Task<PageResult<Member>> FetchAsync(ListQuery query, CancellationToken ct)
     {

@@ -199,7 +199,7 @@ public sealed partial class PlayersViewModel : ViewModelBase
         {
             // The deleted view does not touch List.View, so the filters and view mode of the main
             // list survive a trip to the trash view.
-            return Deleted.Reload(silent: true);
+            return Deleted.Reload(resetPage: true);
         }
 
         List.View = view.Key switch
@@ -215,7 +215,7 @@ public sealed partial class PlayersViewModel : ViewModelBase
         // are raised by hand after the view is set.
         OnPropertyChanged(nameof(ShowExpiredNote));
         OnPropertyChanged(nameof(ShowQueryTools));
-        return List.Reload(silent: true);
+        return List.Reload(resetPage: true);
     }
 
     [RelayCommand]
@@ -316,7 +316,7 @@ public sealed partial class PlayersViewModel : ViewModelBase
         // Delete shows an extra hint line after the name, which remove and restore do not.
         if (await _dialogs.ConfirmAsync(Loc["Confirm_DeleteTitle"],
                 Loc.Format("Confirm_DeleteMessage", m.Name) + "\n" + Loc["Players_DeleteHint"],
-                Loc["Action_Delete"], Loc["Action_Cancel"], destructive: true))
+                Loc["Action_Delete"], Loc["Action_Cancel"], danger: true))
         {
             await RunAsync(() => _api.DeletePlayerAsync(m.Id), "Msg_Deleted",
                 closePanel: true);
@@ -332,7 +332,7 @@ public sealed partial class PlayersViewModel : ViewModelBase
 
         if (await _dialogs.ConfirmAsync(Loc["Players_RemoveFromGym"],
                 Loc.Format("Players_RemoveConfirm", m.Name),
-                Loc["Players_RemoveFromGym"], Loc["Action_Cancel"], destructive: true))
+                Loc["Players_RemoveFromGym"], Loc["Action_Cancel"], danger: true))
         {
             await RunAsync(() => _api.RemovePlayerFromGymAsync(m.Id), "Msg_Removed",
                 closePanel: true);
@@ -348,7 +348,7 @@ public sealed partial class PlayersViewModel : ViewModelBase
 
         if (await _dialogs.ConfirmAsync(Loc["Trash_Restore"],
                 Loc.Format("Trash_ConfirmRestore", m.Name),
-                Loc["Trash_Restore"], Loc["Action_Cancel"], destructive: false))
+                Loc["Trash_Restore"], Loc["Action_Cancel"], danger: false))
         {
             await RunAsync(() => _api.RestorePlayerAsync(m.Id), "Msg_Restored", closePanel: false);
         }
@@ -385,7 +385,7 @@ public sealed partial class PlayersViewModel : ViewModelBase
         SetNotice(() => Loc[doneKey]);
         // Reloads whichever list is on screen, not the one the action touched, so a restore from
         // the deleted view refreshes only the deleted list.
-        await (IsDeletedView ? Deleted.Reload(silent: false) : List.Reload(silent: false));
+        await (IsDeletedView ? Deleted.Reload(resetPage: false) : List.Reload(resetPage: false));
     }
 
     private void SetNotice(Func<string>? f)
@@ -423,7 +423,7 @@ public sealed partial class PlayersViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private Task Refresh() => IsDeletedView ? Deleted.Reload(silent: false) : List.Reload(silent: false);
+    private Task Refresh() => IsDeletedView ? Deleted.Reload(resetPage: false) : List.Reload(resetPage: false);
 
     public override void Dispose()
     {

@@ -47,8 +47,8 @@ public sealed class StaffListViewModel : PagedListViewModel<StaffRowViewModel>
             member,
             ((Page - 1) * PageSize) + index + 1,
             Loc,
-            selfIsAdmin: member.Id == selfId(),
-            canEdit: a.Can("update staff") && manages,
+            isSelf: member.Id == selfId(),
+            canUpdate: a.Can("update staff") && manages,
             canDelete: a.Can("delete staff") && manages);
     }
 }
@@ -60,6 +60,15 @@ public sealed class DeletedStaffViewModel : PagedListViewModel<DeletedRowViewMod
 {
     private readonly IMembersApi api;
     private readonly Func<Access> access;
+
+    /// <summary>
+    /// No sort of its own: the trash endpoints already hand rows back newest id first.
+    /// </summary>
+    public DeletedStaffViewModel(IMembersApi api, ILocalizer loc, Func<Access> access) : base(loc, "")
+    {
+        this.api = api;
+        this.access = access;
+    }
 
     protected override Task<PageResult<Member>> FetchAsync(ListQuery query, CancellationToken ct)
     {

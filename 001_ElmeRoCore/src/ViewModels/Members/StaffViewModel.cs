@@ -125,10 +125,10 @@ public sealed partial class StaffViewModel : ViewModelBase
         get
         {
             // v2 becomes role_id; legacy stays rule_id and the literals "2"/"3".
-            var field = IsV2 ? "role_id" : "rule_id";
+            var @field = IsV2 ? "role_id" : "rule_id";
             // A filter value with no matching option (roles not loaded yet, or a deleted role)
             // yields null, not a stale pick.
-            return RoleFilters.FirstOrDefault(r => r.Value == (Members.GetFilter(field) ?? ""));
+            return RoleFilters.FirstOrDefault(r => r.Value == (Members.GetFilter(@field) ?? ""));
         }
         // The value is stored under role_id on v2 and rule_id on legacy, so flipping flavour never
         // reuses a filter set under the other field; null clears it.
@@ -303,7 +303,7 @@ public sealed partial class StaffViewModel : ViewModelBase
         }
         else if (!await _dialogs.ConfirmAsync(Loc["Confirm_DeleteTitle"],
             Loc.Format("Confirm_DeleteMessage", row.Label),
-            Loc["Action_Delete"], Loc["Action_Cancel"], destructive: true))
+            Loc["Action_Delete"], Loc["Action_Cancel"], danger: true))
         {
             return;
         }
@@ -358,7 +358,7 @@ public sealed partial class StaffViewModel : ViewModelBase
         if (row is null || !row.CanDelete) return;
         if (!await _dialogs.ConfirmAsync(Loc["Confirm_DeleteTitle"],
             Loc.Format("Confirm_DeleteMessage", row.Name) + "\n" + Loc["Staff_DeleteHint"],
-            Loc["Action_Delete"], Loc["Action_Cancel"], destructive: true)) return;
+            Loc["Action_Delete"], Loc["Action_Cancel"], danger: true)) return;
 
         try
         {
@@ -377,7 +377,7 @@ public sealed partial class StaffViewModel : ViewModelBase
         if (row is null || !row.CanRestore || !CanRestore) return;
         if (!await _dialogs.ConfirmAsync(Loc["Trash_Restore"],
             Loc.Format("Trash_ConfirmRestore", row.Name),
-            Loc["Trash_Restore"], Loc["Action_Cancel"], destructive: false)) return;
+            Loc["Trash_Restore"], Loc["Action_Cancel"], danger: false)) return;
 
         try
         {
