@@ -88,7 +88,7 @@ public static partial class CourseTreeOps
 
     /// <summary>Порядок по position (NULLS LAST), равные — исходный.</summary>
     private static IEnumerable<T> ByPosition<T>(IEnumerable<T>? rows, Func<T, int?> position) =>
-        (rows ?? Array.Empty<T>()).Select((r, i) => (r, i)).OrderBy(x => position(x.r) ?? x.i).ThenBy(x => x.i).Select(x => x.r);
+        (rows ?? Array.Empty<T>()).Select((r, i) => (r, i)).OrderBy(x => position(x.r) ?? int.MaxValue).ThenBy(x => x.i).Select(x => x.r);
 
     /// <summary>Серверное v2-дерево → рабочий CourseTree, стабильные ключи по id.</summary>
     public static CourseTree FromV2(V2Tree? tree) =>

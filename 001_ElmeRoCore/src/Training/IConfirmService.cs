@@ -6,5 +6,5 @@ namespace ElmeRo.Core.Training;
 public interface IConfirmService
 {
     /// <summary>Blocks until the operator answers.</summary>
-    bool Confirm(string title, string message, string confirmText, string cancelText, bool danger = false);
+    bool Confirm(string title, string message, string confirmText, string cancelText, bool destructive = false);
 }

@@ -81,6 +81,22 @@ public class CourseTreeOpsTests
     }
 
     [Fact]
+    public void Rows_without_a_position_load_after_the_positioned_ones()
+    {
+        var tree = CourseTreeOps.FromV2(new V2Tree
+        {
+            Days =
+            [
+                new V2Day { Id = 1 },
+                new V2Day { Id = 2, Position = 1 },
+                new V2Day { Id = 3 },
+                new V2Day { Id = 4, Position = 0 },
+            ],
+        });
+        Assert.Equal([4, 2, 1, 3], tree.Days.Select(d => d.Id));
+    }
+
+    [Fact]
     public void Legacy_links_take_their_scheme_from_the_push_and_sort_exercises_by_id()
     {
         var tree = CourseTreeOps.FromLinks([new CourseDayLink { Id = 4, Day = new IdName { Id = 1, Name = "Sat" } }], _ =>

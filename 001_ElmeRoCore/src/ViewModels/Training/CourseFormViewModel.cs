@@ -47,7 +47,7 @@ public sealed partial class CourseFormViewModel : ViewModelBase
         _endsOn = TrainingErrors.Parse(v.EndsOn);
         // Templates on v2 carry no player, but the picker is still built so Values can read
         // Player.Selected.
-        Player = new PlayerPickerViewModel(service, includeStaff: false, initial: existing?.Player is { } p ? OptionItem.From(p) : null);
+        Player = new PlayerPickerViewModel(service, multiple: false, initial: existing?.Player is { } p ? OptionItem.From(p) : null);
         // Fire-and-forget: the constructor can't await, so the first search runs in the
         // background.
         _ = Player.SearchAsync();

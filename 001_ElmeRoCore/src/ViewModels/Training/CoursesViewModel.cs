@@ -492,7 +492,7 @@ public sealed partial class CoursesViewModel : ViewModelBase, ILeaveGuard
                 Loc.Format("Tr_Common_deleteMessage", row.Title) + "\n" + Loc["Tr_courses_deleteHint"],
                 Loc["Tr_Common_delete"],
                 Loc["Tr_Common_cancel"],
-                danger: true))
+                destructive: true))
         {
             return;
         }
