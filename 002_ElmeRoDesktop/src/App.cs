@@ -1,3 +1,5 @@
+using System.IO;
+using System.Net.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using ElmeRo.Core.Api;
@@ -147,12 +149,12 @@ public partial class App : System.Windows.Application
             s.AddSingleton<IBillingApi>(sp => sp.GetRequiredService<DemoElmeRoApi>());
             s.AddSingleton<IApiTransport, DemoTransport>();
             s.AddSingleton<IMembersApi, DemoMembersApi>();
-            s.AddSingleton<IDialogService>(new AutoDialogService(takeOk: true));
+            s.AddSingleton<IDialogService>(new AutoDialogService(answer: true));
             s.AddSingleton<IFilePicker, NoFilePicker>();
             s.AddSingleton<IDocumentService, RecordingDocumentService>();
             s.AddSingleton<IFinanceApi>(_ => new DemoFinanceApi());
             s.AddSingleton<ITrainingApi, DemoTrainingApi>();
-            s.AddSingleton<Core.Training.IConfirmService>(new FixedConfirmService(takeOk: true));
+            s.AddSingleton<Core.Training.IConfirmService>(new FixedConfirmService(answer: true));
             s.AddSingleton<ICourseDocuments, RecordingCourseDocuments>();
             s.AddSingleton<DemoContentApi>();
             s.AddSingleton<IContentApi>(sp => sp.GetRequiredService<DemoContentApi>());
@@ -160,7 +162,7 @@ public partial class App : System.Windows.Application
             s.AddSingleton<IContentPrompts, SilentContentPrompts>();
             s.AddSingleton<IAudioPlayer, SilentAudioPlayer>();
             s.AddSingleton<IStatisticsService, DemoStatisticsService>();
-            s.AddSingleton<IUserPrompts>(new AutoPrompts(takeCancel: false));
+            s.AddSingleton<IUserPrompts>(new AutoPrompts(answer: true));
             s.AddSingleton<IFileSaver>(new MemoryFileSaver());       // exports go to memory, never disk
             s.AddSingleton<ISecurityApi, DemoSecurityApi>();
             s.AddSingleton<DemoPlatform>();

@@ -103,7 +103,7 @@ public sealed class StatChart : ContentControl
         var c = ChartPalette.Color(s.Color);
         switch (kind)
         {
-            case ChartKind.StackedAreas:
+            case ChartKind.StackedArea:
                 return new StackedAreaSeries<double>
                 {
                     Name = s.Label,

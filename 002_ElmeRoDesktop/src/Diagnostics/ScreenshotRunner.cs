@@ -28,11 +28,10 @@ using ElmeRo.Core.ViewModels.Statistics;
 using ElmeRo.Core.ViewModels.Training;
 using ElmeRo.Desktop.Controls;
 using ElmeRo.Desktop.Services;
-using ElmeRo.Desktop.ViewModels;
-using ElmeRo.Desktop.Views.Billing;
-using ElmeRo.Desktop.Views.Security;
 using ElmeRo.Desktop.Views;
 using ElmeRo.Desktop.Views.Statistics;
+using IConfirmService = ElmeRo.Core.Training.IConfirmService;
+using ThemeMode = ElmeRo.Core.Settings.ThemeMode;
 
 namespace ElmeRo.Desktop.Diagnostics;
 
@@ -142,7 +141,7 @@ public sealed class ScreenshotRunner
                     _main.CurrentScreen = _screens.CreateSplash();
                     await Shot(dir, prefix + "-01-loader", report, () => overlapCount++, settleMs: 500);
 
-                    var login = _screens.CreateLogin(_main);
+                    var login = _screens.CreateLogin(_main, null);
                     _main.CurrentScreen = login;
                     await Shot(dir, prefix + "-02-login", report, () => overlapCount++, settleMs: 500);
 
@@ -151,7 +150,7 @@ public sealed class ScreenshotRunner
                     await Shot(dir, prefix + "-03-login-field-errors", report, () => overlapCount++, settleMs: 500);
 
                     // Frame 4: the backend rejects the login, and the banner shows the cause.
-                    var fail = new LoginViewModel(new FailingAuth(), _loc, _main, _settings, bannerKey: "Login_SessionExpired")
+                    var fail = new LoginViewModel(new FailingAuth(), _loc, _main, _settings, noticeKey: "Login_SessionExpired")
                     {
                         Phone = "07000000000",
                         Password = "123456",
@@ -182,7 +181,7 @@ public sealed class ScreenshotRunner
                     _session.Set(DemoElmeRoApi.DemoSession);
 
                     // Frame 5: the default page, Overview.
-                    var shell = _screens.CreateShell(_main);
+                    var shell = _screens.CreateShell(_main, false);
                     _main.CurrentScreen = shell;
                     await Shot(dir, prefix + "-05-overview", report, () => overlapCount++, settleMs: 1500);
 
@@ -224,20 +223,20 @@ public sealed class ScreenshotRunner
 
                     await BillingV2Shots(dir, prefix, report, () => overlapCount++);
 
-                    // Frame 34: a development-flavour shell whose auth can switch gyms.
-                    var devFlags = new FeatureFlags(ApiFlavor.Development);
+                    // Frame 34: a V2-flavour shell whose auth can switch gyms.
+                    var devFlags = new FeatureFlags(ApiFlavor.V2);
                     // The returning shell gets PlatformAuth, whose CanSwitchGym is true, so the
                     // gym-switch control appears. It also gets no member API.
                     var returning = new ShellViewModel(
                         _session, new PlatformAuth(), _loc, _settings, _theme, devFlags,
                         new PageFactory(_api, _session, _loc, _launcher, TimeProvider.System,
-                                        memberApi: null, _billing, devFlags, _docs), _main);
+                                        members: null, _billing, devFlags, _docs), _main);
                     _main.CurrentScreen = returning;
                     returning.NavigateTo(NavKeys.Subscriptions);
                     await Shot(dir, prefix + "-34-switch-gym", report, () => overlapCount++, settleMs: 1200);
 
                     // Last: the shell started offline.
-                    var offline = _screens.CreateShell(_main, startOffline: true);
+                    var offline = _screens.CreateShell(_main, offline: true);
                     _main.CurrentScreen = offline;
                     await Shot(dir, prefix + "-08-offline", report, () => overlapCount++, settleMs: 1500);
                 }
@@ -281,7 +280,7 @@ public sealed class ScreenshotRunner
         shell.NavigateTo("setsReps");
         await Shot(dir, prefix + "-17-sets", report, onOverlap, settleMs: 800);
 
-        var flags = new FeatureFlags(ApiFlavor.Development);
+        var flags = new FeatureFlags(ApiFlavor.V2);
         var content = new ContentServices(new DemoContentApi(flags), new SilentContentPrompts(), new SilentAudioPlayer(), flags, TimeProvider.System);
 
         // Ads on the v2 model.
@@ -333,9 +332,9 @@ public sealed class ScreenshotRunner
 
     private async Task BillingV2Shots(string dir, string prefix, StringBuilder report, Action onOverlap)
     {
-        var flags = new FeatureFlags(ApiFlavor.Development);
+        var flags = new FeatureFlags(ApiFlavor.V2);
         var factory = new PageFactory(
-            _api, _session, _loc, _launcher, TimeProvider.System, memberApi: null, _billing, flags, _docs);
+            _api, _session, _loc, _launcher, TimeProvider.System, members: null, _billing, flags, _docs);
         var shell = new ShellViewModel(_session, _auth, _loc, _settings, _theme, flags, factory, _main);
         _main.CurrentScreen = shell;
 
@@ -389,7 +388,7 @@ public sealed class ScreenshotRunner
 
     /// <summary>
     /// Courses: the list, the builder and its preview, assignment and the add form, then the
-    /// same library on a development-flavour course service.
+    /// same library on a V2-flavour course service.
     /// </summary>
     private async Task CourseShots(
         ShellViewModel shell, string dir, string prefix, StringBuilder report, Action onOverlap)
@@ -426,7 +425,7 @@ public sealed class ScreenshotRunner
             await Shot(dir, prefix + "-13-course-form", report, onOverlap, settleMs: 500);
             list.ClosePanel();
 
-            var viewer = new CourseService(_training, new FeatureFlags(ApiFlavor.Development));
+            var viewer = new CourseService(_training, new FeatureFlags(ApiFlavor.V2));
             var journeyView = new CoursesViewModel(viewer, _loc, _confirm, _documents, _session);
             shell.CurrentPage = journeyView;
             await journeyView.LoadAsync();
@@ -552,7 +551,7 @@ public sealed class ScreenshotRunner
         }
 
         // The same pages on the v2 model.
-        var flags = new FeatureFlags(ApiFlavor.Development);
+        var flags = new FeatureFlags(ApiFlavor.V2);
         var content = new ContentServices(new DemoContentApi(flags), new SilentContentPrompts(), new SilentAudioPlayer(), flags, TimeProvider.System);
 
         var daysV2 = new NameLibraryViewModel(content, _session, _loc, NameLibrary.Days);
@@ -613,15 +612,15 @@ public sealed class ScreenshotRunner
 
         // v1: the audit log's upgrade notice.
         var clock = TimeProvider.System;
-        // The with expression builds a copy of the services with the Real flavour, so the page
+        // The with expression builds a copy of the services with the Legacy flavour, so the page
         // takes its v1 path and shows the upgrade notice.
-        var v1Gated = _services with { Flags = new FeatureFlags(ApiFlavor.Real) };
+        var v1Gated = _services with { Flags = new FeatureFlags(ApiFlavor.Legacy) };
         var upgrade = new AuditLogViewModel(v1Gated, _loc, clock);
         shell.CurrentPage = upgrade;
         await Shot(dir, prefix + "-11-audit-upgrade", report, onOverlap, settleMs: 500);
 
         // v2: table columns, then the detail form.
-        var v2 = new FeatureFlags(ApiFlavor.Development);
+        var v2 = new FeatureFlags(ApiFlavor.V2);
         // Pages built from these services take the v2 path.
         var v2Services = _services with { Flags = v2 };
         var audit = new AuditLogViewModel(v2Services, _loc, clock);
@@ -642,7 +641,7 @@ public sealed class ScreenshotRunner
         await Shot(dir, prefix + "-14-sessions-people", report, onOverlap, settleMs: 900);
 
         sessions.SelectedTab = 1;
-        await sessions.LoadSessionsAsync(reset: false);
+        await sessions.LoadSessionsAsync(resetPage: false);
         await Shot(dir, prefix + "-15-sessions-sign-ins", report, onOverlap, settleMs: 800);
 
         // This requires at least two sign-in sessions. The second one is opened, and fewer than
@@ -759,11 +758,11 @@ public sealed class ScreenshotRunner
 
         // ---- v2 ----
 
-        var v2Flags = new FeatureFlags(ApiFlavor.Development);
+        var v2Flags = new FeatureFlags(ApiFlavor.V2);
         var v2Api = new DemoMembersApi(v2Flags);
-        // A root grant with an empty permission list and a development session lets the v2 pages
-        // show every action without checking permissions.
-        var devAccess = new FixedAccess(new Access(root: true, Array.Empty<string>(), devSession: true));
+        // A dev grant with an empty permission list, marked as fetched from the server, lets the v2
+        // pages show every action without checking permissions.
+        var devAccess = new FixedAccess(new Access(isDev: true, Array.Empty<string>(), fromServer: true));
 
         var v2Staff = new StaffViewModel(
             v2Api, devAccess, _session, _loc, new AutoDialogService(true), new NoFilePicker());
@@ -1046,7 +1045,7 @@ public sealed class ScreenshotRunner
             throw new ApiException(ApiErrorKind.Server, 400, "Login credentials are invalid.");
 
         public Task<RestoreOutcome> RestoreAsync(CancellationToken ct = default) =>
-            Task.FromResult(RestoreOutcome.NotPersisted);
+            Task.FromResult(RestoreOutcome.None);
 
         public Task LogoutAsync(CancellationToken ct = default) => Task.CompletedTask;
     }
@@ -1059,10 +1058,10 @@ public sealed class ScreenshotRunner
         public bool CanSwitchGym => true;
 
         public Task<LoginOutcome> LoginAsync(string phone, string password, CancellationToken ct = default) =>
-            Task.FromResult(LoginOutcome.Unavailable);
+            Task.FromResult(LoginOutcome.NotAllowed);
 
         public Task<RestoreOutcome> RestoreAsync(CancellationToken ct = default) =>
-            Task.FromResult(RestoreOutcome.NotPersisted);
+            Task.FromResult(RestoreOutcome.None);
 
         public Task LogoutAsync(CancellationToken ct = default) => Task.CompletedTask;
     }

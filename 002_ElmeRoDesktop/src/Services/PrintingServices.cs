@@ -5,7 +5,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using Microsoft.Win32;
 using ElmeRo.Core.Platform;
-using ElmeRo.Core.Training;
 using Serilog;
 
 namespace ElmeRo.Desktop.Services;

@@ -1,4 +1,3 @@
-using ElmeRo.Desktop.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
 using Wpf.Ui.Controls;
