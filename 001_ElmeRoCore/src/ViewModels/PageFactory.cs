@@ -61,7 +61,7 @@ public sealed class PageFactory : IPageFactory
         _services = services;
         _stats = stats ?? new StatisticsService(api, api as IApiTransport ?? new UnavailableTransport(), session,
             flags ?? new FeatureFlags(ApiFlavor.Legacy), clock);
-        _prompts = prompts ?? new AutoPrompts(reset: false);
+        _prompts = prompts ?? new AutoPrompts(answer: false);
         // The fallback saver is created with Cancel set, so an export on a host without a saver
         // ends as a cancelled save.
         _files = files ?? new MemoryFileSaver { Cancel = true };
