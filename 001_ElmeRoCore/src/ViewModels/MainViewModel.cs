@@ -63,7 +63,7 @@ public sealed partial class MainViewModel : ObservableObject, INavigator
     public void ShowLogin(string? notice = null)
     {
         // Repeated Expired events (several 401s) must not reset the screen — would wipe the typed phone/password.
-        if (CurrentScreen is LoginViewModel && notice is null) return;
+        if (CurrentScreen is LoginViewModel) return;
         CurrentScreen = _screens.CreateLogin(this, notice);
     }
 

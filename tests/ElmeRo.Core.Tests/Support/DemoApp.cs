@@ -32,6 +32,7 @@ public sealed class DemoApp
         s.AddSingleton<IThemeService>(Theme);
         s.AddSingleton<IExternalLauncher>(Launcher);
         s.AddSingleton<IUiDispatcher, InlineDispatcher>();
+        s.AddSingleton<IClientEnvironment, Desk>();
         s.AddSingleton<ClientHeaders>();
         s.AddSingleton<IClientHeaders>(sp => sp.GetRequiredService<ClientHeaders>());
 
@@ -115,6 +116,14 @@ public sealed class DemoApp
     {
         public List<string> Opened { get; } = [];
         public void Open(string url) => Opened.Add(url);
+    }
+
+    private sealed class Desk : IClientEnvironment
+    {
+        public string AppVersion => "1.0";
+        public string DeviceId => "test-device";
+        public string Screen => "1280x800";
+        public string TimeZone => "+03:00";
     }
 
     private sealed class SilentPrompts : IContentPrompts
