@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text;
 using System.Text.RegularExpressions;
 using ElmeRo.Core.Localization;
 using ElmeRo.Core.Overview;
@@ -13,18 +12,7 @@ public static class TrainingText
     private static readonly Regex Separators = new(@"[\s,٬]", RegexOptions.CultureInvariant);
 
     /// <summary>Arabic-Indic and Extended Arabic-Indic digits become ASCII; null becomes "".</summary>
-    public static string ToAsciiDigits(string? value)
-    {
-        if (string.IsNullOrEmpty(value)) return value ?? "";
-        var sb = new StringBuilder(value.Length);
-        foreach (var c in value)
-        {
-            if (c >= '\u0660' && c <= '\u0669') sb.Append((char)('0' + (c - '\u0660')));
-            else if (c >= '\u06f0' && c <= '\u06f9') sb.Append((char)('0' + (c - '\u06f0')));
-            else sb.Append(c);
-        }
-        return sb.ToString();
-    }
+    public static string ToAsciiDigits(string? value) => Content.ContentText.ToAsciiDigits(value);
 
     /// <summary>The trimmed text, or null when it is blank — optional fields are sent as absent.</summary>
     public static string? Optional(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
