@@ -51,6 +51,17 @@ public partial class LoginView
         if (e.NewValue is LoginViewModel newVm)
         {
             newVm.Failed += OnFailed;
+            // A reused view shows the new model's password, not the one typed for the old model.
+            PasswordInput.Password = newVm.Password;
+        }
+    }
+
+    /// <summary>A PasswordBox's password cannot be bound, so each change is handed to the view model here.</summary>
+    private void OnPasswordChanged(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is LoginViewModel vm)
+        {
+            vm.Password = PasswordInput.Password;
         }
     }
 
