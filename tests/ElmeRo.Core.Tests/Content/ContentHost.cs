@@ -1,5 +1,3 @@
-using System.ComponentModel;
-using System.Globalization;
 using System.Reflection;
 using ElmeRo.Core.Api;
 using ElmeRo.Core.Auth;
@@ -18,7 +16,7 @@ namespace ElmeRo.Core.Tests.Content;
 public sealed class ContentHost
 {
     public SessionContext Session { get; } = new();
-    public KeyLocalizer Loc { get; } = new();
+    public Localizer Loc { get; } = new(Localizer.English);
     public ScriptedPrompts Prompts { get; } = new();
     public RecordingAudio Audio { get; } = new();
     public RecordingLauncher Launcher { get; } = new();
@@ -64,19 +62,6 @@ public sealed class ContentHost
             return method.Invoke(_target, args);
         }
     }
-}
-
-/// <summary>Shows keys instead of translated text, with the arguments of a formatted string.</summary>
-public sealed class KeyLocalizer : ILocalizer
-{
-    public string this[string key] => key;
-    public string Format(string key, params object[] args) => $"{key}({string.Join(",", args)})";
-    public string Language => "en";
-    public CultureInfo Culture => CultureInfo.InvariantCulture;
-    public bool IsRightToLeft => false;
-    public void SetLanguage(string language) => LanguageChanged?.Invoke(this, EventArgs.Empty);
-    public event EventHandler? LanguageChanged;
-    public event PropertyChangedEventHandler? PropertyChanged { add { } remove { } }
 }
 
 /// <summary>Answers confirmations from a queue (default yes) and hands out the next picked file.</summary>

@@ -26,14 +26,14 @@ public class ContentJobTests
         await form.SaveCommand.ExecuteAsync(null);
 
         Assert.False(ads.IsFormOpen);
-        Assert.Equal("Content_DoneCreate", ads.ToastText);
+        Assert.Equal(host.Loc["Content_DoneCreate"], ads.ToastText);
         var body = (FormBody)host.Last(nameof(IContentApi.CreateAdvertisementAsync))[0]!;
         Assert.Equal(("Summer offer", "07701234567", "both", "1"), (body["name"], body["phone"], body["gender"], body["is_active"]));
         Assert.Equal("promo.PNG", body.FileOf("image")?.FileName);
 
         await ads.DeleteCommand.ExecuteAsync(ads.Rows[0]);
         Assert.Equal(3, host.Last(nameof(IContentApi.DeleteAdvertisementAsync))[0]);
-        Assert.Equal("Content_DoneDelete", ads.ToastText);
+        Assert.Equal(host.Loc["Content_DoneDelete"], ads.ToastText);
     }
 
     [Fact]
@@ -67,7 +67,7 @@ public class ContentJobTests
         music.AddCommand.Execute(null);
         host.Prompts.NextFile = ScriptedPrompts.File("song.wav");
         music.Form!.PickMusicCommand.Execute(null);
-        Assert.Equal("Music_ErrMp3Only", music.Form.Errors["music"]);
+        Assert.Equal(host.Loc["Music_ErrMp3Only"], music.Form.Errors["music"]);
         host.Prompts.NextFile = ScriptedPrompts.File("song.mp3");
         music.Form.PickMusicCommand.Execute(null);
         music.Form.Name = "Warm up";
@@ -76,7 +76,7 @@ public class ContentJobTests
         var body = (FormBody)host.Last(nameof(IContentApi.CreateMusicAsync))[0]!;
         Assert.Equal("song.mp3", body.FileOf("music")?.FileName);
         Assert.False(body.Has("url"));
-        Assert.Equal("Content_DoneCreate", music.ToastText);
+        Assert.Equal(host.Loc["Content_DoneCreate"], music.ToastText);
     }
 
     [Fact]
@@ -97,7 +97,7 @@ public class ContentJobTests
         Assert.Equal("Closed on Friday", sent.Title);
         Assert.Equal([2], sent.Audience.PlayerIds!);
         Assert.Equal("2026-11-15T15:00:00+03:00", sent.ScheduledAt);
-        Assert.Equal("Notify_ResultScheduled", send.ToastText);
+        Assert.Equal(host.Loc["Notify_ResultScheduled"], send.ToastText);
         Assert.Equal("", send.Title); // the form starts over
 
         page.ShowHistoryTabCommand.Execute(null);
@@ -116,7 +116,7 @@ public class ContentJobTests
         await page.Send.SendCommand.ExecuteAsync(null);
 
         Assert.Equal(["Hello", "World"], host.Last(nameof(IContentApi.SendToMyGymAsync)).Take(2));
-        Assert.Equal("Content_DoneSend", page.Send.ToastText);
+        Assert.Equal(host.Loc["Content_DoneSend"], page.Send.ToastText);
         Assert.False(page.ShowHistory);
     }
 
@@ -130,7 +130,7 @@ public class ContentJobTests
 
         sets.AddFromPresetCommand.Execute("15-12-10-8");
         await sets.Form!.SaveCommand.ExecuteAsync(null);
-        Assert.Equal("Sets_ErrDuplicate", sets.Form.Errors["pyramid"]);
+        Assert.Equal(host.Loc["Sets_ErrDuplicate"], sets.Form.Errors["pyramid"]);
 
         sets.Form.Pyramid = "12 - 10 - 8";
         Assert.Equal(["12", "10", "8"], sets.Form.PreviewBadges.Select(b => b.Text));
@@ -140,7 +140,7 @@ public class ContentJobTests
         host.Fail = (name, args) => name == nameof(IContentApi.DeletePushAsync) && args[1] is false ? new InUseException(null, 3) : null;
         await sets.DeleteCommand.ExecuteAsync(sets.Rows[0]);
         Assert.Equal([false, true], host.Calls.Where(c => c.Name == nameof(IContentApi.DeletePushAsync)).Select(c => c.Args[1]));
-        Assert.Equal("Content_DoneDelete", sets.ToastText);
+        Assert.Equal(host.Loc["Content_DoneDelete"], sets.ToastText);
     }
 
     [Fact]
@@ -156,7 +156,7 @@ public class ContentJobTests
         cards.Form.Price = "25 000";
         cards.Form.Days = "٣٦٥١";
         await cards.Form.SaveCommand.ExecuteAsync(null);
-        Assert.Equal("Cards_ErrDaysInvalid(3650)", cards.Form.Errors["days"]);
+        Assert.Equal(host.Loc.Format("Cards_ErrDaysInvalid", 3650), cards.Form.Errors["days"]);
 
         cards.Form.Days = "٣٠";
         await cards.Form.SaveCommand.ExecuteAsync(null);
@@ -184,7 +184,7 @@ public class ContentJobTests
 
         host.Fail = (name, args) => name == nameof(ILibraryApi.DeleteNameAsync) && args[2] is false ? new InUseException("", 4) : null;
         await names.DeleteCommand.ExecuteAsync(names.Rows[0]);
-        Assert.Equal("Tr_library_inUse(4)", host.Prompts.Asked[^1]);
+        Assert.Equal(host.Loc.Format("Tr_library_inUse", 4), host.Prompts.Asked[^1]);
         Assert.Equal([kind, 1, true], host.Last(nameof(ILibraryApi.DeleteNameAsync)).Take(3));
     }
 

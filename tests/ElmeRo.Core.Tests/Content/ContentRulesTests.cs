@@ -169,7 +169,7 @@ public class ContentRulesTests
 
         await LibraryDelete.RunAsync(svc, host.Loc, "Chest", v2: true, Delete, () => Task.CompletedTask, e => failure = e);
         Assert.Equal([false, true], forced);
-        Assert.Equal(["Content_ConfirmDelete(Chest)", "Tr_library_inUse(2)"], host.Prompts.Asked);
+        Assert.Equal([host.Loc.Format("Content_ConfirmDelete", "Chest"), host.Loc.Format("Tr_library_inUse", 2)], host.Prompts.Asked);
 
         forced.Clear();
         host.Prompts.Answers.Enqueue(true);
@@ -180,7 +180,7 @@ public class ContentRulesTests
 
         await LibraryDelete.RunAsync(svc, host.Loc, " ", v2: false, Delete, () => Task.CompletedTask, e => failure = e);
         Assert.IsType<InUseException>(failure);
-        Assert.Equal("Content_ConfirmDelete(Content_ThisItem)", host.Prompts.Asked[^1]);
+        Assert.Equal(host.Loc.Format("Content_ConfirmDelete", host.Loc["Content_ThisItem"]), host.Prompts.Asked[^1]);
     }
 
     [Theory]

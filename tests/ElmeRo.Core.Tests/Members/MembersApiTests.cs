@@ -1,6 +1,7 @@
 using System.Text.Json;
 using ElmeRo.Core.Api;
 using ElmeRo.Core.Auth;
+using ElmeRo.Core.Localization;
 using ElmeRo.Core.Demo;
 using ElmeRo.Core.Models;
 using ElmeRo.Core.Platform;
@@ -17,7 +18,7 @@ public class MembersApiTests
 
     private readonly StubHandler _stub = new();
     private readonly SessionContext _session = new();
-    private readonly KeyLocalizer _loc = new();
+    private readonly Localizer _loc = new(Localizer.English);
     private readonly AutoDialogService _dialogs = new();
 
     private (MembersApi Api, IAccessService Access) Compose(ApiFlavor flavor)
@@ -77,7 +78,7 @@ public class MembersApiTests
 
         Assert.Equal(("1", null, null), (expired.Query("player_expaired"), expired.Query("filter[phone]"), expired.Query("sort")));
         Assert.Equal(("deleted/users", "5"), (trash.Path, trash.Query("filter[rule_id]")));
-        Assert.Equal("Role_player", page.Deleted.Rows[1].Role?.Text);
+        Assert.Equal(_loc["Role_player"], page.Deleted.Rows[1].Role?.Text);
     }
 
     [Fact]
@@ -95,7 +96,7 @@ public class MembersApiTests
         var detail = Assert.IsType<PlayerDetailViewModel>(page.Panel);
         Assert.Equal("Ali B", detail.Name);
         Assert.Equal(["info"], detail.Tabs.Select(t => t.Key));
-        Assert.Equal(("Players_D_balance", "2,500 Currency"), (detail.Info[7].Label, detail.Info[7].Value));
+        Assert.Equal((_loc["Players_D_balance"], "2,500 " + _loc["Currency"]), (detail.Info[7].Label, detail.Info[7].Value));
     }
 
     [Fact]
@@ -137,7 +138,7 @@ public class MembersApiTests
         var sub = flavor == ApiFlavor.V2 ? body.GetProperty("subscription") : body;
         Assert.Equal(("Ali", "07701234567", 4), (body.GetProperty("name").GetString(), body.GetProperty("phone").GetString(), body.GetProperty("city_id").GetInt32()));
         Assert.Equal((2, "2026-11-15 07:30:00"), (sub.GetProperty("card_id").GetInt32(), sub.GetProperty("start_date").GetString()));
-        Assert.Equal("Msg_Created", page.Notice);
+        Assert.Equal(_loc["Msg_Created"], page.Notice);
     }
 
     [Theory]
@@ -162,9 +163,9 @@ public class MembersApiTests
     }
 
     [Theory]
-    [InlineData("Response content must be a string", "Msg_Restored")]
-    [InlineData("Server Error", "Error_Server:500")]
-    public async Task A_legacy_restore_counts_the_servers_known_500_as_done(string message, string notice)
+    [InlineData("Response content must be a string", "Msg_Restored", null)]
+    [InlineData("Server Error", "Error_Server", 500)]
+    public async Task A_legacy_restore_counts_the_servers_known_500_as_done(string message, string notice, int? status)
     {
         _stub.On(HttpMethod.Get, "deleted/users", List)
             .On(HttpMethod.Get, "restore/deleted/user/20", $$"""{"message":"{{message}}"}""", System.Net.HttpStatusCode.InternalServerError);
@@ -174,7 +175,7 @@ public class MembersApiTests
 
         await page.RestoreCommand.ExecuteAsync(page.List.Rows[1]);
 
-        Assert.Equal(notice, page.Notice);
+        Assert.Equal(status is null ? _loc[notice] : _loc.Format(notice, status), page.Notice);
         Assert.Equal(("-updated_at", "rule"), (_stub.Calls[0].Query("sort"), _stub.Calls[0].Query("include")));
     }
 

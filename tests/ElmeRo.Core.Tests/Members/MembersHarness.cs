@@ -1,5 +1,3 @@
-using System.ComponentModel;
-using System.Globalization;
 using ElmeRo.Core.Api;
 using ElmeRo.Core.Auth;
 using ElmeRo.Core.Demo;
@@ -31,7 +29,7 @@ internal sealed class MembersHarness
 
     public FeatureFlags Flags { get; }
     public SessionContext Session { get; } = new();
-    public ILocalizer Loc { get; } = new KeyLocalizer();
+    public ILocalizer Loc { get; } = new Localizer(Localizer.English);
     public TimeProvider Clock { get; } = new FixedClock(Now);
     public DemoElmeRoApi Api { get; } = new();
     public AutoDialogService Dialogs { get; }
@@ -69,25 +67,6 @@ internal sealed class MembersHarness
             return;
         var me = await Api.GetMeAsync();
         Session.Set(session.WithUser(me));
-    }
-}
-
-/// <summary>Shows each key as itself (and Format as "key:arg|arg"), so tests read which text a page chose.</summary>
-internal sealed class KeyLocalizer : ILocalizer
-{
-    public string this[string key] => key;
-    public string Format(string key, params object[] args) => key + ":" + string.Join("|", args);
-    public string Language { get; private set; } = "en";
-    public CultureInfo Culture => CultureInfo.InvariantCulture;
-    public bool IsRightToLeft => false;
-    public event PropertyChangedEventHandler? PropertyChanged;
-    public event EventHandler? LanguageChanged;
-
-    public void SetLanguage(string language)
-    {
-        Language = language;
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Language)));
-        LanguageChanged?.Invoke(this, EventArgs.Empty);
     }
 }
 

@@ -8,18 +8,19 @@ public class PlayersTests
     [Fact]
     public async Task The_players_page_lists_members_with_their_status_debt_and_segments()
     {
-        var page = await new MembersHarness().PlayersAsync();
+        var h = new MembersHarness();
+        var page = await h.PlayersAsync();
 
         Assert.True(page.ShowList);
         Assert.Equal(["all", "active", "today", "expired", "debt", "deleted"], page.Views.Select(v => v.Key));
         Assert.Equal(6, page.List.Rows.Count);
         var (ali, zainab) = (page.List.Rows[0], page.List.Rows[1]);
-        Assert.Equal("Players_Status_active", ali.Status.Text);
-        Assert.Equal("Players_DaysLeft:30", ali.DaysLeft);
+        Assert.Equal(h.Loc["Players_Status_active"], ali.Status.Text);
+        Assert.Equal(h.Loc.Format("Players_DaysLeft", 30), ali.DaysLeft);
         Assert.False(ali.HasDebt);
-        Assert.Equal("Players_Status_endsToday", zainab.Status.Text);
+        Assert.Equal(h.Loc["Players_Status_endsToday"], zainab.Status.Text);
         Assert.Null(zainab.DaysLeft);
-        Assert.Equal("15,000 Currency", zainab.Debt);
+        Assert.Equal("15,000 " + h.Loc["Currency"], zainab.Debt);
 
         // v1 has no listing query on the expired view: search and sort give way to a note.
         await page.SelectViewCommand.ExecuteAsync(page.Views.Single(v => v.Key == "expired"));
@@ -74,21 +75,22 @@ public class PlayersTests
     [Fact]
     public async Task Adding_a_player_shows_field_errors_on_an_empty_save_then_creates()
     {
-        var page = await new MembersHarness().PlayersAsync();
+        var h = new MembersHarness();
+        var page = await h.PlayersAsync();
         page.AddCommand.Execute(null);
         var form = Assert.IsType<PlayerFormViewModel>(page.Panel);
 
         await form.SaveCommand.ExecuteAsync(null);
 
-        Assert.Equal("Players_V_NameRequired", form.NameError);
-        Assert.Equal("Players_V_PhoneRequired", form.PhoneError);
-        Assert.Equal("Players_V_PasswordMin", form.PasswordError);
-        Assert.Equal("Players_V_CityRequired", form.CityError);
-        Assert.Equal("Players_V_CardRequired", form.CardError);
+        Assert.Equal(h.Loc["Players_V_NameRequired"], form.NameError);
+        Assert.Equal(h.Loc["Players_V_PhoneRequired"], form.PhoneError);
+        Assert.Equal(h.Loc["Players_V_PasswordMin"], form.PasswordError);
+        Assert.Equal(h.Loc["Players_V_CityRequired"], form.CityError);
+        Assert.Equal(h.Loc["Players_V_CardRequired"], form.CardError);
         Assert.Null(form.StartError);
         Assert.Same(form, page.Panel);
 
-        Assert.Equal(["شهري · Players_D_days:30", "3 أشهر · Players_D_days:90"], form.Cards.Select(c => c.Label));
+        Assert.Equal(["شهري · " + h.Loc.Format("Players_D_days", "30"), "3 أشهر · " + h.Loc.Format("Players_D_days", "90")], form.Cards.Select(c => c.Label));
         form.Name = "Ali";
         form.Phone = "٠٧٧٠١٢٣٤٥٦٧";
         form.Password = "secret1";
@@ -97,13 +99,14 @@ public class PlayersTests
         await form.SaveCommand.ExecuteAsync(null);
 
         Assert.Null(page.Panel);
-        Assert.Equal("Msg_Created", page.Notice);
+        Assert.Equal(h.Loc["Msg_Created"], page.Notice);
     }
 
     [Fact]
     public async Task Editing_a_player_starts_from_the_member_and_saves()
     {
-        var page = await new MembersHarness().PlayersAsync();
+        var h = new MembersHarness();
+        var page = await h.PlayersAsync();
         page.EditCommand.Execute(page.List.Rows[0]);
         var form = Assert.IsType<PlayerFormViewModel>(page.Panel);
 
@@ -115,50 +118,52 @@ public class PlayersTests
         await form.SaveCommand.ExecuteAsync(null);
 
         Assert.Null(page.Panel);
-        Assert.Equal("Msg_Updated", page.Notice);
+        Assert.Equal(h.Loc["Msg_Updated"], page.Notice);
     }
 
     [Fact]
     public async Task The_player_detail_shows_its_permitted_tabs_each_loaded_once()
     {
-        var page = await new MembersHarness().PlayersAsync();
+        var h = new MembersHarness();
+        var page = await h.PlayersAsync();
         await page.OpenAsync(page.List.Rows[1].Member);
         var detail = Assert.IsType<PlayerDetailViewModel>(page.Panel);
 
         Assert.Equal("زينب محمد علي", detail.Name);
         Assert.Equal(["info", "subscriptions", "debts", "weight"], detail.Tabs.Select(t => t.Key));
-        Assert.Equal("Players_D_totalDebt", detail.Info[7].Label);
+        Assert.Equal(h.Loc["Players_D_totalDebt"], detail.Info[7].Label);
 
         var subscriptions = detail.Tabs[1];
         await detail.SelectTabCommand.ExecuteAsync(subscriptions);
         var rows = detail.Subscriptions;
-        Assert.Equal(["Players_Status_active", "Players_Status_expired"], rows.Select(r => r.Status.Text));
+        Assert.Equal([h.Loc["Players_Status_active"], h.Loc["Players_Status_expired"]], rows.Select(r => r.Status.Text));
         await detail.SelectTabCommand.ExecuteAsync(subscriptions);
         Assert.Same(rows, detail.Subscriptions);
         Assert.True(detail.IsSubscriptions);
 
         await detail.SelectTabCommand.ExecuteAsync(detail.Tabs[2]);
-        Assert.Equal("15,000 Currency", detail.DebtTotal);
-        Assert.Equal("35,000 Currency", detail.DebtRows[0].Original);
+        Assert.Equal("15,000 " + h.Loc["Currency"], detail.DebtTotal);
+        Assert.Equal("35,000 " + h.Loc["Currency"], detail.DebtRows[0].Original);
 
         await detail.SelectTabCommand.ExecuteAsync(detail.Tabs[3]);
         Assert.Equal(92, detail.WeightSeries[0].Kg);
-        Assert.Equal(("2026-11-01", "Players_D_kg:84"), (detail.WeightRows[0].Date, detail.WeightRows[0].Weight));
+        Assert.Equal(("2026-11-01", h.Loc.Format("Players_D_kg", "84")), (detail.WeightRows[0].Date, detail.WeightRows[0].Weight));
         Assert.False(detail.Tabs[3].IsEmpty);
     }
 
     [Fact]
     public async Task On_v2_the_detail_adds_the_invoices_tab_with_totals()
     {
-        var page = await new MembersHarness(ApiFlavor.V2, MembersHarness.As("dev")).PlayersAsync();
+        var h = new MembersHarness(ApiFlavor.V2, MembersHarness.As("dev"));
+        var page = await h.PlayersAsync();
         await page.OpenAsync(page.List.Rows[0].Member);
         var detail = Assert.IsType<PlayerDetailViewModel>(page.Panel);
 
         await detail.SelectTabCommand.ExecuteAsync(detail.Tabs.Single(t => t.Key == "invoices"));
 
-        Assert.Equal(("125,000 Currency", "110,000 Currency", "15,000 Currency"),
-            (detail.InvoiceTotal, detail.InvoicePaid, detail.InvoiceBalance));
-        Assert.Equal("Invoice_Status_partial", detail.InvoiceRows[0].Status.Text);
+        var iqd = " " + h.Loc["Currency"];
+        Assert.Equal(("125,000" + iqd, "110,000" + iqd, "15,000" + iqd), (detail.InvoiceTotal, detail.InvoicePaid, detail.InvoiceBalance));
+        Assert.Equal(h.Loc["Invoice_Status_partial"], detail.InvoiceRows[0].Status.Text);
     }
 
     [Theory]
@@ -172,9 +177,9 @@ public class PlayersTests
 
         ((PlayerDetailViewModel)page.Panel!).DeleteCommand.Execute(null);
 
-        Assert.Equal("Confirm_DeleteMessage:علي حسين كاظم\nPlayers_DeleteHint", Assert.Single(h.Dialogs.Asked));
+        Assert.Equal(h.Loc.Format("Confirm_DeleteMessage", "علي حسين كاظم") + "\n" + h.Loc["Players_DeleteHint"], Assert.Single(h.Dialogs.Asked));
         Assert.Equal(confirmed, page.Panel is null);
-        Assert.Equal(confirmed ? "Msg_Deleted" : null, page.Notice);
+        Assert.Equal(confirmed ? h.Loc["Msg_Deleted"] : null, page.Notice);
     }
 
     [Fact]
@@ -184,12 +189,12 @@ public class PlayersTests
         var page = await h.PlayersAsync();
 
         await page.RemoveFromGymCommand.ExecuteAsync(page.List.Rows[2]);
-        Assert.Equal("Msg_Removed", page.Notice);
+        Assert.Equal(h.Loc["Msg_Removed"], page.Notice);
 
         await page.SelectViewCommand.ExecuteAsync(page.Views.Single(v => v.Key == "deleted"));
         await page.RestoreCommand.ExecuteAsync(page.Deleted.Rows[0]);
 
-        Assert.Equal("Msg_Restored", page.Notice);
-        Assert.Equal(["Players_RemoveConfirm:مصطفى عباس جاسم الموسوي", "Trash_ConfirmRestore:أحمد جاسم"], h.Dialogs.Asked);
+        Assert.Equal(h.Loc["Msg_Restored"], page.Notice);
+        Assert.Equal([h.Loc.Format("Players_RemoveConfirm", "مصطفى عباس جاسم الموسوي"), h.Loc.Format("Trash_ConfirmRestore", "أحمد جاسم")], h.Dialogs.Asked);
     }
 }

@@ -1,5 +1,6 @@
 using ElmeRo.Core.Api;
 using ElmeRo.Core.Auth;
+using ElmeRo.Core.Localization;
 using ElmeRo.Core.Models;
 using ElmeRo.Core.ViewModels.Members;
 
@@ -10,7 +11,8 @@ public class StaffTests
     [Fact]
     public async Task The_staff_page_lists_staff_with_role_chips_and_spares_the_signed_in_admin()
     {
-        var staff = await new MembersHarness().StaffAsync();
+        var h = new MembersHarness();
+        var staff = await h.StaffAsync();
 
         Assert.True(staff.ShowList);
         Assert.Equal(["members", "deleted"], staff.Tabs.Select(t => t.Key));
@@ -23,7 +25,7 @@ public class StaffTests
         await staff.SelectTabCommand.ExecuteAsync(staff.Tabs[1]);
         var gone = Assert.Single(staff.Deleted.Rows);
         await staff.RestoreCommand.ExecuteAsync(gone);
-        Assert.Equal("Msg_Restored", staff.Notice);
+        Assert.Equal(h.Loc["Msg_Restored"], staff.Notice);
     }
 
     [Fact]
@@ -38,15 +40,16 @@ public class StaffTests
     [Fact]
     public async Task Adding_staff_shows_field_errors_picks_a_photo_and_creates()
     {
-        var staff = await new MembersHarness(files: new OnePhoto()).StaffAsync();
+        var h = new MembersHarness(files: new OnePhoto());
+        var staff = await h.StaffAsync();
         staff.AddCommand.Execute(null);
         var form = Assert.IsType<StaffFormViewModel>(staff.Panel);
 
         await form.SaveCommand.ExecuteAsync(null);
 
-        Assert.Equal("Staff_E_NameRequired:6", form.NameError);
-        Assert.Equal("Staff_E_PasswordRequired:6", form.PasswordError);
-        Assert.Equal("Staff_E_GenderRequired:6", form.GenderError);
+        Assert.Equal(h.Loc.Format("Staff_E_NameRequired", 6), form.NameError);
+        Assert.Equal(h.Loc.Format("Staff_E_PasswordRequired", 6), form.PasswordError);
+        Assert.Equal(h.Loc.Format("Staff_E_GenderRequired", 6), form.GenderError);
         Assert.Null(form.RoleError);
 
         form.PickPhotoCommand.Execute(null);
@@ -59,7 +62,7 @@ public class StaffTests
 
         Assert.Equal(StaffKind.Admin, form.Kind);
         Assert.Null(staff.Panel);
-        Assert.Equal("Msg_Created", staff.Notice);
+        Assert.Equal(h.Loc["Msg_Created"], staff.Notice);
     }
 
     [Fact]
@@ -75,13 +78,13 @@ public class StaffTests
 
         form.Password = "123";
         await form.SaveCommand.ExecuteAsync(null);
-        Assert.Equal("Staff_E_PasswordMin:6", form.PasswordError);
+        Assert.Equal(h.Loc.Format("Staff_E_PasswordMin", 6), form.PasswordError);
 
         form.Password = "newpass1";
         await form.SaveCommand.ExecuteAsync(null);
 
         Assert.Equal(1, changes);
-        Assert.Equal("Msg_Updated", staff.Notice);
+        Assert.Equal(h.Loc["Msg_Updated"], staff.Notice);
         Assert.Null(staff.Panel);
     }
 
@@ -104,13 +107,14 @@ public class StaffTests
     [Fact]
     public async Task On_v2_roles_are_listed_edited_through_the_permission_picker_and_saved()
     {
-        var staff = await new MembersHarness(ApiFlavor.V2, MembersHarness.As("dev")).StaffAsync();
+        var h = new MembersHarness(ApiFlavor.V2, MembersHarness.As("dev"));
+        var staff = await h.StaffAsync();
 
         Assert.Equal(["members", "deleted", "roles"], staff.Tabs.Select(t => t.Key));
         Assert.Equal(["", "2", "3", "11"], staff.RoleFilters.Select(f => f.Value));
         Assert.All(staff.Roles.Where(r => r.IsSystem), r => Assert.False(r.CanEdit));
         var reception = staff.Roles.Single(r => r.Role.Name == "reception");
-        Assert.Equal(("Reception", "Role_captain"), (reception.Label, reception.ActsAs));
+        Assert.Equal(("Reception", h.Loc["Role_captain"]), (reception.Label, reception.ActsAs));
 
         staff.EditRoleCommand.Execute(reception);
         var form = Assert.IsType<RoleFormViewModel>(staff.Panel);
@@ -122,11 +126,11 @@ public class StaffTests
         players.Items[1].IsChecked = false;
         players.Items[3].IsChecked = true;   // update brings view back
         Assert.True(players.Items[1].IsChecked);
-        Assert.Equal("RoleForm_SelectedCount:5", form.SelectedCountText);
+        Assert.Equal(h.Loc.Format("RoleForm_SelectedCount", 5), form.SelectedCountText);
 
         await form.SaveCommand.ExecuteAsync(null);
         Assert.Null(staff.Panel);
-        Assert.Equal("Msg_Updated", staff.Notice);
+        Assert.Equal(h.Loc["Msg_Updated"], staff.Notice);
     }
 
     [Fact]
@@ -137,23 +141,24 @@ public class StaffTests
 
         await staff.DeleteRoleCommand.ExecuteAsync(staff.Roles.Single(r => r.Role.Name == "reception"));
 
-        Assert.Equal("Staff_Roles_ReassignHint:Reception|1", Assert.Single(h.Dialogs.Asked));
-        Assert.Equal("Msg_Deleted", staff.Notice);
+        Assert.Equal(h.Loc.Format("Staff_Roles_ReassignHint", "Reception", 1), Assert.Single(h.Dialogs.Asked));
+        Assert.Equal(h.Loc["Msg_Deleted"], staff.Notice);
     }
 
     [Fact]
     public async Task A_new_role_needs_both_labels_and_a_permission()
     {
-        var staff = await new MembersHarness(ApiFlavor.V2, MembersHarness.As("dev")).StaffAsync();
+        var h = new MembersHarness(ApiFlavor.V2, MembersHarness.As("dev"));
+        var staff = await h.StaffAsync();
         staff.AddRoleCommand.Execute(null);
         var form = Assert.IsType<RoleFormViewModel>(staff.Panel);
 
         form.LabelEn = "Desk";
         await form.SaveCommand.ExecuteAsync(null);
 
-        Assert.Equal("RoleForm_E_LabelRequired", form.LabelArError);
+        Assert.Equal(h.Loc["RoleForm_E_LabelRequired"], form.LabelArError);
         Assert.Null(form.LabelEnError);
-        Assert.Equal("RoleForm_E_PermissionsRequired", form.PermissionsError);
+        Assert.Equal(h.Loc["RoleForm_E_PermissionsRequired"], form.PermissionsError);
         Assert.Same(form, staff.Panel);
     }
 
@@ -162,7 +167,7 @@ public class StaffTests
     {
         var api = new MembersHarness(ApiFlavor.V2).Members.Api;
         var access = new Access(false, [P.PlayersList, P.PlayersView], fromServer: true);
-        var form = new RoleFormViewModel(api, access, new KeyLocalizer(), null);
+        var form = new RoleFormViewModel(api, access, new Localizer(Localizer.English), null);
         await form.LoadAsync();
         var players = form.Pages[0];
 
@@ -186,9 +191,9 @@ public class StaffTests
         Assert.Equal(rows, page.List.Rows.Count);
         Assert.Equal(rows == 0, page.NoAccess);
         if (rows == 0) return;
-        Assert.Equal(["Role_player", "Role_captain"], page.List.Rows.Select(r => r.Role?.Text));
+        Assert.Equal([h.Loc["Role_player"], h.Loc["Role_captain"]], page.List.Rows.Select(r => r.Role?.Text));
         await page.RestoreCommand.ExecuteAsync(page.List.Rows[1]);
-        Assert.Equal("Msg_Restored", page.Notice);
-        Assert.Equal("Trash_ConfirmRestore:عمار فاضل", Assert.Single(h.Dialogs.Asked));
+        Assert.Equal(h.Loc["Msg_Restored"], page.Notice);
+        Assert.Equal(h.Loc.Format("Trash_ConfirmRestore", "عمار فاضل"), Assert.Single(h.Dialogs.Asked));
     }
 }
