@@ -29,6 +29,22 @@ public class SecurityApiTests
     }
 
     [Fact]
+    public async Task An_empty_audit_log_announces_its_empty_state_once_loading_ends()
+    {
+        var stub = new StubHandler()
+            .On(HttpMethod.Get, "admin/v1/activity-log/options", """{"data":{}}""")
+            .On(HttpMethod.Get, "admin/v1/activity-log/facets", """{"data":{"total":0}}""")
+            .On(HttpMethod.Get, "admin/v1/activity-log", """{"data":[],"meta":{"current_page":1,"per_page":25,"total":0,"last_page":1}}""");
+        using var page = new AuditLogViewModel(Compose(stub).Services, new Localizer(Localizer.English), TimeProvider.System);
+        var announced = new List<bool>();
+        page.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(page.IsEmpty)) announced.Add(page.IsEmpty); };
+
+        await page.LoadAsync();
+
+        Assert.True(announced[^1]);
+    }
+
+    [Fact]
     public async Task The_audit_log_sends_its_filters_sort_and_page_and_follows_the_pager()
     {
         var stub = new StubHandler()

@@ -314,7 +314,7 @@ public sealed partial class AuditLogViewModel : PageViewModelBase, IAcceptsArgum
         {
             ShowFailure(e);
         }
-        finally { if (version == _loadVersion) IsLoading = false; }
+        finally { if (version == _loadVersion) { IsLoading = false; OnPropertyChanged(nameof(IsEmpty)); } }
     }
 
     [RelayCommand]
