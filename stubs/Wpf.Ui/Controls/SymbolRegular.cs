@@ -39,6 +39,7 @@ public enum SymbolRegular
     Megaphone24,
     Money24,
     MoneyHand24,
+    MusicNote224,
     NumberSymbol24,
     Payment24,
     PeopleTeam24,
