@@ -12,16 +12,11 @@ namespace ElmeRo.Core.Tests.Billing;
 /// <summary>The billing requests ElmeRoApi builds, through a handler standing in for the server.</summary>
 public class BillingApiTests
 {
-    private sealed class Online : INetworkStatus
-    {
-        public bool IsAvailable => true;
-    }
-
     private static ElmeRoApi Api(StubHandler stub)
     {
         var session = new SessionContext();
         session.Set(new Session("tok-1", new User { Id = 1, Rule = new Rule { Name = "admin" } }));
-        return new ElmeRoApi(stub.Client(), session, new Online());
+        return new ElmeRoApi(stub.Client(), session, new Network());
     }
 
     private const string InvoiceJson = """{"data":{"id":91,"number":"PG-91","status":"partial","balance":"15000","payments":[{"id":5,"amount":10000,"method":"cash"}]}}""";

@@ -9,11 +9,6 @@ namespace ElmeRo.Core.Tests.Content;
 
 public class ContentApiTests
 {
-    private sealed class Network(bool up) : INetworkStatus
-    {
-        public bool IsAvailable => up;
-    }
-
     private readonly SessionContext _session = new();
     private readonly StubHandler _stub = new();
 

@@ -5,6 +5,7 @@ using ElmeRo.Core.Content;
 using ElmeRo.Core.Demo;
 using ElmeRo.Core.Localization;
 using ElmeRo.Core.Platform;
+using ElmeRo.Core.Tests.Support;
 
 namespace ElmeRo.Core.Tests.Content;
 
@@ -92,13 +93,3 @@ public sealed class RecordingAudio : IAudioPlayer
     public event EventHandler? Stopped;
 }
 
-public sealed class RecordingLauncher : IExternalLauncher
-{
-    public List<string> Opened { get; } = [];
-    public void Open(string url) => Opened.Add(url);
-}
-
-public sealed class FixedClock(DateTimeOffset now) : TimeProvider
-{
-    public override DateTimeOffset GetUtcNow() => now;
-}

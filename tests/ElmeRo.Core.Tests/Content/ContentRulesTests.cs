@@ -1,6 +1,7 @@
 using ElmeRo.Core.Auth;
 using ElmeRo.Core.Content;
 using ElmeRo.Core.ViewModels.Content;
+using ElmeRo.Core.Tests.Support;
 
 namespace ElmeRo.Core.Tests.Content;
 

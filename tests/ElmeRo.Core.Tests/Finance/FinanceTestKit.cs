@@ -4,6 +4,7 @@ using ElmeRo.Core.Finance;
 using ElmeRo.Core.Localization;
 using ElmeRo.Core.Models;
 using ElmeRo.Core.ViewModels.Finance;
+using ElmeRo.Core.Tests.Support;
 
 namespace ElmeRo.Core.Tests.Finance;
 
@@ -46,10 +47,4 @@ internal static class FinanceTestKit
     }
 
     public static string Money(decimal value, ILocalizer loc) => Overview.Formatters.Money(value, loc);
-
-    private sealed class FixedClock(DateTimeOffset now) : TimeProvider
-    {
-        public override DateTimeOffset GetUtcNow() => now;
-        public override TimeZoneInfo LocalTimeZone => TimeZoneInfo.Utc;
-    }
 }

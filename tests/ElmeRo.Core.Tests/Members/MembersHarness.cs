@@ -6,6 +6,7 @@ using ElmeRo.Core.Models;
 using ElmeRo.Core.Platform;
 using ElmeRo.Core.ViewModels;
 using ElmeRo.Core.ViewModels.Members;
+using ElmeRo.Core.Tests.Support;
 
 namespace ElmeRo.Core.Tests.Members;
 
@@ -68,12 +69,6 @@ internal sealed class MembersHarness
         var me = await Api.GetMeAsync();
         Session.Set(session.WithUser(me));
     }
-}
-
-internal sealed class FixedClock(DateTimeOffset now) : TimeProvider
-{
-    public override DateTimeOffset GetUtcNow() => now;
-    public override TimeZoneInfo LocalTimeZone => TimeZoneInfo.Utc;
 }
 
 /// <summary>The desktop's file dialog, answered with one picked photo.</summary>

@@ -14,16 +14,11 @@ namespace ElmeRo.Core.Tests.Security;
 /// <summary>The security pages over ElmeRoApi, the ISecurityApi App registers outside demo mode.</summary>
 public class SecurityApiTests
 {
-    private sealed class Online : INetworkStatus
-    {
-        public bool IsAvailable => true;
-    }
-
     private static (ElmeRoApi Api, SessionContext Session, PageServices Services) Compose(StubHandler stub)
     {
         var session = new SessionContext();
         session.Set(new Session("tok-1", new User { Id = 1, Name = "Admin", Rule = new Rule { Name = "admin" } }));
-        var api = new ElmeRoApi(stub.Client(), session, new Online());
+        var api = new ElmeRoApi(stub.Client(), session, new Network());
         var platform = new DemoPlatform();
         return (api, session, new PageServices(api, new FeatureFlags(ApiFlavor.V2), platform, platform, platform, new InlineDispatcher()));
     }
@@ -78,7 +73,7 @@ public class SecurityApiTests
                 HttpStatusCode.UnprocessableEntity);
         var (api, session, services) = Compose(stub);
         var loc = new Localizer(Localizer.English);
-        using var page = new GymProfileViewModel(api, session, services, new NoLauncher(), loc, TimeProvider.System);
+        using var page = new GymProfileViewModel(api, session, services, new RecordingLauncher(), loc, TimeProvider.System);
 
         await page.LoadAsync();
         await page.SaveAsync();
@@ -87,10 +82,5 @@ public class SecurityApiTests
         Assert.Equal(("The name is taken.", "Too long."), (page.NameError, page.AddressError));
         Assert.Null(page.Notice);
         Assert.DoesNotContain(stub.Calls, c => c.Path == "admin/v1/gym-settings" && c.Method == HttpMethod.Put);
-    }
-
-    private sealed class NoLauncher : IExternalLauncher
-    {
-        public void Open(string url) { }
     }
 }

@@ -13,24 +13,13 @@ namespace ElmeRo.Core.Tests.Statistics;
 /// <summary>StatisticsService over ElmeRoApi, as App composes it outside demo mode.</summary>
 public class StatisticsServiceTests
 {
-    private sealed class Online : INetworkStatus
-    {
-        public bool IsAvailable => true;
-    }
-
     /// <summary>Local time is UTC and today is 2026-03-15.</summary>
-    private sealed class FixedClock : TimeProvider
-    {
-        public override DateTimeOffset GetUtcNow() => new(2026, 3, 15, 9, 0, 0, TimeSpan.Zero);
-        public override TimeZoneInfo LocalTimeZone => TimeZoneInfo.Utc;
-    }
-
     private static StatisticsService Service(StubHandler stub, ApiFlavor flavor)
     {
         var session = new SessionContext();
         session.Set(new Session("tok-1", new User { Id = 1, Name = "Admin", Rule = new Rule { Name = "admin" } }));
-        var api = new ElmeRoApi(stub.Client(), session, new Online());
-        return new StatisticsService(api, api, session, new FeatureFlags(flavor), new FixedClock(), api);
+        var api = new ElmeRoApi(stub.Client(), session, new Network());
+        return new StatisticsService(api, api, session, new FeatureFlags(flavor), new FixedClock(new(2026, 3, 15, 9, 0, 0, TimeSpan.Zero)), api);
     }
 
     private static readonly StatsParams March = new(new DateRange(new(2026, 3, 1), new(2026, 3, 15)), Granularity.Day, false);

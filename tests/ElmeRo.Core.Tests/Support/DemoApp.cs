@@ -87,7 +87,7 @@ public sealed class DemoApp
     public IServiceProvider Services { get; }
     public MemorySettingsStore Settings { get; } = new();
     public ThemeDouble Theme { get; } = new();
-    public LauncherDouble Launcher { get; } = new();
+    public RecordingLauncher Launcher { get; } = new();
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
     public MainViewModel Main => Get<MainViewModel>();
@@ -110,12 +110,6 @@ public sealed class DemoApp
         public bool IsDark => Mode == ThemeMode.Dark;
         public event EventHandler? Changed;
         public void Apply(ThemeMode mode) { Mode = mode; Changed?.Invoke(this, EventArgs.Empty); }
-    }
-
-    public sealed class LauncherDouble : IExternalLauncher
-    {
-        public List<string> Opened { get; } = [];
-        public void Open(string url) => Opened.Add(url);
     }
 
     private sealed class Desk : IClientEnvironment

@@ -12,12 +12,7 @@ namespace ElmeRo.Core.Tests.Training;
 /// <summary>ElmeRoApi as the program uses it: through a handler standing in for the server.</summary>
 public class TrainingApiTests
 {
-    private sealed class Online : INetworkStatus
-    {
-        public bool IsAvailable => true;
-    }
-
-    private static ElmeRoApi Api(StubHandler stub, ISessionContext session) => new(stub.Client(), session, new Online());
+    private static ElmeRoApi Api(StubHandler stub, ISessionContext session) => new(stub.Client(), session, new Network());
 
     private static Session SignedIn() => new("tok-1", new User { Id = 1, Name = "Admin", Rule = new Rule { Name = "admin" } });
 
