@@ -456,10 +456,9 @@ public sealed class StatisticsService : IStatisticsService
     private static string I(int n) => n.ToString(CultureInfo.InvariantCulture);
 }
 
-/// <summary>Stands in where no transport was given: nothing is sent, so every request fails as
-/// unreachable, with no status and no server message.</summary>
+/// <summary>What a view shows while the new API is missing.</summary>
 public sealed class UnavailableTransport : IApiTransport
 {
     public Task<string> SendAsync(HttpMethod method, string path, IReadOnlyDictionary<string, string>? query = null, object? body = null, CancellationToken ct = default) =>
-        Task.FromException<string>(new ApiException(ApiErrorKind.Unreachable));
+        throw new ApiException(ApiErrorKind.NotFound, 404, "Not available");
 }

@@ -96,6 +96,7 @@ public sealed class DocumentService : IDocumentService
                     flow.Blocks.Add(new Paragraph(new Run(paragraph.Text))
                     {
                         TextAlignment = paragraph.Centered ? TextAlignment.Center : TextAlignment.Left,
+                        FontWeight = paragraph.Bold ? FontWeights.Bold : FontWeights.Normal,
                     });
                     break;
                 case PrintRows rows:

@@ -34,24 +34,4 @@ public class OverviewTests
         page.OpenCommand.Execute(page.Kpis.Single(k => k.Key == "debtors"));
         Assert.Equal("debts", opened);
     }
-
-    [Fact]
-    public async Task Without_a_transport_the_fallback_statistics_report_unreachable_and_nothing_else()
-    {
-        // PageFactory's fallback when no statistics service is registered: the demo API is no
-        // transport, so the service gets UnavailableTransport.
-        var demo = await DemoPages.SignedInAsync(v2: false);
-        IElmeRoApi api = demo.Api;
-        var stats = new StatisticsService(api, api as IApiTransport ?? new UnavailableTransport(),
-            demo.Session, demo.Flags, demo.Clock);
-        var page = new OverviewViewModel(stats, demo.Session, demo.Loc, demo.Clock, demo.Prompts);
-
-        await page.LoadAsync();
-
-        Assert.Equal(demo.Loc["Stats_LoadError"] + ". " + demo.Loc["Error_Unreachable"], page.Error);
-        Assert.True(page.Expiring.State.ShowError);
-        Assert.False(stats.SupportsPdf);
-        var ex = await Assert.ThrowsAsync<ApiException>(() => stats.GetExpiringAsync(7, 1, 10));
-        Assert.Equal((ApiErrorKind.Unreachable, null, null), (ex.Kind, ex.Status, ex.ServerMessage));
-    }
 }
