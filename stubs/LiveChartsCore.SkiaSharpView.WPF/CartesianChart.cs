@@ -1,10 +1,13 @@
 // A stand-in for the CartesianChart of LiveChartsCore.SkiaSharpView.WPF (not served here), written
-// from its callers. It is a renderer, so the stand-in only holds the series, axes and settings it is
-// given and draws nothing.
+// from its callers. It holds the series, axes and legend settings it is given and hands them to the
+// served SKCartesianChart, which draws them to an image at the control's size; it draws again when
+// any of them or its size changes. No tooltip and no animation.
 using System.Windows;
+using System.Windows.Media;
 using LiveChartsCore.Kernel.Sketches;
 using LiveChartsCore.Measure;
 using LiveChartsCore.Painting;
+using LiveChartsCore.SkiaSharpView.SKCharts;
 
 namespace LiveChartsCore.SkiaSharpView.WPF;
 
@@ -12,13 +15,13 @@ namespace LiveChartsCore.SkiaSharpView.WPF;
 public class CartesianChart : FrameworkElement
 {
     /// <summary>The series drawn.</summary>
-    public IEnumerable<ISeries> Series { get; set; } = [];
+    public IEnumerable<ISeries> Series { get; set { field = value; InvalidateVisual(); } } = [];
 
     /// <summary>The horizontal axes.</summary>
-    public IEnumerable<ICartesianAxis> XAxes { get; set; } = [];
+    public IEnumerable<ICartesianAxis> XAxes { get; set { field = value; InvalidateVisual(); } } = [];
 
     /// <summary>The vertical axes.</summary>
-    public IEnumerable<ICartesianAxis> YAxes { get; set; } = [];
+    public IEnumerable<ICartesianAxis> YAxes { get; set { field = value; InvalidateVisual(); } } = [];
 
     /// <summary>How long a change animates.</summary>
     public TimeSpan AnimationsSpeed { get; set; }
@@ -27,11 +30,27 @@ public class CartesianChart : FrameworkElement
     public TooltipPosition TooltipPosition { get; set; }
 
     /// <summary>Where the legend shows, or hidden.</summary>
-    public LegendPosition LegendPosition { get; set; }
+    public LegendPosition LegendPosition { get; set { field = value; InvalidateVisual(); } }
 
     /// <summary>The paint of the legend's text.</summary>
-    public Paint? LegendTextPaint { get; set; }
+    public Paint? LegendTextPaint { get; set { field = value; InvalidateVisual(); } }
 
     /// <summary>The size of the legend's text.</summary>
-    public double LegendTextSize { get; set; }
+    public double LegendTextSize { get; set { field = value; InvalidateVisual(); } }
+
+    protected override void OnRender(DrawingContext dc) => ChartImage.Draw(dc, new SKCartesianChart
+    {
+        Series = Series,
+        XAxes = XAxes,
+        YAxes = YAxes,
+        LegendPosition = LegendPosition,
+        LegendTextPaint = LegendTextPaint,
+        LegendTextSize = LegendTextSize,
+    }, RenderSize);
+
+    protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
+    {
+        base.OnRenderSizeChanged(sizeInfo);
+        InvalidateVisual();
+    }
 }

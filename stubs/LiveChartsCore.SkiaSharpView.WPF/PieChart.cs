@@ -1,8 +1,11 @@
 // A stand-in for the PieChart of LiveChartsCore.SkiaSharpView.WPF (not served here), written from
-// its callers. It is a renderer, so the stand-in only holds the series and settings it is given and
-// draws nothing.
+// its callers. It holds the series and legend setting it is given and hands them to the served
+// SKPieChart, which draws them to an image at the control's size; it draws again when either or
+// its size changes. No tooltip and no animation.
 using System.Windows;
+using System.Windows.Media;
 using LiveChartsCore.Measure;
+using LiveChartsCore.SkiaSharpView.SKCharts;
 
 namespace LiveChartsCore.SkiaSharpView.WPF;
 
@@ -10,7 +13,7 @@ namespace LiveChartsCore.SkiaSharpView.WPF;
 public class PieChart : FrameworkElement
 {
     /// <summary>The series drawn, one slice each.</summary>
-    public IEnumerable<ISeries> Series { get; set; } = [];
+    public IEnumerable<ISeries> Series { get; set { field = value; InvalidateVisual(); } } = [];
 
     /// <summary>How long a change animates.</summary>
     public TimeSpan AnimationsSpeed { get; set; }
@@ -19,5 +22,14 @@ public class PieChart : FrameworkElement
     public TooltipPosition TooltipPosition { get; set; }
 
     /// <summary>Where the legend shows, or hidden.</summary>
-    public LegendPosition LegendPosition { get; set; }
+    public LegendPosition LegendPosition { get; set { field = value; InvalidateVisual(); } }
+
+    protected override void OnRender(DrawingContext dc) =>
+        ChartImage.Draw(dc, new SKPieChart { Series = Series, LegendPosition = LegendPosition }, RenderSize);
+
+    protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
+    {
+        base.OnRenderSizeChanged(sizeInfo);
+        InvalidateVisual();
+    }
 }
