@@ -73,6 +73,8 @@ public class ShellTests
     {
         var (app, shell) = await SignedIn(ApiFlavor.V2, "admin");
         var saves = app.Settings.SaveCount;
+        var players = shell.AllItems.Single(i => i.Key == "players");
+        Assert.Equal("Players", players.Label);
 
         shell.ToggleSidebarCommand.Execute(null);
         shell.ToggleThemeCommand.Execute(null);
@@ -83,6 +85,7 @@ public class ShellTests
         Assert.True(app.Theme.IsDark);
         Assert.Equal("ar", app.Settings.Current.Language);
         Assert.True(shell.Loc.IsRightToLeft);
+        Assert.Equal("اللاعبون", players.Label);
         Assert.Equal(saves + 3, app.Settings.SaveCount);
     }
 
