@@ -1,7 +1,7 @@
 // A stand-in for the CartesianChart of LiveChartsCore.SkiaSharpView.WPF (not served here), written
 // from its callers. It holds the series, axes and legend settings it is given and hands them to the
 // served SKCartesianChart, which draws them to an image at the control's size; it draws again when
-// any of them or its size changes. No tooltip and no animation.
+// any of them changes, and WPF renders it again when its size changes. No tooltip and no animation.
 using System.Windows;
 using System.Windows.Media;
 using LiveChartsCore.Kernel.Sketches;
@@ -47,10 +47,4 @@ public class CartesianChart : FrameworkElement
         LegendTextPaint = LegendTextPaint,
         LegendTextSize = LegendTextSize,
     }, RenderSize);
-
-    protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
-    {
-        base.OnRenderSizeChanged(sizeInfo);
-        InvalidateVisual();
-    }
 }

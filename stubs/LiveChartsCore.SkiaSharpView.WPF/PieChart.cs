@@ -1,7 +1,7 @@
 // A stand-in for the PieChart of LiveChartsCore.SkiaSharpView.WPF (not served here), written from
 // its callers. It holds the series and legend setting it is given and hands them to the served
-// SKPieChart, which draws them to an image at the control's size; it draws again when either or
-// its size changes. No tooltip and no animation.
+// SKPieChart, which draws them to an image at the control's size; it draws again when either
+// changes, and WPF renders it again when its size changes. No tooltip and no animation.
 using System.Windows;
 using System.Windows.Media;
 using LiveChartsCore.Measure;
@@ -26,10 +26,4 @@ public class PieChart : FrameworkElement
 
     protected override void OnRender(DrawingContext dc) =>
         ChartImage.Draw(dc, new SKPieChart { Series = Series, LegendPosition = LegendPosition }, RenderSize);
-
-    protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
-    {
-        base.OnRenderSizeChanged(sizeInfo);
-        InvalidateVisual();
-    }
 }

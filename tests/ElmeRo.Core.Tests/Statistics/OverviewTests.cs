@@ -1,4 +1,3 @@
-using ElmeRo.Core.Api;
 using ElmeRo.Core.Statistics;
 using ElmeRo.Core.ViewModels;
 
