@@ -721,7 +721,7 @@ public sealed class ElmeRoApi : IBillingApi, IElmeRoApi, IApiTransport, IApiBina
     }
 
     /// <summary>
-    /// This sends its own request and skips the shared path, so no gym or client headers are added.
+    /// This sends its own request and skips the shared path, but adds the same gym and client headers.
     /// The 401 handling still expires the session.
     /// </summary>
     public async Task<byte[]> GetCoursePdfV2Async(int id, string lang, CancellationToken ct = default)
@@ -735,6 +735,10 @@ public sealed class ElmeRoApi : IBillingApi, IElmeRoApi, IApiTransport, IApiBina
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json", 0.5)); // a rejection still parses
         var token = _session.Current?.Token;
         if (!string.IsNullOrEmpty(token)) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        foreach (var (headerName, headerValue) in _clientHeaders.For($"admin/v1/courses/{I(id)}/pdf"))
+            request.Headers.TryAddWithoutValidation(headerName, headerValue);
+        if (_session.Current?.PickedGym?.Uuid is { Length: > 0 } gym)
+            request.Headers.TryAddWithoutValidation(GymHeader, gym);
 
         HttpResponseMessage response;
         try { response = await _http.SendAsync(request, ct).ConfigureAwait(false); }

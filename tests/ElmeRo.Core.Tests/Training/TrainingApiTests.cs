@@ -58,6 +58,18 @@ public class TrainingApiTests
     }
 
     [Fact]
+    public async Task A_course_pdf_is_asked_for_in_the_picked_gym()
+    {
+        var stub = new StubHandler().On(HttpMethod.Get, "admin/v1/courses/5/pdf", "%PDF");
+        var session = new SessionContext();
+        session.Set(SignedIn() with { PickedGym = new Gym { Uuid = "g-9" } });
+
+        await Api(stub, session).GetCoursePdfV2Async(5, "en");
+
+        Assert.Equal("g-9", stub.Calls.Single().Request.Headers.GetValues(ElmeRoApi.GymHeader).Single());
+    }
+
+    [Fact]
     public async Task Saving_a_v2_tree_sends_the_edited_tree_in_its_new_order()
     {
         const string tree = """
