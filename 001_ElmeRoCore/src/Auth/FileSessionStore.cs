@@ -45,7 +45,14 @@ public sealed class FileSessionStore : ISessionStore
         {
             // Corrupt or unreadable: drop it, and launch at login.
             // A stale file must never brick the app.
-            Clear();
+            try
+            {
+                Clear();
+            }
+            catch (Exception)
+            {
+                // The file could not be removed either; it still loads as no session.
+            }
             // Clear is called before returning, so the same bad file is not retried on every
             // launch.
             return null;
