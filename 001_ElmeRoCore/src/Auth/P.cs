@@ -48,7 +48,7 @@ public static class P
     private static readonly string[] AdminLegacy =
     [
         PlayersList, PlayersView, PlayersCreate, PlayersUpdate, PlayersDelete, PlayersRestore, PlayersRemove,
-        SubscriptionsList, DebtsList, WeightsList, StaffList, StaffView, StaffCreate, StaffUpdate, StaffDelete,
+        SubscriptionsList, InvoicesList, DebtsList, WeightsList, StaffList, StaffView, StaffCreate, StaffUpdate, StaffDelete,
         StaffRestore, StaffAdmins,
     ];
 
