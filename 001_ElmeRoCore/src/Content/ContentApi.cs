@@ -474,7 +474,7 @@ public sealed partial class ContentApi
         SendAsync(HttpMethod.Post, IsV2 ? Library + "exercises" : "training", content: Multipart(body), ct: ct);
 
     public Task UpdateExerciseAsync(int id, FormBody body, CancellationToken ct = default) =>
-        SendAsync(HttpMethod.Post, Library + "exercises/" + Inv(id), content: Multipart(body.Text("_method", "PUT")), ct: ct);
+        SendAsync(HttpMethod.Post, IsV2 ? Library + "exercises/" + Inv(id) : "training/" + Inv(id), content: Multipart(body.Text("_method", "PUT")), ct: ct);
 
     public Task DeleteExerciseAsync(int id, bool force = false, CancellationToken ct = default) =>
         IsV2
