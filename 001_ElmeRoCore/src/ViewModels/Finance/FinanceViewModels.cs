@@ -94,7 +94,10 @@ public sealed partial class HandPayFormViewModel : FinanceFormViewModel
 
         // With no player selected the list stays empty and nothing loads.
         if (Player.SelectedId is not { } playerId)
+        {
+            IsLoadingDebts = false;
             return;
+        }
 
         IsLoadingDebts = true;
         try
