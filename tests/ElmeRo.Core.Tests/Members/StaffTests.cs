@@ -176,7 +176,7 @@ public class StaffTests
 
         Assert.Equal([P.PlayersList, P.PlayersView], form.SelectedPermissions);
         Assert.All(players.Items.Skip(2), i => Assert.True(i.IsLocked));
-        Assert.Null(players.AllChecked);
+        Assert.True(players.AllChecked);
         Assert.True(form.ActsAsCaptain);
     }
 

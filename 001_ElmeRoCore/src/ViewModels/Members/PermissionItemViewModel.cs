@@ -74,15 +74,15 @@ public sealed partial class PermissionPageViewModel : CommunityToolkit.Mvvm.Comp
     {
         get
         {
-            // Counts every row, locked ones included, so a checked locked row affects the
-            // tri-state.
-            var enabled = Items.Count(i => i.IsChecked);
+            // Counts only unlocked rows, so locked rows do not affect the tri-state.
+            var target = Items.Where(i => !i.IsLocked).ToList();
+            var enabled = target.Count(i => i.IsChecked);
             if (enabled == 0)
             {
                 return false;
             }
             // If 2 of 3 rows are checked, this returns null for the mixed state.
-            return enabled == Items.Count ? true : null;
+            return enabled == target.Count ? true : null;
         }
         set
         {
