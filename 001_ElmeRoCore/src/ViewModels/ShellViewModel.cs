@@ -314,7 +314,7 @@ public sealed partial class ShellViewModel : ViewModelBase
 
     /// <summary>
     /// Mở một mục theo key — tra trong menu, rồi tới hồ sơ cá nhân.
-    /// <b>false</b> khi key không có trong cả hai.
+    /// <b>false</b> khi key không có trong cả hai, hoặc khi trang đang mở không cho rời đi.
     /// </summary>
     public bool NavigateTo(string key)
     {
@@ -323,7 +323,7 @@ public sealed partial class ShellViewModel : ViewModelBase
         item ??= ProfileItem is not null && ProfileItem.Key == key ? ProfileItem : null;
         if (item is null) return false;
         Navigate(item);
-        return true;
+        return ReferenceEquals(SelectedItem, item);
     }
 
     /// <summary>Thu gọn/mở sidebar. Trạng thái được lưu lại qua khởi động.</summary>
