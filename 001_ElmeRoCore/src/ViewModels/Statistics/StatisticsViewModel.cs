@@ -293,7 +293,7 @@ public sealed partial class StatisticsViewModel : ViewModelBase, IOpensPages
             // the Empty state. Any other object is Content.
             state?.Succeed(IsEmpty(data));
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (!current() || _cts?.IsCancellationRequested == true)
         {
             // Cancellation comes only from a newer LoadPeriodAsync or from Dispose. Either way no
             // panel is touched and the newer load renders.
