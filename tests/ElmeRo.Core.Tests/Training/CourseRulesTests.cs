@@ -65,6 +65,19 @@ public class CourseRulesTests
     }
 
     [Fact]
+    public async Task A_failed_delete_is_still_shown_once_the_list_has_reloaded()
+    {
+        var h = new TrainingHost(v2: true);
+        h.Override = (name, _) => name == "DeleteCourseV2Async" ? Fails<int>() : null;
+        await h.Page.LoadAsync();
+
+        await h.Page.DeleteAsync(h.Page.Rows[0]);
+
+        Assert.Equal(2, h.Count("GetCoursesV2Async"));
+        Assert.Equal(h.Loc.Format("Error_Server", 500), h.Page.Error);
+    }
+
+    [Fact]
     public async Task A_legacy_copy_that_stops_part_way_opens_the_partial_course_with_an_error()
     {
         var h = new TrainingHost(v2: false);

@@ -460,6 +460,7 @@ public sealed partial class CoursesViewModel : ViewModelBase, ILeaveGuard
         {
             return;
         }
+        string? error = null;
         try
         {
             // The new state is the inverse of what the row shows, so a stale row toggles from its
@@ -469,11 +470,15 @@ public sealed partial class CoursesViewModel : ViewModelBase, ILeaveGuard
         }
         catch (Exception ex)
         {
-            Error = TrainingErrors.Describe(ex, Loc);
+            error = TrainingErrors.Describe(ex, Loc);
         }
-        // The list reloads after success or failure alike; LoadAsync clears Error first, so an
-        // error set just above is not kept once the reload starts.
+        // The list reloads after success or failure alike; LoadAsync clears Error first, so the
+        // failure is shown once the reload has finished.
         await LoadAsync();
+        if (error is not null)
+        {
+            Error = error;
+        }
     }
 
     /// <summary>
@@ -496,6 +501,7 @@ public sealed partial class CoursesViewModel : ViewModelBase, ILeaveGuard
         {
             return;
         }
+        string? error = null;
         try
         {
             await _service.DeleteAsync(row.Course.Id);
@@ -503,10 +509,14 @@ public sealed partial class CoursesViewModel : ViewModelBase, ILeaveGuard
         }
         catch (Exception ex)
         {
-            Error = TrainingErrors.Describe(ex, Loc);
+            error = TrainingErrors.Describe(ex, Loc);
         }
         // Same as archive: the reload runs whether the delete succeeded or not.
         await LoadAsync();
+        if (error is not null)
+        {
+            Error = error;
+        }
     }
 
     /// <summary>Leaving guard — a panel with unsaved input (<see cref="ILeaveGuard"/>).</summary>
