@@ -236,8 +236,7 @@ public sealed class ScreenshotRunner
                     await Shot(dir, prefix + "-34-switch-gym", report, () => overlapCount++, settleMs: 1200);
 
                     // Last: the shell started offline.
-                    var offline = _screens.CreateShell(_main, offline: true);
-                    _main.CurrentScreen = offline;
+                    _main.CurrentScreen = _screens.CreateShell(_main, offline: true);
                     await Shot(dir, prefix + "-08-offline", report, () => overlapCount++, settleMs: 1500);
                 }
             }
@@ -425,26 +424,26 @@ public sealed class ScreenshotRunner
             await Shot(dir, prefix + "-13-course-form", report, onOverlap, settleMs: 500);
             list.ClosePanel();
 
-            var viewer = new CourseService(_training, new FeatureFlags(ApiFlavor.V2));
-            var journeyView = new CoursesViewModel(viewer, _loc, _confirm, _documents, _session);
-            shell.CurrentPage = journeyView;
-            await journeyView.LoadAsync();
+            var serviceV2 = new CourseService(_training, new FeatureFlags(ApiFlavor.V2));
+            var listV2 = new CoursesViewModel(serviceV2, _loc, _confirm, _documents, _session);
+            shell.CurrentPage = listV2;
+            await listV2.LoadAsync();
             await Shot(dir, prefix + "-14-courses-v2", report, onOverlap, settleMs: 800);
 
             // The second day moved up, when the course has one.
-            var journey = journeyView.Open(1);
-            await journey!.LoadAsync();
+            var builderV2 = listV2.Open(1);
+            await builderV2!.LoadAsync();
             // Moving up needs a second day, since the first day cannot move above itself.
-            if (journey.Builder.Days.Count > 1)
-                journey.Builder.Days[1].MoveUpCommand.Execute(null);
+            if (builderV2.Builder.Days.Count > 1)
+                builderV2.Builder.Days[1].MoveUpCommand.Execute(null);
             await Shot(dir, prefix + "-15-course-builder-v2", report, onOverlap, settleMs: 800);
 
             // The exercise picker opened from the first muscle.
-            journey.Builder.Days.SelectMany(d => d.Muscles).FirstOrDefault()?.AddExerciseCommand.Execute(null);
+            builderV2.Builder.Days.SelectMany(d => d.Muscles).FirstOrDefault()?.AddExerciseCommand.Execute(null);
             await Shot(dir, prefix + "-16-exercise-picker", report, onOverlap, settleMs: 800);
             // Discard drops the reordering and the picker, so the builder's edits do not carry
             // into the next pass.
-            journey.Builder.Discard();
+            builderV2.Builder.Discard();
         }
     }
 
@@ -475,7 +474,7 @@ public sealed class ScreenshotRunner
             if (debts.Rows.FirstOrDefault(r => r.CanPay) is { } owing) debts.PayCommand.Execute(owing);
             await Shot(dir, prefix + "-13-debt-pay", report, onOverlap, settleMs: 500);
 
-            if (debts.Rows.FirstOrDefault() is { } afterDismiss) debts.DeleteCommand.Execute(afterDismiss);
+            if (debts.Rows.FirstOrDefault() is { } firstRow) debts.DeleteCommand.Execute(firstRow);
             await Shot(dir, prefix + "-14-debt-confirm", report, onOverlap, settleMs: 500);
             // Confirm can be null when there was no row to delete. The null-conditional operator
             // skips the cancel in that case.
@@ -620,9 +619,8 @@ public sealed class ScreenshotRunner
         await Shot(dir, prefix + "-11-audit-upgrade", report, onOverlap, settleMs: 500);
 
         // v2: table columns, then the detail form.
-        var v2 = new FeatureFlags(ApiFlavor.V2);
         // Pages built from these services take the v2 path.
-        var v2Services = _services with { Flags = v2 };
+        var v2Services = _services with { Flags = new FeatureFlags(ApiFlavor.V2) };
         var audit = new AuditLogViewModel(v2Services, _loc, clock);
         await audit.LoadAsync();
         shell.CurrentPage = audit;
@@ -758,8 +756,7 @@ public sealed class ScreenshotRunner
 
         // ---- v2 ----
 
-        var v2Flags = new FeatureFlags(ApiFlavor.V2);
-        var v2Api = new DemoMembersApi(v2Flags);
+        var v2Api = new DemoMembersApi(new FeatureFlags(ApiFlavor.V2));
         // A dev grant with an empty permission list, marked as fetched from the server, lets the v2
         // pages show every action without checking permissions.
         var devAccess = new FixedAccess(new Access(isDev: true, Array.Empty<string>(), fromServer: true));
