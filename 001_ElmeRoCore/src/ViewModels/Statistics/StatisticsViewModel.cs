@@ -345,7 +345,7 @@ public sealed partial class StatisticsViewModel : ViewModelBase, IOpensPages
         Note = o?.Estimated == true ? (IsV2 ? Loc["Stats_Estimated"] : Loc["Stats_LegacyNote"]) : null;
 
         // One tile: its value, the optional delta against the previous period and the sparkline.
-        void Plain(KpiViewModel k, decimal? v, bool hasDelta = false, decimal? prevValue = null,
+        void Tile(KpiViewModel k, decimal? v, bool hasDelta = false, decimal? prevValue = null,
             IReadOnlyList<double>? spark = null)
         {
             // Before the first overview, or after one failed, the value is null rather than the
@@ -359,15 +359,15 @@ public sealed partial class StatisticsViewModel : ViewModelBase, IOpensPages
             if (o is not null || _overviewError is not null) k.IsLoading = false;
         }
 
-        Plain(Kpis[0], o?.Players.Total);
-        Plain(Kpis[1], o?.Players.Active,
+        Tile(Kpis[0], o?.Players.Total);
+        Tile(Kpis[1], o?.Players.Active,
             spark: StatsPresenter.Spark(_players, r => r.Active));
-        Plain(Kpis[2], o?.Players.New, hasDelta: true, prevValue: prev?.Players?.New,
+        Tile(Kpis[2], o?.Players.New, hasDelta: true, prevValue: prev?.Players?.New,
             spark: StatsPresenter.Spark(_players, r => r.New));
-        Plain(Kpis[3], o?.Players.Expiring7d);
-        Plain(Kpis[4], o?.Subscriptions.New, hasDelta: true, prevValue: prev?.Subscriptions?.New,
+        Tile(Kpis[3], o?.Players.Expiring7d);
+        Tile(Kpis[4], o?.Subscriptions.New, hasDelta: true, prevValue: prev?.Subscriptions?.New,
             spark: StatsPresenter.Spark(_subs, r => r.New));
-        Plain(Kpis[5], o?.Subscriptions.Renewals, hasDelta: true, prevValue: prev?.Subscriptions?.Renewals,
+        Tile(Kpis[5], o?.Subscriptions.Renewals, hasDelta: true, prevValue: prev?.Subscriptions?.Renewals,
             spark: StatsPresenter.Spark(_subs, r => r.Renewals));
 
         var rev = o?.Revenue;
@@ -391,20 +391,20 @@ public sealed partial class StatisticsViewModel : ViewModelBase, IOpensPages
         if (rev is null) return;
         foreach (var k in MoneyKpis)
         {
-            void K(decimal? v, decimal? pv, Func<RevenuePoint, decimal> spark) =>
-                Plain(k, v, hasDelta: true, prevValue: pv,
+            void MoneyTile(decimal? v, decimal? pv, Func<RevenuePoint, decimal> spark) =>
+                Tile(k, v, hasDelta: true, prevValue: pv,
                     StatsPresenter.Spark(_revenue, spark));
             switch (k.Key)
             {
-                case "revenue": K(rev.Subscriptions, prevRev?.Subscriptions, x => x.Subscriptions); break;
-                case "sales": K(rev.Sales, prevRev?.Sales, x => x.Sales); break;
-                case "purchases": K(rev.Purchases, prevRev?.Purchases, x => x.Purchases); break;
-                case "net": K(rev.Net, prevRev?.Net, x => x.Net); break;
+                case "revenue": MoneyTile(rev.Subscriptions, prevRev?.Subscriptions, x => x.Subscriptions); break;
+                case "sales": MoneyTile(rev.Sales, prevRev?.Sales, x => x.Sales); break;
+                case "purchases": MoneyTile(rev.Purchases, prevRev?.Purchases, x => x.Purchases); break;
+                case "net": MoneyTile(rev.Net, prevRev?.Net, x => x.Net); break;
                 // Collected can be missing per bucket; it is drawn as 0 there so the sparkline
                 // keeps one point per bucket.
-                case "collected": K(rev.Collected, prevRev?.Collected, x => x.Collected ?? 0); break;
+                case "collected": MoneyTile(rev.Collected, prevRev?.Collected, x => x.Collected ?? 0); break;
                 // Outstanding debt is a balance, not a flow, so it gets no delta and no sparkline.
-                case "debts": Plain(k, rev.DebtsOutstanding); break;
+                case "debts": Tile(k, rev.DebtsOutstanding); break;
             }
         }
         BuildExportSections();

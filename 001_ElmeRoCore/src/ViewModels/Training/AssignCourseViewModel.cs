@@ -76,7 +76,7 @@ public sealed partial class AssignCourseViewModel : ViewModelBase
         {
             // The period and the notification only reach the server on V2; legacy ignores them.
             var result = await _service.AssignAsync(Course.Id, Players.Picked.Select(p => p.Id).ToList(),
-                IsV2 && Notify, IsV2 ? TrainingErrors.Date(StartsOn) : null, IsV2 ? TrainingErrors.Date(EndsOn) : null);
+                IsV2 && Notify, IsV2 ? TrainingErrors.FormatDate(StartsOn) : null, IsV2 ? TrainingErrors.FormatDate(EndsOn) : null);
             ResultText = Loc.Format("Tr_assign_done", result.Created.Count);
             foreach (var s in result.Skipped)
             {

@@ -43,8 +43,8 @@ public sealed partial class CourseFormViewModel : ViewModelBase
         _notes = v.Notes;
         // An existing course's own flag overrides the template argument.
         _isTemplate = existing?.IsTemplate ?? template;
-        _startsOn = TrainingErrors.Parse(v.StartsOn);
-        _endsOn = TrainingErrors.Parse(v.EndsOn);
+        _startsOn = TrainingErrors.ParseDate(v.StartsOn);
+        _endsOn = TrainingErrors.ParseDate(v.EndsOn);
         // Templates on v2 carry no player, but the picker is still built so Values can read
         // Player.Selected.
         Player = new PlayerPickerViewModel(service, multiple: false, initial: existing?.Player is { } p ? OptionItem.From(p) : null);
@@ -80,7 +80,7 @@ public sealed partial class CourseFormViewModel : ViewModelBase
     /// </summary>
     public CourseFormValues Values =>
         new(Title, Player.Selected?.Id, Details, Weight, Price, IsV2 && IsTemplate,
-            IsV2 ? TrainingErrors.Date(StartsOn) : "", IsV2 ? TrainingErrors.Date(EndsOn) : "", IsV2 ? Notes : "");
+            IsV2 ? TrainingErrors.FormatDate(StartsOn) : "", IsV2 ? TrainingErrors.FormatDate(EndsOn) : "", IsV2 ? Notes : "");
 
     private bool CanSave() => !IsSaving;
 

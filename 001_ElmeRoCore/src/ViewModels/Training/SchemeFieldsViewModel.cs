@@ -91,7 +91,7 @@ public sealed partial class SchemeFieldsViewModel : ObservableObject
         var weightText = TrainingText.ToAsciiDigits(Weight).Trim();
         // NumberStyles.Number takes a '.' decimal point and thousands commas under the invariant
         // culture, so "1,000.5" parses to 1000.5.
-        var weightBad = weightText.Length > 0 && !decimal.TryParse(weightText, NumberStyles.Number, CultureInfo.InvariantCulture, out var w0);
+        var weightBad = weightText.Length > 0 && !decimal.TryParse(weightText, NumberStyles.Number, CultureInfo.InvariantCulture, out _);
         if (weightText.Length > 0 && !weightBad) weight = decimal.Parse(weightText, NumberStyles.Number, CultureInfo.InvariantCulture);
 
         var scheme = new ExerciseScheme(

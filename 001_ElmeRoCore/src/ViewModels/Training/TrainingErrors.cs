@@ -31,14 +31,14 @@ internal static class TrainingErrors
     /// Invariant culture keeps the wire format as yyyy-MM-dd whatever the UI locale; null becomes
     /// an empty string.
     /// </summary>
-    public static string Date(DateTime? d) =>
+    public static string FormatDate(DateTime? d) =>
         d is null ? "" : d.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Drops any time part after a space or 'T', so "2024-05-01T10:00" parses as the date alone;
     /// null, empty or malformed input gives null.
     /// </summary>
-    public static DateTime? Parse(string? s) =>
+    public static DateTime? ParseDate(string? s) =>
         DateTime.TryParseExact(s?.Split(' ', 'T')[0], "yyyy-MM-dd", CultureInfo.InvariantCulture,
             DateTimeStyles.None, out var d) ? d : null;
 }
