@@ -191,7 +191,7 @@ public sealed class ElmeRoApi : IBillingApi, IElmeRoApi, IApiTransport, IApiBina
     private static Dictionary<string, string> V2Page(int page, int perPage) => new()
     {
         ["page"] = S(page),
-        ["per_page"] = S(Math.Clamp(perPage, 1, 100)),
+        ["per_page"] = S(Math.Clamp(perPage, 1, V2Query.MaxPerPage)),
     };
 
     public async Task<PageOf<SubscriptionV2>> GetSubscriptionsV2Async(V2SubscriptionQuery query, CancellationToken ct = default)
@@ -653,7 +653,7 @@ public sealed class ElmeRoApi : IBillingApi, IElmeRoApi, IApiTransport, IApiBina
     {
         var q = new Dictionary<string, string>
         {
-            ["per_page"] = I(Math.Clamp(query.PerPage, 1, 100)), // V2's hard ceiling
+            ["per_page"] = I(Math.Clamp(query.PerPage, 1, V2Query.MaxPerPage)), // V2's hard ceiling
             ["page"] = I(query.Page),
             ["sort"] = "-created_at",
             ["include"] = "player,captain",

@@ -40,7 +40,7 @@ public sealed record ListQuery
         // V2 sends per_page clamped to 1..100 (500 becomes 100); other flavors send take, only
         // floored at 1.
         if (flavor == ApiFlavor.V2)
-            q["per_page"] = Math.Clamp(PerPage, 1, 100)
+            q["per_page"] = Math.Clamp(PerPage, 1, V2Query.MaxPerPage)
                 .ToString(CultureInfo.InvariantCulture);
         else
             q["take"] = Math.Max(PerPage, 1).ToString(CultureInfo.InvariantCulture);

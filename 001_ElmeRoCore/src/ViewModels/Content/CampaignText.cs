@@ -1,4 +1,5 @@
 using System;
+using ElmeRo.Core.Content;
 using ElmeRo.Core.Localization;
 
 namespace ElmeRo.Core.ViewModels.Content;
@@ -14,7 +15,7 @@ public static class CampaignText
         a?.Type switch
         {
             "players" => loc.Format("Notify_Summary_players", a.PlayerIds?.Count ?? 0),
-            "expiring" => loc.Format("Notify_Summary_expiring", a.Days ?? 7),
+            "expiring" => loc.Format("Notify_Summary_expiring", a.Days ?? NotificationRules.ExpiringDaysDefault),
             "active" or "expired" or "staff" => loc["Notify_Summary_" + a.Type],
             _ => loc["Notify_Summary_all"]
         };

@@ -37,7 +37,7 @@ public sealed partial class CardFormViewModel : ContentFormViewModel
         Errors.Set("name", CardRules.ValidateName(Name));
         Errors.Set("price", CardRules.ValidatePrice(Price));
         // Days carries an extra argument of 3650, unlike name and price.
-        Errors.Set("days", CardRules.ValidateDays(Days), 3650);
+        Errors.Set("days", CardRules.ValidateDays(Days), CardRules.MaxDays);
         return !Errors.Any;
     }
 

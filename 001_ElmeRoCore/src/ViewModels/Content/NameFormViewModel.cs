@@ -34,7 +34,7 @@ public sealed partial class NameFormViewModel : ContentFormViewModel
     protected override bool Validate()
     {
         // Name carries an extra argument of 255.
-        Errors.Set("name", LibraryRules.ValidateName(Name), 255);
+        Errors.Set("name", LibraryRules.ValidateName(Name), LibraryRules.MaxText);
         return !Errors.Any;
     }
 

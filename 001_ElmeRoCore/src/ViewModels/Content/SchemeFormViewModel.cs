@@ -83,7 +83,7 @@ public sealed partial class SchemeFormViewModel : ContentFormViewModel
     {
         var values = Values;
         // The limit of 20 applies only to the sets field.
-        Errors.Set("sets", SchemeText.ValidateSets(values), 20);
+        Errors.Set("sets", SchemeText.ValidateSets(values), SchemeText.MaxSets);
         // The edited record's own id is passed so that it is not counted against the existing
         // schemes it is checked against.
         Errors.Set("reps", SchemeText.ValidateReps(values, _existing, _editing?.Id));

@@ -134,8 +134,8 @@ public sealed partial class SendNotificationViewModel : ViewModelBase
     public string AudienceHint => Loc["Notify_AudienceHint_" + Audience.Value];
     public string LegacyNote => Loc.Format("Notify_AudienceGym", GymName);
 
-    public string TitleCounter => Counter(Title.Trim().Length, 100);
-    public string MessageCounter => Counter(Message.Trim().Length, 500);
+    public string TitleCounter => Counter(Title.Trim().Length, NotificationRules.TitleMax);
+    public string MessageCounter => Counter(Message.Trim().Length, NotificationRules.MessageMax);
 
     public string PreviewHeader => "ElmeRo · " + GymName;
     public string PreviewTitle => string.IsNullOrWhiteSpace(Title) ? Loc["Notify_PreviewTitlePlaceholder"] : Title.Trim();
@@ -278,8 +278,8 @@ public sealed partial class SendNotificationViewModel : ViewModelBase
     {
         Errors.Clear();
 
-        Errors.Set("title", NotificationRules.ValidateTitle(Title), 100);
-        Errors.Set("message", NotificationRules.ValidateMessage(Message), 500);
+        Errors.Set("title", NotificationRules.ValidateTitle(Title), NotificationRules.TitleMax);
+        Errors.Set("message", NotificationRules.ValidateMessage(Message), NotificationRules.MessageMax);
 
         // On V1 only title and message are checked, so stale audience or schedule input can never
         // block a legacy send.
@@ -287,9 +287,9 @@ public sealed partial class SendNotificationViewModel : ViewModelBase
         {
             // Audience-specific rules only exist on V2; the legacy note has neither.
             if (Audience.Value == "players")
-                Errors.Set("player_ids", NotificationRules.ValidatePlayers(SelectedPlayers.Count), 200);
+                Errors.Set("player_ids", NotificationRules.ValidatePlayers(SelectedPlayers.Count), NotificationRules.MaxPlayers);
             if (Audience.Value == "expiring")
-                Errors.Set("days", NotificationRules.ValidateDays(Days), 60);
+                Errors.Set("days", NotificationRules.ValidateDays(Days), NotificationRules.ExpiringDaysMax);
             if (Schedule)
                 Errors.Set("scheduled_at", NotificationRules.ValidateSchedule(ScheduledAt, _svc.Clock));
         }
@@ -303,7 +303,7 @@ public sealed partial class SendNotificationViewModel : ViewModelBase
     /// spaces inside the text.
     /// </summary>
     private int DaysValue => int.TryParse(ContentText.ToAsciiDigits(Days).Trim(), NumberStyles.None,
-        CultureInfo.InvariantCulture, out var d) ? d : 7;
+        CultureInfo.InvariantCulture, out var d) ? d : NotificationRules.ExpiringDaysDefault;
 
     // ---- Payload & summaries ------------------------------------------------
 

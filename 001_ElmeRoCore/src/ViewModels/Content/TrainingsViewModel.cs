@@ -293,7 +293,7 @@ public sealed partial class ExerciseFormViewModel : ContentFormViewModel
     protected override bool Validate()
     {
         Errors.Set("name", LibraryRules.ValidateName(Name),
-            new object[] { 255 });
+            new object[] { LibraryRules.MaxText });
         // The image is checked again on submit because an error set by PickImage may have been
         // cleared.
         SetImageError();
@@ -301,7 +301,7 @@ public sealed partial class ExerciseFormViewModel : ContentFormViewModel
         if (IsV2)
         {
             Errors.Set("video_url", LibraryRules.ValidateVideoUrl(VideoUrl),
-                new object[] { 500 });
+                new object[] { LibraryRules.MaxVideoUrl });
         }
         // Validation reads the whole error set, so an error left on any field blocks the submit,
         // including ones that were set outside this method.

@@ -39,7 +39,7 @@ public sealed partial class RoleFormViewModel : ViewModelBase
         _color = role?.Color ?? Swatches[0];
         // Level 2 survives only for an existing level-2 role when the current user holds the
         // create-gym-admins permission; every other case, new roles included, falls back to 3.
-        _legacyRuleId = role?.LegacyRuleId is 2 && access.Can(CreateGymAdminsPermission) ? 2 : 3;
+        _legacyRuleId = role?.LegacyRuleId is StaffForm.AdminRuleId && access.Can(CreateGymAdminsPermission) ? StaffForm.AdminRuleId : StaffForm.CaptainRuleId;
     }
 
     public bool IsEditing => _role is not null;
@@ -98,8 +98,8 @@ public sealed partial class RoleFormViewModel : ViewModelBase
     /// change notice still fires so a bound toggle snaps back. Setting either flag to false does
     /// nothing.
     /// </summary>
-    public bool ActsAsAdmin { get => LegacyRuleId == 2; set { if (value && CanActAsAdmin) LegacyRuleId = 2; OnPropertyChanged(nameof(ActsAsAdmin)); } }
-    public bool ActsAsCaptain { get => LegacyRuleId == 3; set { if (value) LegacyRuleId = 3; OnPropertyChanged(nameof(ActsAsCaptain)); } }
+    public bool ActsAsAdmin { get => LegacyRuleId == StaffForm.AdminRuleId; set { if (value && CanActAsAdmin) LegacyRuleId = StaffForm.AdminRuleId; OnPropertyChanged(nameof(ActsAsAdmin)); } }
+    public bool ActsAsCaptain { get => LegacyRuleId == StaffForm.CaptainRuleId; set { if (value) LegacyRuleId = StaffForm.CaptainRuleId; OnPropertyChanged(nameof(ActsAsCaptain)); } }
     public bool HasServerError => !string.IsNullOrEmpty(ServerErrorText);
     public bool HasLoadError => LoadErrorText is not null;
     public string SelectedCountText => Loc.Format("RoleForm_SelectedCount", SelectedPermissions.Count);
