@@ -29,7 +29,7 @@ public sealed class DemoMembersApi : IMembersApi
     /// </summary>
     private static Member P(int id, string name, string phone, string end, decimal debt, string? card = null)
     {
-        Member m = new()
+        return new()
         {
             Id = id, Name = name, Phone = phone, RuleId = 5, GymId = DemoGym, CityId = 1,
             City = id % 3 == 0 ? Basra : Baghdad,
@@ -47,7 +47,6 @@ public sealed class DemoMembersApi : IMembersApi
                                             CreatedAt = "2026-11-01 10:00:00" } }
                 : new List<Debt>(),
         };
-        return m;
     }
 
     private static readonly List<Member> Players = new()

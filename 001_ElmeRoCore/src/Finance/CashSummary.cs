@@ -64,8 +64,7 @@ public static class CashSummaryMath
             if (remaining <= 0) continue;
             var player = d.Player;
             // A debt with no player and no PlayerId is grouped under id 0.
-            var fallbackId = d.PlayerId ?? 0;
-            int playerId = player?.Id ?? fallbackId;
+            int playerId = player?.Id ?? d.PlayerId ?? 0;
             // The first debt seen for a player supplies the Player shown; later debts only add to
             // the sums.
             var existing = agg.TryGetValue(playerId, out var acc)

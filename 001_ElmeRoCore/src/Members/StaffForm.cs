@@ -39,8 +39,7 @@ public static partial class StaffForm
     {
         // The name is trimmed and lowercased, so " Admin " counts as admin. A null rule or name
         // falls through to the id check below.
-        var kind = m.Rule?.Name?.Trim().ToLowerInvariant();
-        return kind switch
+        return m.Rule?.Name?.Trim().ToLowerInvariant() switch
         {
             "admin" => StaffKind.Admin,
             "captain" => StaffKind.Captain,

@@ -92,10 +92,9 @@ public static class NavCatalog
     {
         // With no signed-in role nothing is allowed, including entries open to all staff.
         if (role is null) return false;
-        var roles = item.Roles;
         // This checks item.Roles only and ignores V2Roles, so on v2 an advertisements entry
         // passes here for a Captain while For drops it from the rail.
-        return roles.Contains(role.Value) && (isV2 || !item.RequiresV2);
+        return item.Roles.Contains(role.Value) && (isV2 || !item.RequiresV2);
     }
 
     /// The rail as seen by `role` — sections (with the per-version role set)

@@ -77,9 +77,8 @@ public sealed class StatisticsService : IStatisticsService
         var ds = await datasetTask.ConfigureAwait(false);
         var running = await runningTask.ConfigureAwait(false);
         var debts = await debtsTask.ConfigureAwait(false);
-        var today = Today;
         return LegacyStats.Overview(ds,
-            expiring7: LegacyStats.Expiring(running, today, 7).Count,
+            expiring7: LegacyStats.Expiring(running, Today, 7).Count,
             debtsOutstanding: money ? LegacyStats.DebtStats(debts).Outstanding : 0m);
     }
 

@@ -264,8 +264,7 @@ public sealed partial class PlayerDetailViewModel : ViewModelBase
         var today = PlayerMath.Today(_clock);
         var member = Member;
 
-        var name = MemberText.OrDash(member.Name, Loc);
-        Name = name;
+        Name = MemberText.OrDash(member.Name, Loc);
         Initials = MemberText.Initials(member.Name);
         Phone = MemberText.OrDash(member.Phone, Loc);
 
