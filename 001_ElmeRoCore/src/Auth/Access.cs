@@ -43,7 +43,7 @@ public sealed class Access
     /// <summary>
     /// Neither legacy list contains roles or invoice keys, so on v1 those pass only for dev.
     /// </summary>
-    public static Access ForRole(Role? role) => new(role == Role.Dev, P.Legacy(role), fromServer: false);
+    public static Access ForRole(Role? role) => new(role == Role.Dev, PermissionKeys.Legacy(role), fromServer: false);
 
     /// <summary>
     /// Dev is told by role name only, case-insensitively; the permission list is taken exactly as

@@ -49,8 +49,8 @@ public sealed class AccessService : IAccessService
 
         try
         {
-            var bytes = await _api.SendAsync(HttpMethod.Get, "admin/v1/me", null, null, ct).ConfigureAwait(false);
-            var me    = JsonSerializer.Deserialize<DataEnvelope<MeV2>>(bytes, ApiJson.Options)?.Data;
+            var json = await _api.SendAsync(HttpMethod.Get, "admin/v1/me", null, null, ct).ConfigureAwait(false);
+            var me   = JsonSerializer.Deserialize<DataEnvelope<MeV2>>(json, ApiJson.Options)?.Data;
 
             //  No Data, or no Permissions key: v1 shape behind a v2 gate — the role mapping.
             if (me?.Permissions is null)

@@ -32,11 +32,11 @@ public sealed class GymDirectory(IApiTransport api) : IGymDirectory
         if (!string.IsNullOrEmpty(term))
             query["filter[search]"] = term;
 
-        var bytes = await api.SendAsync(HttpMethod.Get, Path, query, null, ct).ConfigureAwait(false);
+        var json = await api.SendAsync(HttpMethod.Get, Path, query, null, ct).ConfigureAwait(false);
 
         try
         {
-            var gyms = JsonSerializer.Deserialize<DataEnvelope<List<Gym>>>(bytes, ApiJson.Options)?.Data
+            var gyms = JsonSerializer.Deserialize<DataEnvelope<List<Gym>>>(json, ApiJson.Options)?.Data
                        ?? new List<Gym>();
             //  A record without an id cannot travel — the picked gym becomes a header, and a
             //  header without a uuid sends nothing, so the wrong tenant's data would come back.

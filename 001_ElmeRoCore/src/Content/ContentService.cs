@@ -4,7 +4,7 @@ namespace ElmeRo.Core.Content;
 
 /// <summary>
 /// What the train screens need from the platform shell — bundled so the shared
-/// ViewModels take one injection, like <c>StaffServices</c>.
+/// ViewModels take one injection, like <c>MembersServices</c>.
 /// </summary>
 public sealed class ContentServices(
     IContentApi api,

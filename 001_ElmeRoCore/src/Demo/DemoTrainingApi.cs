@@ -100,8 +100,8 @@ public sealed class DemoTrainingApi : ITrainingApi
     {
         // Weights for the first chest exercise and the second back exercise. The other exercises
         // have no weight.
-        int evb = 60;
-        int evc = 50;
+        int chestWeightKg = 60;
+        int backWeightKg = 50;
         return new V2Tree
         {
             Days =
@@ -116,7 +116,7 @@ public sealed class DemoTrainingApi : ITrainingApi
                             Id = 30, Muscle = new IdName { Id = 1, Name = "صدر" }, Position = 0,
                             Exercises =
                             [
-                                Ex(40, Trainings[0], 4, "8-12", 120, evb,   "3-1-1", "ابدأ بإحماء خفيف"),
+                                Ex(40, Trainings[0], 4, "8-12", 120, chestWeightKg,   "3-1-1", "ابدأ بإحماء خفيف"),
                                 Ex(41, Trainings[1], 3, "12")
                             ]
                         },
@@ -135,7 +135,7 @@ public sealed class DemoTrainingApi : ITrainingApi
                         new V2Muscle
                         {
                             Id = 32, Muscle = new IdName { Id = 2, Name = "ظهر" }, Position = 0,
-                            Exercises = [Ex(43, Trainings[2], 4, "10"), Ex(44, Trainings[3], 4, "8-10", 90, evc)]
+                            Exercises = [Ex(43, Trainings[2], 4, "10"), Ex(44, Trainings[3], 4, "8-10", 90, backWeightKg)]
                         }
                     ]
                 },

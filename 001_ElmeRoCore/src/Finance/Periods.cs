@@ -21,10 +21,10 @@ public static class Periods
         PeriodPreset.Week => ((Func<DateRange>)(() =>
         {
             // .NET Sunday = 0; a week runs Saturday–Friday.
-            var sun = today.AddDays(-(((int)today.DayOfWeek + 1) % 7));
+            var saturday = today.AddDays(-(((int)today.DayOfWeek + 1) % 7));
             // Example: Wednesday (3) goes back (3+1)%7 = 4 days to Saturday, so the range is
-            // Saturday to Friday. The variable name sun holds that Saturday.
-            return new DateRange(sun, sun.AddDays(6));
+            // Saturday to Friday.
+            return new DateRange(saturday, saturday.AddDays(6));
         }))(),
         PeriodPreset.LastMonth => DateRange.MonthOf(today.AddMonths(-1)),
         PeriodPreset.Year => new DateRange(new DateOnly(today.Year, 1, 1), new DateOnly(today.Year, 12, 31)),

@@ -53,10 +53,10 @@ public static class SessionMath
    /// A version without a name gives null, so the pair is dropped rather than shown as a bare
    /// number.
    /// </summary>
-   static string? WithVersion(string? a, string? b) =>
-      string.IsNullOrWhiteSpace(a) ? null
-         : string.IsNullOrWhiteSpace(b) ? a
-         : a + " " + b;
+   static string? WithVersion(string? name, string? version) =>
+      string.IsNullOrWhiteSpace(name) ? null
+         : string.IsNullOrWhiteSpace(version) ? name
+         : name + " " + version;
 
    /// <summary>Онлайн ли присутствие или статус: сравнение со значением "online".</summary>
    public static bool IsOnline(string? presenceOrStatus) => presenceOrStatus == "online";

@@ -177,7 +177,7 @@ public static class LegacyStats
         // Renewals are judged over the whole subscription list, so a renewal in the range may rest
         // on an earlier subscription outside it.
         var renewals = RenewalIds(ds.Subscriptions);
-        (int New, int New_, int Renewals) BlockFor(DateRange r)
+        (int NewPlayers, int NewSubscriptions, int Renewals) BlockFor(DateRange r)
         {
             var inR = StartedIn(ds.Subscriptions, r);
             int renew = inR.Count(s => renewals.Contains(s.Id));
@@ -190,12 +190,12 @@ public static class LegacyStats
         var cur = BlockFor(ds.Range);
         // Players that are neither active nor expired are reported as never subscribed; clamped at
         // zero in case the counts disagree.
-        var absence = Math.Max(0, total - active - expired);
+        var neverSubscribed = Math.Max(0, total - active - expired);
 
         var result = new StatsOverview
         {
-            Players = new PlayersBlock { Total = total, Active = active, Expired = expired, NeverSubscribed = absence, New = cur.New, Expiring7d = expiring7 },
-            Subscriptions = new SubscriptionsBlock { New = cur.New_, Renewals = cur.Renewals, Active = active },
+            Players = new PlayersBlock { Total = total, Active = active, Expired = expired, NeverSubscribed = neverSubscribed, New = cur.NewPlayers, Expiring7d = expiring7 },
+            Subscriptions = new SubscriptionsBlock { New = cur.NewSubscriptions, Renewals = cur.Renewals, Active = active },
             Estimated = true,
         };
         if (ds.Money != null)
@@ -206,8 +206,8 @@ public static class LegacyStats
             var p = BlockFor(prev);
             result.Previous = new PreviousBlocks
             {
-                Players = new PreviousPlayers { New = p.New },
-                Subscriptions = new PreviousSubscriptions { New = p.New_, Renewals = p.Renewals },
+                Players = new PreviousPlayers { New = p.NewPlayers },
+                Subscriptions = new PreviousSubscriptions { New = p.NewSubscriptions, Renewals = p.Renewals },
             };
             if (ds.Money?.PreviousTotals is { } pt)
             {

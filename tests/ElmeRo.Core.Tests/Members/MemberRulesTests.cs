@@ -159,14 +159,14 @@ public class MemberRulesTests
 
     private static readonly GymRole Admin = new() { Id = 2, Name = "admin", IsSystem = true, LegacyRuleId = 2 };
     private static readonly GymRole AdminLike = new() { Id = 5, Name = "manager", LegacyRuleId = 2 };
-    private static readonly GymRole Desk = new() { Id = 6, Name = "desk", LegacyRuleId = 3, Permissions = [P.PlayersList, P.PlayersCreate] };
+    private static readonly GymRole Desk = new() { Id = 6, Name = "desk", LegacyRuleId = 3, Permissions = [PermissionKeys.PlayersList, PermissionKeys.PlayersCreate] };
     private static readonly GymRole Platform = new() { Id = 7, Name = "support", Scope = "platform", LegacyRuleId = 3 };
     private static readonly GymRole Owner = new() { Id = 1, Name = "owner", IsSystem = true };
 
     [Theory]
-    [InlineData(new[] { P.PlayersList, P.PlayersCreate, P.StaffAdmins }, new[] { 2, 5, 6 })]
-    [InlineData(new[] { P.PlayersList, P.PlayersCreate }, new[] { 6 })]
-    [InlineData(new[] { P.PlayersList }, new int[0])]
+    [InlineData(new[] { PermissionKeys.PlayersList, PermissionKeys.PlayersCreate, PermissionKeys.StaffAdmins }, new[] { 2, 5, 6 })]
+    [InlineData(new[] { PermissionKeys.PlayersList, PermissionKeys.PlayersCreate }, new[] { 6 })]
+    [InlineData(new[] { PermissionKeys.PlayersList }, new int[0])]
     public void Grantable_roles_are_gym_roles_the_actor_holds_every_permission_of(string[] held, int[] ids)
     {
         var access = new Access(false, held, fromServer: true);

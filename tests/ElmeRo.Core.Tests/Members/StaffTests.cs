@@ -166,7 +166,7 @@ public class StaffTests
     public async Task The_permission_picker_locks_what_the_actor_lacks()
     {
         var api = new MembersHarness(ApiFlavor.V2).Members.Api;
-        var access = new Access(false, [P.PlayersList, P.PlayersView], fromServer: true);
+        var access = new Access(false, [PermissionKeys.PlayersList, PermissionKeys.PlayersView], fromServer: true);
         var form = new RoleFormViewModel(api, access, new Localizer(Localizer.English), null);
         await form.LoadAsync();
         var players = form.Pages[0];
@@ -174,7 +174,7 @@ public class StaffTests
         players.AllChecked = true;
         form.ActsAsAdmin = true;
 
-        Assert.Equal([P.PlayersList, P.PlayersView], form.SelectedPermissions);
+        Assert.Equal([PermissionKeys.PlayersList, PermissionKeys.PlayersView], form.SelectedPermissions);
         Assert.All(players.Items.Skip(2), i => Assert.True(i.IsLocked));
         Assert.True(players.AllChecked);
         Assert.True(form.ActsAsCaptain);

@@ -18,7 +18,7 @@ public sealed partial class PlatformImportViewModel : ViewModelBase
     /// Holds the error as a factory rather than text so OnLanguageChanged can rebuild the message
     /// in the new language.
     /// </summary>
-    private Func<string>? _error;
+    private Func<string>? _errorFactory;
 
     public ObservableCollection<PlatformExerciseViewModel> Rows { get; } = [];
 
@@ -129,14 +129,14 @@ public sealed partial class PlatformImportViewModel : ViewModelBase
 
     private void SetError(Func<string>? f)
     {
-        _error = f;
+        _errorFactory = f;
         ErrorText = f?.Invoke();
     }
 
     protected override void OnLanguageChanged()
     {
         // Re-runs the stored factory so a shown error follows the language change; null clears it.
-        ErrorText = _error?.Invoke();
+        ErrorText = _errorFactory?.Invoke();
         OnPropertyChanged(nameof(ImportText));
     }
 }

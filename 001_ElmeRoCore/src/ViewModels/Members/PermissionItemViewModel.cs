@@ -76,13 +76,13 @@ public sealed partial class PermissionPageViewModel : CommunityToolkit.Mvvm.Comp
         {
             // Counts only unlocked rows, so locked rows do not affect the tri-state.
             var target = Items.Where(i => !i.IsLocked).ToList();
-            var enabled = target.Count(i => i.IsChecked);
-            if (enabled == 0)
+            var checkedCount = target.Count(i => i.IsChecked);
+            if (checkedCount == 0)
             {
                 return false;
             }
             // If 2 of 3 rows are checked, this returns null for the mixed state.
-            return enabled == target.Count ? true : null;
+            return checkedCount == target.Count ? true : null;
         }
         set
         {

@@ -224,10 +224,10 @@ public sealed partial class PlayerFormViewModel : ViewModelBase
         {
             // A blank card name shows as its id, e.g. "#7". The day count is appended only when
             // Days is not blank.
-            var one = string.IsNullOrWhiteSpace(c.Name) ? $"#{c.Id}" : c.Name!;
+            var label = string.IsNullOrWhiteSpace(c.Name) ? $"#{c.Id}" : c.Name!;
             Cards.Add(new LookupItem(
                 c.Id,
-                string.IsNullOrWhiteSpace(c.Days) ? one : $"{one} · {Loc.Format("Players_D_days", c.Days!)}"));
+                string.IsNullOrWhiteSpace(c.Days) ? label : $"{label} · {Loc.Format("Players_D_days", c.Days!)}"));
         }
 
         // Raised after the refill so the current CardId is shown again, including after a language
@@ -300,19 +300,19 @@ public sealed partial class PlayerFormViewModel : ViewModelBase
     /// <summary>
     /// A field with no error key gives null, which hides its message.
     /// </summary>
-    private string? E(string field) =>
+    private string? ErrorFor(string field) =>
         _errorKeys.TryGetValue(field, out var key) ? Loc[key] : null;
 
     private void ShowErrors()
     {
-        NameError = E("name");
-        PhoneError = E("phone");
-        PasswordError = E("password");
-        GenderError = E("gender");
-        CityError = E("city");
-        BirthdayError = E("birthday");
-        CardError = E("card");
-        StartError = E("start");
+        NameError = ErrorFor("name");
+        PhoneError = ErrorFor("phone");
+        PasswordError = ErrorFor("password");
+        GenderError = ErrorFor("gender");
+        CityError = ErrorFor("city");
+        BirthdayError = ErrorFor("birthday");
+        CardError = ErrorFor("card");
+        StartError = ErrorFor("start");
     }
 
     private void Translate()

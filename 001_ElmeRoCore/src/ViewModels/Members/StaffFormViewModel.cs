@@ -327,17 +327,17 @@ public sealed partial class StaffFormViewModel : ViewModelBase
         ServerErrorText = error?.Invoke();
     }
 
-    private string? E(string field) =>
-        _errorKeys.TryGetValue(field, out var key) ? Loc.Format(key, 6) : null;
+    private string? ErrorFor(string field) =>
+        _errorKeys.TryGetValue(field, out var key) ? Loc.Format(key, StaffForm.PasswordMin) : null;
 
     private void ShowErrors()
     {
-        NameError = E("name");
-        PhoneError = E("phone");
-        PasswordError = E("password");
-        CityError = E("city");
-        GenderError = E("gender");
-        RoleError = E("role");
+        NameError = ErrorFor("name");
+        PhoneError = ErrorFor("phone");
+        PasswordError = ErrorFor("password");
+        CityError = ErrorFor("city");
+        GenderError = ErrorFor("gender");
+        RoleError = ErrorFor("role");
     }
 
     private void Translate()

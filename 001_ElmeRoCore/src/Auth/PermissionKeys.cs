@@ -12,7 +12,7 @@ namespace ElmeRo.Core.Auth;
 /// <c>elmero.md</c> handoff. When a key appears, map it here.
 /// </para>
 /// </remarks>
-public static class P
+public static class PermissionKeys
 {
     // ─── roles ──────────────────────────────────────────────────────────────────────────────
     public const string PlayersList     = "players list";
