@@ -48,7 +48,7 @@ public sealed partial class ReasonDialogViewModel : ObservableObject
         var value = reason?.Trim() ?? "";
         if (value.Length == 0) return loc["Billing_Error_ReasonRequired"];
         // The 500-character limit applies to the trimmed text.
-        if (value.Length > 500) return loc.Format("Billing_Error_TooLong", 500);
+        if (value.Length > BillingMath.MaxReason) return loc.Format("Billing_Error_TooLong", BillingMath.MaxReason);
         return null;
     }
 

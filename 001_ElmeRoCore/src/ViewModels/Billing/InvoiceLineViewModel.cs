@@ -63,8 +63,8 @@ public sealed partial class InvoiceLineViewModel : ObservableObject
         var description = Description.Trim();
         DescriptionError = description.Length == 0
             ? _loc["Billing_Error_DescriptionRequired"]
-            : description.Length > 255
-                ? _loc.Format("Billing_Error_TooLong", 255)
+            : description.Length > BillingMath.MaxDescription
+                ? _loc.Format("Billing_Error_TooLong", BillingMath.MaxDescription)
                 : null;
 
         // Quantity must parse to between 1 and 1000 inclusive; text that does not parse gives null

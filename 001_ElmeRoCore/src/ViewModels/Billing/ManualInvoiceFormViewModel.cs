@@ -85,14 +85,14 @@ public sealed partial class ManualInvoiceFormViewModel : ObservableObject, IDisp
         // changes whether the others can go.
         foreach (var line in Lines)
             line.CanRemove = Lines.Count > 1;
-        CanAddLine = Lines.Count < 20;
+        CanAddLine = Lines.Count < BillingMath.MaxItems;
     }
 
     [RelayCommand(CanExecute = nameof(CanAddLine))]
     private void AddLine()
     {
         // This repeats the CanAddLine check, so a direct call also cannot go past 20 lines.
-        if (Lines.Count >= 20) return;
+        if (Lines.Count >= BillingMath.MaxItems) return;
         Lines.Add(new InvoiceLineViewModel(_loc, RemoveLine, Refresh));
         Refresh();
     }

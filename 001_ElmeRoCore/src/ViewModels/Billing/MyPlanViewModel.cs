@@ -238,7 +238,7 @@ public sealed partial class MyPlanViewModel : DialogPageViewModel
         // The && binds tighter than "or", so this reads d <= 14 && (active or trial); a null
         // DaysLeft never shows the soon banner. 14 days left prints "14"; a negative count prints
         // 0.
-        if (sub.DaysLeft is { } d && d <= 14 && sub.Status is "active" or "trial")
+        if (sub.DaysLeft is { } d && d <= BillingMath.PlanWarningDays && sub.Status is "active" or "trial")
             return (loc.Format("MyPlan_Banner_soon", Overview.Formatters.Number(Math.Max(0, d))), "Orange");
         return (null, "Orange");
     }

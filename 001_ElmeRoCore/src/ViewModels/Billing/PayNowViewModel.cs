@@ -71,9 +71,9 @@ public sealed partial class PayNowViewModel : ObservableObject
 
         // Surrounding spaces are ignored, so a reference of 80 characters plus padding still
         // passes.
-        if (Reference.Trim().Length > 80)
+        if (Reference.Trim().Length > BillingMath.MaxReference)
         {
-            ReferenceError = _loc.Format("Billing_Error_TooLong", 80);
+            ReferenceError = _loc.Format("Billing_Error_TooLong", BillingMath.MaxReference);
         }
 
         return AmountError is null && ReferenceError is null;

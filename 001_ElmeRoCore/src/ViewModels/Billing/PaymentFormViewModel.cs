@@ -68,7 +68,7 @@ public sealed partial class PaymentFormViewModel : ObservableObject
         // paid_at is left out of the body.
         if (PaidAt is { } p && DateOnly.FromDateTime(p) > _today) DateError = _loc["Billing_Error_DateInFuture"];
         // The limit applies to the trimmed text, which is what Body sends.
-        if (Reference.Trim().Length > 80) ReferenceError = _loc.Format("Billing_Error_TooLong", 80);
+        if (Reference.Trim().Length > BillingMath.MaxReference) ReferenceError = _loc.Format("Billing_Error_TooLong", BillingMath.MaxReference);
         // FormError is not checked, because it only holds server failures.
         return AmountError is null && DateError is null && ReferenceError is null;
     }

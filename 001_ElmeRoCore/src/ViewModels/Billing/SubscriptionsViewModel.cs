@@ -70,7 +70,7 @@ public sealed partial class SubscriptionsViewModel : DialogPageViewModel
         // The selected choice matches the field's initial value of 7, so the chips and
         // EndingWithin agree from the start; this assumes 7 is among EndingWithinChoices, or First
         // throws.
-        EndingChoices.First(c => c.Key == 7.ToString(CultureInfo.InvariantCulture)).IsSelected = true;
+        EndingChoices.First(c => c.Key == SubscriptionRules.DefaultEndingWithin.ToString(CultureInfo.InvariantCulture)).IsSelected = true;
         _statusFilter = StatusFilters[0];
         _suppress = false;
     }
@@ -111,7 +111,7 @@ public sealed partial class SubscriptionsViewModel : DialogPageViewModel
     [ObservableProperty] private SubscriptionsTab _tab;
     [NotifyPropertyChangedFor(nameof(ShowFilterPanel))]
     [ObservableProperty] private bool _isFilterOpen;
-    [ObservableProperty] private int _endingWithin = 7;
+    [ObservableProperty] private int _endingWithin = SubscriptionRules.DefaultEndingWithin;
     [ObservableProperty] private PickerOption _statusFilter;
     [ObservableProperty] private DateTime? _startFilter;
     [ObservableProperty] private DateTime? _endFilter;

@@ -107,7 +107,7 @@ public sealed partial class CashSummaryViewModel : FinancePageViewModel
     public bool HasDebtsError => !string.IsNullOrEmpty(DebtsError);
 
     /// <summary>"Showing the largest 500" — only read while the truncated notice is showing.</summary>
-    public string DebtsTruncatedText => Loc.Format("Fin_Sum_Debts_Truncated", 500);
+    public string DebtsTruncatedText => Loc.Format("Fin_Sum_Debts_Truncated", FinanceApi.SourceTake);
 
     /// <summary>The range currently filtered and displayed.</summary>
     public DateRange Range => new DateRange(DateOnly.FromDateTime(FromDate), DateOnly.FromDateTime(ToDate)).Normalized();

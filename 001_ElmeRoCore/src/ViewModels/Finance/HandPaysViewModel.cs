@@ -69,7 +69,7 @@ public sealed partial class HandPaysViewModel : FinancePageViewModel
     /// <summary>
     /// The 500 is only the number shown in the message; this class does not apply that cap itself.
     /// </summary>
-    public string TruncatedText => Loc.Format("Fin_Pays_Truncated", 500);
+    public string TruncatedText => Loc.Format("Fin_Pays_Truncated", FinanceApi.SourceTake);
 
     [RelayCommand] private void ToggleFilter() => IsFilterOpen = !IsFilterOpen;
     [RelayCommand] private void ClearFilters() => FilterPlayer.Clear();
