@@ -335,17 +335,17 @@ public sealed partial class GymProfileViewModel : PageViewModelBase
     private void ApplyFieldErrors(ApiException ex)
     {
         // Accept both the plain `address` rule and the `address.<lang>` rule.
-        string? F(params string[] keys) => keys.Select(k => ex.FieldErrors.TryGetValue(k, out var m) ? m.FirstOrDefault() : null)
+        string? FirstError(params string[] keys) => keys.Select(k => ex.FieldErrors.TryGetValue(k, out var m) ? m.FirstOrDefault() : null)
             .FirstOrDefault(m => m is not null);
-        NameError = F("name");
-        CityError = F("city_id");
-        LatError = F("lat");
-        LongError = F("long");
-        PhoneError = F("phone");
+        NameError = FirstError("name");
+        CityError = FirstError("city_id");
+        LatError = FirstError("lat");
+        LongError = FirstError("long");
+        PhoneError = FirstError("phone");
         // All three address keys map to one shared error, because the form shows a single address
         // section.
-        AddressError = F("address", "address.ar", "address.en");
-        LogoError = F("logo");
+        AddressError = FirstError("address", "address.ar", "address.en");
+        LogoError = FirstError("logo");
         // Keep the server's own wording when nothing was field-bound, which would otherwise
         // produce a save button that does nothing and no explanation.
         if (new[] { NameError, CityError, LatError, LongError, PhoneError, AddressError, LogoError }.All(e => e is null))

@@ -254,9 +254,9 @@ public sealed partial class InvoicesViewModel : DialogPageViewModel
             }
 
             Rows.Clear();
-            foreach (var income in result.Page.Rows)
+            foreach (var invoice in result.Page.Rows)
             {
-                Rows.Add(new InvoiceRowViewModel(Loc, income, OpenCommand));
+                Rows.Add(new InvoiceRowViewModel(Loc, invoice, OpenCommand));
             }
             Pager.Apply(result.Page);
             RowCount = Rows.Count;

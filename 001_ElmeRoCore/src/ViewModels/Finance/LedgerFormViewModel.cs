@@ -31,11 +31,11 @@ public sealed partial class LedgerFormViewModel : FinanceFormViewModel
     }
 
     public LedgerKind Kind { get; }
-    private string K => Kind == LedgerKind.Sales ? "Sales" : "Purchases";
+    private string KindKey => Kind == LedgerKind.Sales ? "Sales" : "Purchases";
 
     public bool IsEditing => _editing is not null;
-    public override string Title => Loc[IsEditing ? $"Fin_{K}_Edit" : $"Fin_{K}_Add"];
-    public string DetailsPlaceholder => Loc[$"Fin_{K}_DetailsPlaceholder"];
+    public override string Title => Loc[IsEditing ? $"Fin_{KindKey}_Edit" : $"Fin_{KindKey}_Add"];
+    public string DetailsPlaceholder => Loc[$"Fin_{KindKey}_DetailsPlaceholder"];
 
     [ObservableProperty] public partial string Details { get; set; } = "";
     [ObservableProperty] public partial string PriceText { get; set; } = "";

@@ -47,11 +47,11 @@ public sealed partial class LedgerViewModel : FinancePageViewModel
     }
 
     public LedgerKind Kind { get; }
-    private string K => Kind == LedgerKind.Sales ? "Sales" : "Purchases";
+    private string KindKey => Kind == LedgerKind.Sales ? "Sales" : "Purchases";
 
     public string Title => Loc[Kind == LedgerKind.Sales ? "Nav_sales" : "Nav_purchases"];
-    public string Subtitle => Loc[$"Fin_{K}_Subtitle"];
-    public string AddText => Loc[$"Fin_{K}_Add"];
+    public string Subtitle => Loc[$"Fin_{KindKey}_Subtitle"];
+    public string AddText => Loc[$"Fin_{KindKey}_Add"];
 
     public ObservableCollection<LedgerRowViewModel> Rows { get; } = new();
     public IReadOnlyList<FinanceTileViewModel> Tiles { get; }
@@ -198,7 +198,7 @@ public sealed partial class LedgerViewModel : FinancePageViewModel
         {
             return;
         }
-        var entity = Loc.Format($"Fin_{K}_Entity", row.Details);
+        var entity = Loc.Format($"Fin_{KindKey}_Entity", row.Details);
         AskDelete(Loc.Format("Fin_ConfirmDeletionMessage", entity), null, async () =>
         {
             await _api.DeleteLedgerAsync(Kind, row.Id);
@@ -215,8 +215,8 @@ public sealed partial class LedgerViewModel : FinancePageViewModel
     {
         // The third tile shows the opposite kind's total.
         var other = Kind == LedgerKind.Sales ? "Purchases" : "Sales";
-        Tiles[0].Label = Loc[$"Fin_Totals_{K}Total"];
-        Tiles[1].Label = Loc[$"Fin_Totals_{K}Count"];
+        Tiles[0].Label = Loc[$"Fin_Totals_{KindKey}Total"];
+        Tiles[1].Label = Loc[$"Fin_Totals_{KindKey}Count"];
         Tiles[2].Label = Loc[$"Fin_Totals_{other}Total"];
         Tiles[3].Label = Loc["Fin_Totals_Net"];
         Tiles[3].Hint = Loc["Fin_Totals_NetHint"];
