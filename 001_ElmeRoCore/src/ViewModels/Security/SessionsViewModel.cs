@@ -670,12 +670,12 @@ public sealed partial class SessionsViewModel : PageViewModelBase, IAcceptsArgum
     private void OpenAuditLog()
     {
         // The audit log opens filtered only for a positive user id. Otherwise it opens unfiltered.
-        var user = Detail?.Session.User?.Id;
+        var userId = Detail?.Session.User?.Id;
 
         RequestPage(
             "auditLog",
-            user is > 0
-                ? new Dictionary<string, string> { ["causer_id"] = user.Value.ToString(CultureInfo.InvariantCulture) }
+            userId is > 0
+                ? new Dictionary<string, string> { ["causer_id"] = userId.Value.ToString(CultureInfo.InvariantCulture) }
                 : null);
     }
 
