@@ -412,6 +412,19 @@ public sealed class ElmeRoApi : IBillingApi, IElmeRoApi, IApiTransport, IApiBina
     }
 
     /// <summary>
+    /// Extra client headers are added per path without validation; they are added before the gym
+    /// header, and TryAdd does not replace a value already set. The gym header is added only when
+    /// <paramref name="withGym"/> is set and the picked gym has a non-empty uuid.
+    /// </summary>
+    private void AddClientAndGymHeaders(HttpRequestMessage request, string path, bool withGym)
+    {
+        foreach (var (headerName, headerValue) in _clientHeaders.For(path))
+            request.Headers.TryAddWithoutValidation(headerName, headerValue);
+        if (withGym && _session.Current?.PickedGym?.Uuid is { Length: > 0 } gym)
+            request.Headers.TryAddWithoutValidation(GymHeader, gym);
+    }
+
+    /// <summary>
     /// An explicit bearer means the call acts for some other token: the gym header is skipped and a
     /// 401 does not expire the current session.
     /// </summary>
@@ -426,16 +439,8 @@ public sealed class ElmeRoApi : IBillingApi, IElmeRoApi, IApiTransport, IApiBina
         if (!string.IsNullOrEmpty(token) && !(path == LoginPath && bearer is null))
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
-        // Extra client headers are added per path without validation; they are added before the
-        // gym header, and TryAdd does not replace a value already set.
-        foreach (var (headerName, headerValue) in _clientHeaders.For(path))
-            request.Headers.TryAddWithoutValidation(headerName, headerValue);
-
-        // The gym header goes only with the session's own token, and only when the picked gym has
-        // a non-empty uuid.
-        if (bearer is null)
-            if (_session.Current?.PickedGym?.Uuid is { Length: > 0 } gym)
-                request.Headers.TryAddWithoutValidation(GymHeader, gym);
+        // The gym header goes only with the session's own token.
+        AddClientAndGymHeaders(request, path, withGym: bearer is null);
 
         // Prebuilt content such as multipart is sent as it is; any other non-null body is
         // serialized as JSON with the shared options.
@@ -727,7 +732,8 @@ public sealed class ElmeRoApi : IBillingApi, IElmeRoApi, IApiTransport, IApiBina
     public async Task<byte[]> GetCoursePdfV2Async(int id, string lang, CancellationToken ct = default)
     {
         // Any language other than "en" is sent as "ar".
-        var path = BuildPath($"admin/v1/courses/{I(id)}/pdf", new Dictionary<string, string> { ["lang"] = lang == "en" ? "en" : "ar" });
+        var route = $"admin/v1/courses/{I(id)}/pdf";
+        var path = BuildPath(route, new Dictionary<string, string> { ["lang"] = lang == "en" ? "en" : "ar" });
         using var request = new HttpRequestMessage(HttpMethod.Get, path);
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/pdf"));
         // JSON at lower weight lets an error response come back as JSON so the error parser can
@@ -735,10 +741,7 @@ public sealed class ElmeRoApi : IBillingApi, IElmeRoApi, IApiTransport, IApiBina
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json", 0.5)); // a rejection still parses
         var token = _session.Current?.Token;
         if (!string.IsNullOrEmpty(token)) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        foreach (var (headerName, headerValue) in _clientHeaders.For($"admin/v1/courses/{I(id)}/pdf"))
-            request.Headers.TryAddWithoutValidation(headerName, headerValue);
-        if (_session.Current?.PickedGym?.Uuid is { Length: > 0 } gym)
-            request.Headers.TryAddWithoutValidation(GymHeader, gym);
+        AddClientAndGymHeaders(request, route, withGym: true);
 
         HttpResponseMessage response;
         try { response = await _http.SendAsync(request, ct).ConfigureAwait(false); }
