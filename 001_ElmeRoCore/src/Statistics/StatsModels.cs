@@ -39,8 +39,7 @@ public static class StatsDates
         PresetKey.Last30Days => new DateRange(today.AddDays(-29), today),
         PresetKey.ThisMonth => new DateRange(new DateOnly(today.Year, today.Month, 1), today),
         PresetKey.LastMonth => DateRange.MonthOf(new DateOnly(today.Year, today.Month, 1).AddMonths(-1)),
-        // the preset is a rolling 12-month window, not January 1 → today.
-        PresetKey.Year => new DateRange(today.AddYears(-1).AddDays(1), today),
+        PresetKey.Year => new DateRange(new DateOnly(today.Year, 1, 1), today),
         _ => new DateRange(today.AddDays(-29), today),
     };
 

@@ -35,12 +35,11 @@ public class StatisticsPageTests
         Assert.Contains("staff", page.ExportSections.Select(s => s.Value));
 
         page.Preset = PresetKey.Year;
-        var from = Today.AddYears(-1).AddDays(1);
-        Assert.Equal(new DateRange(from, Today), page.Params.Range);
-        Assert.Equal(Granularity.Week, page.Params.Granularity);
+        Assert.Equal(new DateRange(new DateOnly(Today.Year, 1, 1), Today), page.Params.Range);
+        Assert.Equal(Today.DayOfYear > 45 ? Granularity.Week : Granularity.Day, page.Params.Granularity);
         page.GroupBy = GroupBy.Month;
         Assert.Equal(Granularity.Month, page.Params.Granularity);
-        Assert.Equal(Today.Year * 12 + Today.Month - (from.Year * 12 + from.Month) + 1, page.PlayersChart.Labels.Count);
+        Assert.Equal(Today.Month, page.PlayersChart.Labels.Count);
 
         // An edited date is kept to today and makes the range custom.
         page.ToDate = DateTime.Today.AddDays(5);

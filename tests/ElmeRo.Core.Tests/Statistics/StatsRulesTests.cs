@@ -24,6 +24,7 @@ public class StatsRulesTests
         var today = D("2026-03-15");
 
         Assert.Equal(new DateRange(D("2026-02-01"), D("2026-02-28")), StatsDates.PresetRange(PresetKey.LastMonth, today));
+        Assert.Equal(new DateRange(D("2026-01-01"), today), StatsDates.PresetRange(PresetKey.Year, today));
         Assert.Equal(Granularity.Day, StatsDates.AutoGranularity(new DateRange(D("2026-01-01"), D("2026-02-14"))));   // 45 days
         Assert.Equal(Granularity.Week, StatsDates.AutoGranularity(new DateRange(D("2026-01-01"), D("2026-02-15"))));
         Assert.Equal(Granularity.Month, StatsDates.ToParams(new StatsFilters(PresetKey.Custom,
