@@ -92,9 +92,8 @@ public static class NavCatalog
     {
         // With no signed-in role nothing is allowed, including entries open to all staff.
         if (role is null) return false;
-        // This checks item.Roles only and ignores V2Roles, so on v2 an advertisements entry
-        // passes here for a Captain while For drops it from the rail.
-        return item.Roles.Contains(role.Value) && (isV2 || !item.RequiresV2);
+        // The per-version role set, as For uses, so on v2 a Captain is refused the advertisements entry.
+        return item.RolesFor(isV2).Contains(role.Value) && (isV2 || !item.RequiresV2);
     }
 
     /// The rail as seen by `role` — sections (with the per-version role set)

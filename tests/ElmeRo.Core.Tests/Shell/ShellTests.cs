@@ -1,5 +1,7 @@
 using ElmeRo.Core.Api;
+using ElmeRo.Core.Auth;
 using ElmeRo.Core.Demo;
+using ElmeRo.Core.Navigation;
 using ElmeRo.Core.Settings;
 using ElmeRo.Core.Tests.Support;
 using ElmeRo.Core.ViewModels;
@@ -34,6 +36,15 @@ public class ShellTests
         Assert.IsType<OverviewViewModel>(adminV2.CurrentPage);
         Assert.Equal("Admin", adminV2.RoleLabel);
         Assert.Equal("SK", adminV2.Initials);
+    }
+
+    [Fact]
+    public void An_entry_is_allowed_by_the_role_set_of_the_flavor()
+    {
+        var ads = NavCatalog.AllItems.Single(i => i.Key == "advertisements");
+
+        Assert.True(NavCatalog.Allows(ads, Role.Captain, isV2: false));
+        Assert.False(NavCatalog.Allows(ads, Role.Captain, isV2: true));
     }
 
     [Theory]
