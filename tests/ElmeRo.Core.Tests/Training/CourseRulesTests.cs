@@ -78,6 +78,19 @@ public class CourseRulesTests
     }
 
     [Fact]
+    public async Task A_legacy_print_whose_statement_fails_to_load_prints_nothing_and_shows_the_error()
+    {
+        var h = new TrainingHost(v2: false);
+        h.Override = (name, _) => name == "GetFullCourseAsync" ? Fails<FullCourse>() : null;
+        var detail = h.Page.Open(1);
+
+        await detail.PrintAsync();
+
+        Assert.Empty(h.Docs.Printed);
+        Assert.Equal(h.Loc.Format("Error_Server", 500), detail.Error);
+    }
+
+    [Fact]
     public async Task A_legacy_copy_that_stops_part_way_opens_the_partial_course_with_an_error()
     {
         var h = new TrainingHost(v2: false);

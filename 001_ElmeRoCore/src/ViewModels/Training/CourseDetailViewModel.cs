@@ -417,9 +417,13 @@ public sealed partial class CourseDetailViewModel : ViewModelBase
         }
 
         // On V2 the builder's saved tree is printed directly; on v1 it goes through
-        // LoadPreviewAsync, which can return null after setting Error, and the sheet is then built
-        // with a null tree rather than aborting.
+        // LoadPreviewAsync, which returns null after setting Error, and then nothing is printed.
         var tree = IsV2 ? Builder.Saved : await LoadPreviewAsync();
+        if (tree is null)
+        {
+            return;
+        }
+
         var sheet = CoursePrintSheet.Build(Course, tree, _session.Current?.User.Gym?.Name, Loc);
         try
         {
