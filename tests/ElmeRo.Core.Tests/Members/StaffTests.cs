@@ -182,8 +182,9 @@ public class StaffTests
 
     [Theory]
     [InlineData("admin", 2)]
+    [InlineData("dev", 2)]
     [InlineData("captain", 0)]
-    public async Task Trashed_users_are_listed_and_restored_for_owners_and_admins_only(string role, int rows)
+    public async Task Trashed_users_are_listed_and_restored_for_devs_and_admins_only(string role, int rows)
     {
         var h = new MembersHarness(session: MembersHarness.As(role));
         var page = await h.TrashedAsync();

@@ -33,7 +33,7 @@ public sealed class TrashedUsersListViewModel : PagedListViewModel<DeletedRowVie
 }
 
 /// <summary>View-model for the trashed users page. Viewing and restoring are allowed only for
-/// the owner and admins.</summary>
+/// devs and admins.</summary>
 public sealed partial class TrashedUsersViewModel : ViewModelBase
 {
     readonly IMembersApi _api;
@@ -61,8 +61,8 @@ public sealed partial class TrashedUsersViewModel : ViewModelBase
 
     /// <summary>Current user's role; null until the session is established.</summary>
     public Role? Role { get; }
-    /// <summary>Owner or admin only.</summary>
-    public bool CanUse => Role is ElmeRo.Core.Auth.Role.Owner or ElmeRo.Core.Auth.Role.Admin;
+    /// <summary>Dev or admin only.</summary>
+    public bool CanUse => Role is ElmeRo.Core.Auth.Role.Dev or ElmeRo.Core.Auth.Role.Admin;
     public bool NoAccess => !CanUse;
 
     public TrashedUsersListViewModel List { get; }
