@@ -37,15 +37,17 @@ public class MyPlanAndRolesTests
     }
 
     [Fact]
-    public async Task A_captain_on_v2_adds_subscriptions_and_takes_payments_but_edits_voids_exports_and_sees_no_plan()
+    public async Task A_captain_on_v2_adds_edits_and_deletes_subscriptions_and_takes_payments_but_neither_voids_nor_exports_and_sees_no_plan()
     {
         var world = await BillingWorld.SignedIn(ApiFlavor.V2, rule: "captain");
         Assert.Equal(Role.Captain, world.Session.Current?.Role);
 
         var subs = await world.Subscriptions();
-        Assert.Equal((true, false), (subs.CanManage, subs.CanModify));
+        Assert.Equal((true, true), (subs.CanManage, subs.CanModify));
         subs.EditCommand.Execute(subs.Rows[0]);
-        Assert.Null(subs.Dialog);
+        Assert.IsType<SubscriptionFormViewModel>(subs.Dialog);
+        subs.DeleteCommand.Execute(subs.Rows[0]);
+        Assert.IsType<ConfirmDialogViewModel>(subs.Dialog);
         subs.AddCommand.Execute(null);
         Assert.IsType<SubscriptionFormViewModel>(subs.Dialog);
 

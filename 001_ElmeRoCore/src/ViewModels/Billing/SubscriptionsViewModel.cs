@@ -42,7 +42,7 @@ public sealed partial class SubscriptionsViewModel : DialogPageViewModel
         _searchDelay = searchDelay;
         IsV2 = flags.IsV2;
         CanManage = BillingAccess.CanManageSubscriptions(session.Current?.Role);
-        CanModify = BillingAccess.CanModifySubscriptions(session.Current?.Role, IsV2);
+        CanModify = BillingAccess.CanModifySubscriptions(session.Current?.Role, adding: false);
 
         Pager = new PagerViewModel(loc, LoadAsync, 25);
         FilterPlayer = new PlayerPickerViewModel(api, IsV2, searchDelay);
