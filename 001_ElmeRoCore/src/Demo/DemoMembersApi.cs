@@ -142,12 +142,11 @@ public sealed class DemoMembersApi : IMembersApi
         });
     public Task<IReadOnlyList<Debt>> PlayerDebtsAsync(int id, CancellationToken ct = default)
     {
-        // Price holds the amount already paid out of the total, so 20000 of the 35000 is still
-        // owed.
+        // Price holds what is still owed: 15000 of the 35000 is paid, so 20000 is still owed.
         int paid = 15000, total = 35000;
         return Task.FromResult<IReadOnlyList<Debt>>(new[]
         {
-            new Debt { Id = 1, Price = paid, TotalPrice = total, Details = "اشتراك شهري", CreatedAt = "2026-11-01 10:00:00" },
+            new Debt { Id = 1, Price = total - paid, TotalPrice = total, Details = "اشتراك شهري", CreatedAt = "2026-11-01 10:00:00" },
         });
     }
     /// <summary>

@@ -142,7 +142,7 @@ public class PlayersTests
         Assert.True(detail.IsSubscriptions);
 
         await detail.SelectTabCommand.ExecuteAsync(detail.Tabs[2]);
-        Assert.Equal("15,000 " + h.Loc["Currency"], detail.DebtTotal);
+        Assert.Equal("20,000 " + h.Loc["Currency"], detail.DebtTotal);
         Assert.Equal("35,000 " + h.Loc["Currency"], detail.DebtRows[0].Original);
 
         await detail.SelectTabCommand.ExecuteAsync(detail.Tabs[3]);
