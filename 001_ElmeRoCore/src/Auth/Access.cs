@@ -41,7 +41,8 @@ public sealed class Access
     public bool CanAny(params string[] permissions) => permissions.Any(Can);
 
     /// <summary>
-    /// Neither legacy list contains roles or invoice keys, so on v1 those pass only for dev.
+    /// Neither legacy list contains role keys, so on v1 those pass only for dev; the invoices-list
+    /// key is in the admin list alone.
     /// </summary>
     public static Access ForRole(Role? role) => new(role == Role.Dev, PermissionKeys.Legacy(role), fromServer: false);
 
