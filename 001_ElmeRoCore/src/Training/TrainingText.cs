@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text.RegularExpressions;
 using ElmeRo.Core.Localization;
 using ElmeRo.Core.Overview;
 
@@ -8,9 +7,6 @@ namespace ElmeRo.Core.Training;
 /// <summary>Text helpers shared by the course screens and bodies.</summary>
 public static class TrainingText
 {
-    /// <summary>Spaces, commas and the Arabic thousands separator.</summary>
-    private static readonly Regex Separators = new(@"[\s,٬]", RegexOptions.CultureInvariant);
-
     /// <summary>Arabic-Indic and Extended Arabic-Indic digits become ASCII; null becomes "".</summary>
     public static string ToAsciiDigits(string? value) => Content.ContentText.ToAsciiDigits(value);
 
@@ -18,15 +14,14 @@ public static class TrainingText
     public static string? Optional(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 
     /// <summary>A number field's digits once spaces and thousands separators are dropped: "25 000" → "25000".</summary>
-    public static string CleanNumber(string? value) => Separators.Replace(ToAsciiDigits(value), "");
+    public static string CleanNumber(string? value) => Content.CardRules.CleanNumber(value);
 
     /// <summary>Whether a price reads as a number above zero ("0" and "" mean no price).</summary>
     public static bool HasPrice(string? price) =>
         decimal.TryParse(CleanNumber(price), NumberStyles.Number, CultureInfo.InvariantCulture, out var amount) && amount > 0;
 
     /// <summary>The YYYY-MM-DD part of an API timestamp; "—" when there is none.</summary>
-    public static string FormatApiDate(string? value) =>
-        string.IsNullOrEmpty(value) ? "—" : value.Length > 10 ? value[..10] : value;
+    public static string FormatApiDate(string? value) => Content.ContentText.Date(value);
 
     /// <summary>The push whose numbers match (trimmed, any digit script), or null.</summary>
     public static LibraryItem? FindPush(IReadOnlyList<LibraryItem> pushes, string numbers)
