@@ -158,7 +158,7 @@ public static class VisualPrinter
         }
     }
 
-    private static void ApplyTheme(Wpf.Ui.Appearance.ApplicationTheme theme)
+    internal static void ApplyTheme(Wpf.Ui.Appearance.ApplicationTheme theme)
     {
         // Re-applies the fixed accent colour with every theme change so the accent stays the same
         // in both themes.
