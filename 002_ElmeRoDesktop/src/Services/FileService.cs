@@ -6,9 +6,13 @@ using ElmeRo.Core.Platform;
 
 namespace ElmeRo.Desktop.Services;
 
-/// <summary>Image picking and file saving through the standard Windows dialogs.</summary>
+/// <summary>Image picking through the standard Windows dialog; saving hands on to the file saver.</summary>
 public sealed class FileService : IFileService
 {
+    private readonly IFileSaver _saver;
+
+    public FileService(IFileSaver saver) => _saver = saver;
+
     /// <summary>Reads the chosen image; null when the dialog is dismissed.</summary>
     public async Task<FileUpload?> PickImageAsync()
     {
@@ -22,30 +26,16 @@ public sealed class FileService : IFileService
         {
             return null;
         }
-        var bytes = await File.ReadAllBytesAsync(dialog.FileName);
-        return new FileUpload(Path.GetFileName(dialog.FileName), bytes, FileUpload.MimeOf(dialog.FileName));
+        return new FileUpload(Path.GetFileName(dialog.FileName), await File.ReadAllBytesAsync(dialog.FileName), FileUpload.MimeOf(dialog.FileName));
     }
 
     /// <summary>
-    /// Offers the suggested name, filtered by its extension, and writes the bytes where the user
-    /// chose; false when the dialog is dismissed.
+    /// Offers the suggested name through the file saver, filtered by its extension; false when the
+    /// dialog is dismissed.
     /// </summary>
     public async Task<bool> SaveAsync(string suggestedName, byte[] content)
     {
         var extension = Path.GetExtension(suggestedName).TrimStart('.');
-        var dialog = new SaveFileDialog
-        {
-            FileName = suggestedName,
-            DefaultExt = extension,
-            AddExtension = extension.Length > 0,
-            Filter = extension.Length > 0 ? $"{extension.ToUpperInvariant()} (*.{extension})|*.{extension}" : "",
-            OverwritePrompt = true,
-        };
-        if (dialog.ShowDialog(Application.Current?.MainWindow) != true)
-        {
-            return false;
-        }
-        await File.WriteAllBytesAsync(dialog.FileName, content);
-        return true;
+        return await _saver.SaveAsync(content, suggestedName, extension.ToUpperInvariant(), extension) is not null;
     }
 }
