@@ -18,8 +18,7 @@ public sealed class WindowsLocationService : ILocationService
             {
                 return null;
             }
-            var position = await new Geolocator().GetGeopositionAsync().AsTask(ct);
-            var point = position.Coordinate.Point.Position;
+            var point = (await new Geolocator().GetGeopositionAsync().AsTask(ct)).Coordinate.Point.Position;
             return (point.Latitude, point.Longitude);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
