@@ -9,7 +9,7 @@ namespace ElmeRo.Core.Demo;
 /// </summary>
 public sealed class DemoPlatform : IConfirmService, IFileService, ILocationService
 {
-    public Task<bool> ConfirmAsync(string title, string message, string confirmText, bool danger = true) => Task.FromResult(true);
+    public Task<bool> ConfirmAsync(string title, string message, string confirmText, bool destructive = true) => Task.FromResult(true);
 
     public Task<FileUpload?> PickImageAsync() => Task.FromResult<FileUpload?>(null);
 

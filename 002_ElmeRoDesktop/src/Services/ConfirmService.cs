@@ -18,6 +18,6 @@ public sealed class ConfirmService : IConfirmService
         _loc = loc;
     }
 
-    public Task<bool> ConfirmAsync(string title, string message, string confirmText, bool danger = true) =>
-        _dialogs.ConfirmAsync(title, message, confirmText, _loc["Action_Cancel"], danger);
+    public Task<bool> ConfirmAsync(string title, string message, string confirmText, bool destructive = true) =>
+        _dialogs.ConfirmAsync(title, message, confirmText, _loc["Action_Cancel"], destructive);
 }
