@@ -224,13 +224,13 @@ public sealed class ScreenshotRunner
                     await BillingV2Shots(dir, prefix, report, () => overlapCount++);
 
                     // Frame 34: a V2-flavour shell whose auth can switch gyms.
-                    var devFlags = new FeatureFlags(ApiFlavor.V2);
+                    var v2Flags = new FeatureFlags(ApiFlavor.V2);
                     // The returning shell gets PlatformAuth, whose CanSwitchGym is true, so the
                     // gym-switch control appears. It also gets no member API.
                     var returning = new ShellViewModel(
-                        _session, new PlatformAuth(), _loc, _settings, _theme, devFlags,
+                        _session, new PlatformAuth(), _loc, _settings, _theme, v2Flags,
                         new PageFactory(_api, _session, _loc, _launcher, TimeProvider.System,
-                                        members: null, _billing, devFlags, _docs), _main);
+                                        members: null, _billing, v2Flags, _docs), _main);
                     _main.CurrentScreen = returning;
                     returning.NavigateTo(NavKeys.Subscriptions);
                     await Shot(dir, prefix + "-34-switch-gym", report, () => overlapCount++, settleMs: 1200);
